@@ -1,0 +1,12 @@
+using UnityEngine;
+using AutoRemixes;
+
+/// <summary>
+/// Which kind of board is in use.
+/// </summary>
+public enum BoardType
+{
+	LEVEL_SELECT,
+	GAMEPLAY,
+	REMIX
+}
