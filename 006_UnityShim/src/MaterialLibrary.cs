@@ -1,6 +1,8 @@
 using System;
 using System.Collections.Generic;
 using UnityShim;
+using BlendFuncMode = Sce.PlayStation.Core.Graphics.BlendFuncMode;
+using BlendFuncFactor = Sce.PlayStation.Core.Graphics.BlendFuncFactor;
 
 /// <summary>
 /// Caches one base material per MaterialName and shares reference-counted copies per

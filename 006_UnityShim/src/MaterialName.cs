@@ -8,4 +8,5 @@ public enum MaterialName
 	Font = 5,
 	GrooveMagic = 6,
 	BracketMagic = 7,
+	CombineX = Blit,
 }

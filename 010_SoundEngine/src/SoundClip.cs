@@ -104,6 +104,7 @@ namespace SoundEngine
 		private void load(string fileName)
 		{
 			m_psmSound 	= new Sound(fileName);
+			m_channels	= new WAVFile(fileName).NumChannels;
 			m_name		= Path.GetFileNameWithoutExtension(fileName);
 
 			var info = new FileInfo(fileName);

@@ -24,7 +24,8 @@ namespace UnityShim
     public enum Filter
     {
         NEAREST,
-        LINEAR
+        LINEAR,
+        BILINEAR = LINEAR
     };
     #endregion Enumerators
     

@@ -88,6 +88,12 @@ namespace UnityShim
 		ZDevice = 6,
 		PSS = 7,
 		Blank = 8,
+		// Unity's names used by the game's parts: the simulator both plays through the "zim"
+		// sound engine (PS3) and loads resources as the PSM target (PSP2).
+		PS3 = ZEmulator,
+		PSP2 = ZEmulator,
+		WindowsWebPlayer = 9,
+		OSXWebPlayer = 10,
 	}
 
 	public enum TextAnchor

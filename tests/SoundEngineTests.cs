@@ -1,0 +1,35 @@
+using System.IO;
+using System.Threading;
+using Xunit;
+
+public class SoundEngineTests
+{
+	/// <summary>Writes a mono 16-bit 8 kHz WAV of silence lasting the given seconds.</summary>
+	public static string WriteWav(string name, double seconds)
+	{
+		string path = Path.Combine(Path.GetTempPath(), name);
+		int dataSize = (int)(8000 * seconds) * 2;
+		using (var w = new BinaryWriter(File.Create(path)))
+		{
+			w.Write("RIFF".ToCharArray()); w.Write(36 + dataSize); w.Write("WAVE".ToCharArray());
+			w.Write("fmt ".ToCharArray()); w.Write(16); w.Write((short)1); w.Write((short)1);
+			w.Write(8000); w.Write(16000); w.Write((short)2); w.Write((short)16);
+			w.Write("data".ToCharArray()); w.Write(dataSize); w.Write(new byte[dataSize]);
+		}
+		return path;
+	}
+
+	[Fact]
+	public void TheFacadePlaysAClipThroughTheSimulatorsEngineUntilItHasPlayedOut()
+	{
+		var clip = new SoundEnginePSM.SoundClip(WriteWav("facade.wav", 0.2));
+		Assert.Equal(1, clip.channels);
+		var source = new SoundEnginePSM.SoundSource();
+		source.clip = clip;
+		Assert.False(source.isPlaying);
+		source.Play();
+		Assert.True(source.isPlaying);
+		Thread.Sleep(400);
+		Assert.False(source.isPlaying);
+	}
+}

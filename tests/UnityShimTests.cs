@@ -1,0 +1,27 @@
+using System.IO;
+using System.Xml;
+using UnityShim;
+using Xunit;
+
+public class UnityShimTests
+{
+	[Fact]
+	public void ConfigReadsTheAppsFileAndRecordsDefaultsForMissingKeys()
+	{
+		Assert.Equal(3f, Config.instance.GetFloat("splashTime", 10f));
+		Assert.Equal("", Config.instance.GetString("noSuchKey", ""));
+		Assert.True(Config.instance.HasValue("noSuchKey"));
+		// No platform is configured, so the simulator's platform is the default and is recorded.
+		Assert.Equal(RuntimePlatform.ZEmulator, Application.platform);
+		Assert.True(Config.instance.HasValue("platform"));
+	}
+
+	[Fact]
+	public void GameXmlReaderReadsElementsInOrderAndRejectsOthers()
+	{
+		Vector2 v = GameXmlReader.DeSerialize<Vector2>(XmlReader.Create(new StringReader("<Vector2><x>1.5</x><y>-2</y></Vector2>")));
+		Assert.Equal(1.5f, v.x);
+		Assert.Equal(-2f, v.y);
+		Assert.Throws<XmlException>(() => GameXmlReader.DeSerialize<Vector2>(XmlReader.Create(new StringReader("<Vector2><y>1</y><x>2</x></Vector2>"))));
+	}
+}
