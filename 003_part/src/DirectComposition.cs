@@ -421,9 +421,28 @@ public class DirectComposition : Composition
 		}
 	}
 
-	public override int Division
+	public int Division
 	{
 		get { return (m_division); }
+	}
+
+	/// <summary>
+	/// The presets the tracks are set to, each once.
+	/// </summary>
+	public override PresetID[] Patches
+	{
+		get
+		{
+			List<PresetID> patches = new List<PresetID>();
+			foreach (TrackInfo track in m_trackInfo)
+			{
+				if (!track.preset.Equals(PresetID.INVALID_PRESET) && !patches.Contains(track.preset))
+				{
+					patches.Add(track.preset);
+				}
+			}
+			return patches.ToArray();
+		}
 	}
 
     public override int AddTrack(bool isGameplay)

@@ -411,6 +411,14 @@ public class MidiComposition : Composition
 		}
 	}
 	
+	/// <summary>
+	/// Tracks are muted while playing, and only a DirectComposition plays.
+	/// </summary>
+	public override void MuteTrack(int trackIdx, bool mute)
+	{
+		throw new NotSupportedException("MuteTrack");
+	}
+
 	//-------------------------------------------------------------------------
 	//- SetTrackVolume()
 	//-------------------------------------------------------------------------

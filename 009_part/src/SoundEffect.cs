@@ -25,4 +25,5 @@ public enum SoundEffect {
 	GAME_OVER_SILVER,
 	GAME_OVER_BRONZE,
 	LEADERBOARD_ENTER,
+	None = NONE,
 }
