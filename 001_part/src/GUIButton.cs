@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Xml.Serialization;
 using UnityShim;
 using Matrix4 = Sce.PlayStation.Core.Matrix4;
 

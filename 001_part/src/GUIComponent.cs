@@ -1,5 +1,6 @@
 using System;
 using UnityShim;
+using System.Xml.Serialization;
 
 /// <summary>
 /// An individual component of a graphical user interface.

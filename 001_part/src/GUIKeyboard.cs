@@ -2,6 +2,7 @@ using System;
 using Sce.PlayStation.Core.Graphics;
 
 using UnityShim;
+using System.Xml.Serialization;
 
 using Sce.PlayStation.Core.Environment;
 

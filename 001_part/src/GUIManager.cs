@@ -1,5 +1,6 @@
 using UnityShim;
 using Sce.PlayStation.Core;
+using Vector3 = Sce.PlayStation.Core.Vector3;
 using System.Collections.Generic;
 
 

@@ -9,6 +9,7 @@ using System.Collections;
 using System.Collections.Generic;
 using Sce.PlayStation.Core; // For Vector3
 using Vector2 = UnityShim.Vector2;
+using System.Xml.Serialization;
 
 /// <summary>
 /// Top-level container. It owns its child components, arrow-key selection among them, its music

@@ -2,6 +2,7 @@ using System;
 using UnityShim;
 using Sce.PlayStation.Core; // For Vector3
 using Vector2 = UnityShim.Vector2;
+using System.Xml.Serialization;
 
 /// <summary>
 /// Component that draws one texture as a rectangle sized to the texture.

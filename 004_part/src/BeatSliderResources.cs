@@ -1,10 +1,6 @@
-using Resources;
-using GUI;
 using UnityShim;
-using Base;
 using Online;
 using System.Xml.Serialization;
-using Music;
 
 /// <summary>
 /// Registers every asset kind and XML format, then loads the resource folder.

@@ -1,5 +1,4 @@
 using UnityEngine;
-using AutoRemixes;
 
 /// <summary>
 /// Which kind of board is in use.

@@ -78,7 +78,7 @@ public class ErrorWindow
 			GUILabel gUILabel = this.m_screen.FindComponent<GUILabel>(msg.ToString());
 			if (gUILabel != null && gUITextBox != null)
 			{
-				gUITextBox.valign = GUITextBox.VAlign.Middle;
+				gUITextBox.valign = GUITextBox.VAlign.CENTRE;
 				gUITextBox.displayText = gUILabel.labelText.localised;
 			}
 		}

@@ -1,5 +1,4 @@
 using UnityShim;
-using Music;
 using Online;
 using System;
 using System.Collections.Generic;

@@ -385,7 +385,7 @@ public class GameplayLevel : Level
             gameplayTime < levelDescription.personalBest;
 
         // Without a high score, the layout and time are saved on exit rather than reset.
-        var postSummary = highScore ? State.HIGH_SCORE :
+        var postSummary = highScore ? State.HISCORE :
                           State.EXIT_WITH_SAVE;
 
         if (m_summaryScreen != null) {

@@ -3,9 +3,6 @@ using System.Collections.Generic;
 
 using UnityShim;
 
-using Core;
-using GUI;
-using Music;
 
 //------------------------------------------------------------------------
 //------------------------------------------------------------------------
@@ -88,7 +85,7 @@ public abstract class Level
 	State m_queueState;
 	float m_stateEnterTime;
 	Board m_board;
-	Music.Music m_music;
+	Music m_music;
 	LevelDescription2 m_description;
 	GameSkinDescription m_skinDescription;
 	bool m_started;
@@ -218,7 +215,7 @@ public abstract class Level
 		}
 	}
 	
-	public Music.Music music
+	public Music music
 	{
 		get
 		{
@@ -414,7 +411,7 @@ public abstract class Level
 		// then dereferences m_board.
 		if(gui_board != null)
 		{
-			m_music = new Music.Music(m_description.midiFile.resource.midi, m_description.soundFont.resource.soundFont, m_description.m_StartBar, gui_board.description.cellCount.x, gui_board.description.cellCount.y, isRemix);
+			m_music = new Music(m_description.midiFile.resource.midi, m_description.soundFont.resource.soundFont, m_description.m_StartBar, gui_board.description.cellCount.x, gui_board.description.cellCount.y, isRemix);
 			
 			Debug.Log("About to create board");
 			gui_board.CreateBoard();

@@ -1,5 +1,6 @@
 using System;
 using UnityShim;
+using Key = UnityShim.KeyCode;
 
 
 class LevelSelectBoard : MusicBoard

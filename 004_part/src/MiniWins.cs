@@ -1,6 +1,7 @@
 using System;
 using System.Text;
 using UnityShim;
+using System.Xml.Serialization;
 
 
 /// <summary>

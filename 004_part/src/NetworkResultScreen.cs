@@ -55,7 +55,7 @@ public class NetworkResultScreen
         GUIButton.RemoveHandler( GUIButtonLogic.DISMISS_SUMMARY );
     }
     
-    private void decide_visible( GUIScreen screen, Errors errCode )
+    private void decide_visible( GUIScreen screen, Online.Errors errCode )
     {
         GUILabel problemLabel = screen.FindComponent<GUILabel>( "fail" );
         GUILabel successLabel = screen.FindComponent<GUILabel>( "good" );
@@ -68,7 +68,7 @@ public class NetworkResultScreen
         if ( successLabel != null ) successLabel.enabled = false;
         if ( profaneLabel != null ) profaneLabel.enabled = false;
         // The score table is shown only when the post returned OK.
-        if ( highScores != null ) highScores.enabled = errCode == Errors.OK;
+        if ( highScores != null ) highScores.enabled = errCode == Online.Errors.OK;
 
         // The localised text of the fail label is used as the general failure message, with a
         // fixed fallback when that label is absent.
@@ -77,14 +77,14 @@ public class NetworkResultScreen
         m_nextState = Level.State.EXIT_RESET;
         switch ( errCode )
         {
-            case Errors.OK:
+            case Online.Errors.OK:
                 if ( motdBox != null ) motdBox.enabled = true;
                 if ( errorBox != null ) errorBox.enabled = false;
 
                 if ( motdBox != null ) motdBox.displayText = m_postHighScore.response.motd;
                 break;
 
-            case Errors.INPUTERROR_NAME_PROFANE:
+            case Online.Errors.PROFANITY_DETECTED:
                 if ( errorBox != null ) errorBox.enabled = true;
                 if ( motdBox != null ) motdBox.enabled = false;
 

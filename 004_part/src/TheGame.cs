@@ -10,7 +10,7 @@ using System.Xml.Schema;
 using System.Security.Cryptography;
 using Sce.PlayStation.Core.Audio;
 using Online;
-using Object = UnityShim.Object;
+using Object = UnityEngine.Object;
 using Sce.PlayStation.Core;
 using SoundEnginePSM;
 using Sce.PlayStation.Core.Graphics;

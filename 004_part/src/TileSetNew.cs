@@ -3,6 +3,7 @@ using UnityShim;
 using Sce.PlayStation.Core;
 using Sce.PlayStation.Core.Graphics;
 using System.Xml.Serialization;
+using Vector2 = UnityShim.Vector2;
 
 #region alpha test stuff
 /// <summary>

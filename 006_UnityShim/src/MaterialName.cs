@@ -9,4 +9,13 @@ public enum MaterialName
 	GrooveMagic = 6,
 	BracketMagic = 7,
 	CombineX = Blit,
+	// The names the game uses, joined to the materials above by blending.
+	SIMPLE = Blit,
+	TEXTURED_NO_BLEND = Blit,
+	ALPHA_BLEND = TextureBlendThreshold,
+	COLOUR = ConstantColour,
+	COLOUR_FX = GrooveMagic,
+	SPECIAL_FX_A = BracketMagic,
+	Screen = TintTextureAdditive,
+	Opaque_Additive = TintTextureAdditiveThreshold,
 }

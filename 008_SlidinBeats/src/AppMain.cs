@@ -215,7 +215,7 @@ namespace SlidinBeats
                 int w = brd.description.cellCount.x;
                 int h = brd.description.cellCount.y;
 
-                Music music = new Music(midi.midi, soundFont.soundFont, 0, w, h);
+                Music music = new Music(midi.midi, soundFont.soundFont, 0, w, h, false);
 
                 Composition comp = music.CurrentComposition;
 
@@ -229,7 +229,7 @@ namespace SlidinBeats
 
                         for (int col = 0; col < w; col++)
                         {
-                            Bar bar = music.GetBar(col, row);
+                            Bar bar = music.GetBar(col, row, false);
 
                             comp.AddBar(col, row, bar);
                         }

@@ -14,6 +14,7 @@ namespace UnityShim
         /// not reflected.
         /// </summary>
         public static readonly Rect Screen = new Rect(0, 0, UnityShim.Screen.width, UnityShim.Screen.height);
+        public static readonly Rect zero = new Rect(0, 0, 0, 0);
 
         private float mX;
         private float mY;

@@ -29,6 +29,8 @@ namespace UnityShim
 		ALPHA = 8,
 		RGB = 7,
 		RGBA = 15,
+		ALL = RGBA,
+		All = RGBA,
 	}
 
 	public enum EventType
@@ -51,8 +53,9 @@ namespace UnityShim
 	public enum KeyCode
 	{
 		/// <summary>
-		/// NOT_ACTIVE takes bit 1, so no member is zero and an empty value has no name.
+		/// NOT_ACTIVE takes bit 1, so only None is zero.
 		/// </summary>
+		None = 0,
 		NOT_ACTIVE = 1,
 		Accept = 2,
 		Cross = 4,
@@ -68,6 +71,27 @@ namespace UnityShim
 		R1 = 4096,
 		START = 8192,
 		SELECT = 16384,
+		// Keyboard keys, which the pad never sets.
+		Alt = 32768,
+		Shift = 65536,
+		SmallS = 131072,
+		CapitalS = 262144,
+		// Unity's names used by the game's parts, joined to the pad's keys.
+		Return = Accept,
+		Escape = Back,
+		Backspace = Back,
+		UpArrow = UP,
+		Up = UP,
+		DownArrow = DOWN,
+		Down = DOWN,
+		LeftArrow = LEFT,
+		Left = LEFT,
+		RightArrow = RIGHT,
+		Right = RIGHT,
+		Start = START,
+		Select = SELECT,
+		JoystickButton0 = Cross,
+		R = R1,
 	}
 
 	public enum RenderTextureFormat
