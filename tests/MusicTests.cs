@@ -8,8 +8,8 @@ using System.Threading;
 using Xunit;
 
 /// <summary>
-/// The front-end music as the game has it: the resource types registered as BeatSliderResources
-/// does, /Application/build/ResourceDirectory.xml read once, then MidiResource "merged_overture" and
+/// The front-end music as the game has it: BeatSliderResources registers the resource types and
+/// reads /Application/build/ResourceDirectory.xml once, then MidiResource "merged_overture" and
 /// SoundFontResource "overture" as TheGame fetches them.
 /// </summary>
 static class Overture
@@ -25,15 +25,7 @@ static class Overture
 		lock (s_lock)
 		{
 			if (s_loaded) return;
-			FontResource.Register();
-			MaterialResource.Register();
-			TextResource.Register();
-			TextureResource.Register();
-			MidiResource.Register();
-			SoundFontResource.Register();
-			WavResource.Register();
-			SoundFontAscii.Register();
-			TheResourceManager.instance.LoadResourceDirectory();
+			BeatSliderResources.Register();
 			s_loaded = true;
 		}
 	}
