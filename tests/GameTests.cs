@@ -11,8 +11,8 @@ public class GameTests
 {
 	static GameTests()
 	{
-		// As BeatSliderResources.Register does at startup (which also reads /Application/build).
-		XmlManager.instance.RegisterSerializer(typeof(SaveData), new XmlSerializer(typeof(SaveData)));
+		// The SaveData serializer, as BeatSliderResources.Register makes it at startup.
+		Overture.Load();
 	}
 
 	[Fact]

@@ -17,10 +17,11 @@ static class Overture
 	static readonly object s_lock = new object();
 	static bool s_loaded;
 
-	public static MidiResource midi { get { load(); return (MidiResource)TheResourceManager.instance.GetResource(typeof(MidiResource), "merged_overture"); } }
-	public static SoundFontResource font { get { load(); return (SoundFontResource)TheResourceManager.instance.GetResource(typeof(SoundFontResource), "overture"); } }
+	public static MidiResource midi { get { Load(); return (MidiResource)TheResourceManager.instance.GetResource(typeof(MidiResource), "merged_overture"); } }
+	public static SoundFontResource font { get { Load(); return (SoundFontResource)TheResourceManager.instance.GetResource(typeof(SoundFontResource), "overture"); } }
 
-	static void load()
+	/// <summary>Registers the resource types and XML formats, as the game does, once a process.</summary>
+	public static void Load()
 	{
 		lock (s_lock)
 		{
