@@ -109,6 +109,10 @@ namespace UnityShim
 
         private static void HandleKeys()
         {
+            var gamePadData = GamePad.GetData(0);
+            ms_buttons = buttons_to_keycode(gamePadData.Buttons);
+            ms_buttonsDown = buttons_to_keycode(gamePadData.ButtonsDown);
+            ms_buttonsUp = buttons_to_keycode(gamePadData.ButtonsUp);
         }
 
         #region private helpers
