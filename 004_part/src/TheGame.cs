@@ -362,7 +362,9 @@ public class TheGame : Component
 
 		DirectComposition.TermPlaybackThread();
 
-        TheOnline.instance.Term();
+		// Online opens on the sixth update; a quit before it leaves nothing to end.
+		if (TheOnline.isOpen == true)
+			TheOnline.instance.Term();
 	}
 
 	void OnApplicationQuit()

@@ -45,7 +45,6 @@ namespace Online
 
 		
 		public Transaction() {}
-		~Transaction() { Console.WriteLine("Finalize Transaction"); }
 		public bool completed											{ get {return m_state >= State.COMPLETE;} }
 		/// <summary>
 		/// Throws if read before conclusion; COMPLETE is the only success state.
