@@ -87,15 +87,7 @@ public class GameTests
 		{
 			XmlManager.instance.GetSerializer(typeof(SaveData)).Serialize(stream, new SaveData { version = 8 });
 		}
-		try
-		{
-			Assert.False(SaveData.Load(file));
-		}
-		catch (InvalidOperationException)
-		{
-			// save_corrupt reaches TheOnline.instance before TheOnline is opened, which throws after
-			// the file is deleted (left to a later issue).
-		}
+		Assert.False(SaveData.Load(file));
 		Assert.False(File.Exists(file));
 	}
 

@@ -260,6 +260,8 @@ public class SaveData
     {
         ErrorWindow.Show( ErrorWindow.Message.SaveCorrupt );
         System.IO.File.Delete( fileName );
-        Online.TheOnline.instance.ReplaceDeviceID();
+        // A save is read at start, before the online part opens.
+        if ( Online.TheOnline.isOpen )
+            Online.TheOnline.instance.ReplaceDeviceID();
     }
 }
