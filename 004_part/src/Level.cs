@@ -650,13 +650,13 @@ public abstract class Level
 				switch(button.logic)
 				{
 				 			case GUIButtonLogic.PLAY:	m_playButton = button;	continue;
-				 			case GUIButtonLogic.GOLD_LIGHT:
+				 			case GUIButtonLogic.BRONZE_LIGHT:
 								m_awardLights.Add(new AwardLight(button, m_description.bronzeTime, SoundEffect.BRONZE_TIME_ON, SoundEffect.BRONZE_LIGHT));
 								continue;
 				 			case GUIButtonLogic.SILVER_LIGHT:
                                 m_awardLights.Add(new AwardLight(button, m_description.silverTime, SoundEffect.SILVER_TIME_ON, SoundEffect.SILVER_LIGHT));
                                 continue;
-				 			case GUIButtonLogic.BRONZE_LIGHT:
+				 			case GUIButtonLogic.GOLD_LIGHT:
                                 m_awardLights.Add(new AwardLight(button, m_description.goldTime, SoundEffect.GOLD_TIME_ON, SoundEffect.GOLD_LIGHT));
                                 continue;
 							case GUIButtonLogic.GOLD_TIME_LIGHT:
