@@ -19,8 +19,9 @@ using Xunit;
 public class ProgramTests
 {
 	// Pixels of the 960x544 screen over the buttons laid out on the 1280x720 design screen.
-	const string LEVEL_SELECT_BUTTON = "touch 480 227", BACK_BUTTON = "touch 480 452";
-	const double LIMIT = 60;     // seconds for any one step, for a loaded machine
+	internal const string LEVEL_SELECT_BUTTON = "touch 480 227", BACK_BUTTON = "touch 480 452";
+	internal const double LIMIT = 60;     // seconds for any one step, for a loaded machine
+	internal const string SAVE = "/Documents/savedata.bin";
 
 	[Fact]
 	public void FromTheTitleToTheMainMenuWithItsMusicThenByTouchAndPadToTheScreensTheButtonsNameAndOutThroughTerm()
@@ -70,9 +71,14 @@ public class ProgramTests
 		});
 	}
 
-	/// <summary>Starts the program in a new application domain, walks it, then ends and unloads it.</summary>
-	static void run(string culture, Action<ProgramRun> walk)
+	/// <summary>
+	/// Starts the program in a new application domain, with the given save or none, walks it, then
+	/// ends and unloads it; the save the machine had before is put back.
+	/// </summary>
+	internal static void run(string culture, Action<ProgramRun> walk, string save = null)
 	{
+		byte[] kept = File.Exists(SAVE) ? File.ReadAllBytes(SAVE) : null;
+		if (save != null) File.WriteAllText(SAVE, save); else File.Delete(SAVE);
 		AppDomain domain = AppDomain.CreateDomain("program", null, AppDomain.CurrentDomain.SetupInformation);
 		var program = (ProgramRun)domain.CreateInstanceAndUnwrap(typeof(ProgramRun).Assembly.FullName, typeof(ProgramRun).FullName);
 		try
@@ -85,6 +91,7 @@ public class ProgramTests
 			// The end of the input is a quit too; unloading ends whatever a failed step left running.
 			program.Give(null);
 			AppDomain.Unload(domain);
+			if (kept != null) File.WriteAllBytes(SAVE, kept); else File.Delete(SAVE);
 		}
 	}
 }
@@ -154,9 +161,22 @@ public class ProgramRun : MarshalByRefObject
 		return until(seconds, () => TheAudioManager.instance.m_audioSources.Any(s => s.isPlaying && (s.clip.name == "lead" || s.clip.name == "bass")));
 	}
 
+	/// <summary>The label's text as it is shown: localised, with its tags replaced.</summary>
 	public string LabelText(string screen, string label)
 	{
-		return GUIManager.instance[screen].FindComponent<GUILabel>(label).labelText.localised;
+		return StringManager.instance.Parse(GUIManager.instance[screen].FindComponent<GUILabel>(label).labelText.localised);
+	}
+
+	/// <summary>Runs the function here, in the program's domain, and returns its text.</summary>
+	public string Eval(Func<string> function)
+	{
+		return function();
+	}
+
+	/// <summary>Waits for the condition, tested here, in the program's domain.</summary>
+	public bool Until(Func<bool> condition, double seconds)
+	{
+		return until(seconds, condition);
 	}
 
 	/// <summary>Waits for Main to return.</summary>
