@@ -15,7 +15,7 @@ using Xunit;
 public class LevelTests
 {
 	// Pixels of the 960x544 screen over the buttons and cells laid out on the 1280x720 design screen.
-	const string DUO_TILE = "touch 384 182", QUINTET_TILE = "touch 480 182", PLAY_LEVEL = "touch 330 392", RESTART_LEVEL = "touch 480 392";
+	const string DUO_TILE = "touch 432 158", QUINTET_TILE = "touch 528 158", PLAY_LEVEL = "touch 330 392", RESTART_LEVEL = "touch 480 392";
 	const string PLAY = "touch 300 482", LOOP = "touch 420 482", HINT = "touch 540 482", PAUSE = "touch 660 482", MUTE_ROW_0 = "touch 228 239";
 	const string YES = "touch 405 302", NO = "touch 555 302", OK = "touch 405 452", SKIP = "touch 480 452";
 	const string RESUME = "touch 480 257", RESTART = "touch 480 302", QUIT = "touch 480 347";
