@@ -63,7 +63,10 @@ public class LevelTests
 		return string.Join(",", new[] { "gold", "silver", "bronze", "best" }.Where(n => screen.FindComponent<GUIButton>(n).active));
 	}
 
-	/// <summary>The level's composition: the first note of each bar of each row, '-' for a bar left out.</summary>
+	/// <summary>
+	/// The level's composition: the first note of each bar of each row, '-' for a bar left out; Duo's
+	/// 4 bars play the board's 2 columns twice.
+	/// </summary>
 	static string bars()
 	{
 		var tracks = (IList)typeof(DirectComposition).GetField("m_trackInfo", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(TheGame.instance.level.music.CurrentComposition);
@@ -118,7 +121,7 @@ public class LevelTests
 			// Play: gold's light is lit, and the music plays, with no tile home no bar of the rows.
 			Assert.Equal("gold", program.Eval(lit));
 			Assert.True(program.Until(playing, LIMIT));
-			Assert.Equal("- - / - -", program.Eval(bars));
+			Assert.Equal("- - - - / - - - -", program.Eval(bars));
 
 			// Tile 1 pushed two thirds of the way right, short of the three quarters a slide takes,
 			// held and let go, springs back; PLAY stops the music, and starts it again.
@@ -134,21 +137,21 @@ public class LevelTests
 			// win, and its two bars join the music.
 			program.Give(TILE_1_RIGHT);
 			Assert.True(program.Until(() => layout() == "3102", LIMIT), program.Eval(layout));
-			Assert.Equal("- 74 / - -", program.Eval(bars));
+			Assert.Equal("- 74 - 74 / - - - -", program.Eval(bars));
 			program.Give(TILE_0_UP);
 			Assert.True(program.Until(() => layout() == "0132", LIMIT), program.Eval(layout));
 			Assert.True(program.Until(() => StringManager.instance.Parse("<MiniWinWon>/<MiniWinAvailable>") == "1/1", LIMIT));
-			Assert.Equal("72 74 / - -", program.Eval(bars));
+			Assert.Equal("72 74 72 74 / - - - -", program.Eval(bars));
 			// The top row's mute button leaves its bars out.
 			program.Give(MUTE_ROW_0, "release");
-			Assert.True(program.Until(() => bars() == "- - / - -", LIMIT), program.Eval(bars));
+			Assert.True(program.Until(() => bars() == "- - - - / - - - -", LIMIT), program.Eval(bars));
 
 			// A flick, 60 pixels at once and let go, carries tile 2 left into the hole: solved, every
 			// row unmuted and in the music, then SkipTriumph, whose SKIP skips the reveal.
 			program.Give(drag(576, 335, -60, 0, false));
 			Assert.True(program.Reaches("SkipTriumph", LIMIT), program.screens);
 			Assert.Equal("0123", program.Eval(layout));
-			Assert.Equal("72 74 / 64 65", program.Eval(bars));
+			Assert.Equal("72 74 72 74 / 64 65 64 65", program.Eval(bars));
 			program.Give(SKIP, "release");
 			Assert.True(program.Reaches("Summary", LIMIT), program.screens);
 		});
