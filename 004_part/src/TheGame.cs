@@ -334,7 +334,8 @@ public class TheGame : Component
 	/// </summary>
 	public void Term()
 	{
-		if (m_level != null)
+		// A level that has already exited, and saved, is kept until the next load: leave it be.
+		if (m_level != null && !m_level.stopped)
 		{
 			m_level.ForceExit(true);
 			m_level = null;
