@@ -177,7 +177,8 @@ class LevelSelectBoard : MusicBoard
 		// int.MaxValue for a tile with no level, which fails the first check.
 		if ( lvl < TheGame.instance.numLevels && ( ( m_unlocked & ( (uint)( 1 << lvl ) ) ) != 0 ) )
 		{
-			selectedLevel = lvl;
+			// The game's current level follows, so that the high-score table shows the one chosen.
+			selectedLevel = TheGame.instance.currentLevel = lvl;
 			canPlay = true;
 		}
 
