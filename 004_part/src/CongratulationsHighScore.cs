@@ -221,9 +221,13 @@ public class CongratulationsHighScore
 				if (this.m_keyboard.finished)
 				{
 					this.m_result = this.m_keyboard.text;
-					// Examples: "AB" is too short, a 31-character name is too long, and 3 to 30
-					// characters are accepted.
-					if (string.IsNullOrEmpty(this.m_result) || this.m_result.Length < 3)
+					// A cancelled dialog ends the entry. Examples: "AB" is too short, a 31-character
+					// name is too long, and 3 to 30 characters are accepted.
+					if (this.m_keyboard.canceled)
+					{
+						this.state = CongratulationsHighScore.State.FINISHED;
+					}
+					else if (string.IsNullOrEmpty(this.m_result) || this.m_result.Length < 3)
 					{
 						this.state = CongratulationsHighScore.State.TOO_SHORT;
 					}
