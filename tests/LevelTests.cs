@@ -19,6 +19,7 @@ public class LevelTests
 	const string PLAY = "touch 300 482", LOOP = "touch 420 482", HINT = "touch 540 482", PAUSE = "touch 660 482", MUTE_ROW_0 = "touch 228 239";
 	const string YES = "touch 405 302", NO = "touch 555 302", OK = "touch 405 452", SKIP = "touch 480 452";
 	const string RESUME = "touch 480 257", RESTART = "touch 480 302", QUIT = "touch 480 347";
+	const string CONTINUE = "touch 480 495", HIGH_SCORES = "touch 480 495";
 	const double LIMIT = ProgramTests.LIMIT;
 	// Duo's slides: tile 1 right (1302 to 3102), tile 0 up (3102 to 0132), tile 2 left (0132 to 0123).
 	static readonly string[] TILE_1_RIGHT = drag(384, 239, 200, 0, true), TILE_0_UP = drag(384, 335, 0, -100, true);
@@ -51,6 +52,35 @@ public class LevelTests
 		string[] moves = { "wait 70", "touch " + x + " " + y, "touch " + (x + Math.Sign(dx) * 20) + " " + (y + Math.Sign(dy) * 20), "touch " + (x + dx) + " " + (y + dy) };
 		return moves.Concat(pause ? new[] { "wait 20", "release" } : new[] { "release" }).ToArray();
 	}
+
+	/// <summary>Duo played from Level Select and solved, the reveal skipped: its Summary.</summary>
+	static void solve_duo(ProgramRun program)
+	{
+		to_gameplay(program, PLAY_LEVEL, "release");
+		program.Give(TILE_1_RIGHT);
+		program.Give(TILE_0_UP);
+		program.Give(drag(576, 335, -60, 0, false));
+		Assert.True(program.Reaches("SkipTriumph", LIMIT), program.screens);
+		program.Give(SKIP, "release");
+		Assert.True(program.Reaches("Summary", LIMIT), program.screens);
+	}
+
+	/// <summary>The lights lit on the Summary.</summary>
+	static string summary()
+	{
+		GUIScreen screen = GUIManager.instance["Summary"];
+		return string.Join(",", new[] { "gold", "silver", "bronze", "none", "better", "equals", "worse" }.Where(n => screen.FindComponent<GUIButton>(n).active));
+	}
+
+	/// <summary>The rows the high-score screen holds: rank, name, and * for the player's.</summary>
+	static string rows()
+	{
+		var entries = (HighScoreEntry[])typeof(GUIHighScores).GetField("m_entries", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(GUIManager.instance["High Scores"].FindComponent<GUIHighScores>("scores"));
+		return string.Join(", ", entries.Where(e => e.isSet).Select(e => e.rank + ". " + e.playerName + (e.isPlayers ? " *" : "")));
+	}
+
+	static string table() { return string.Join(", ", Enumerable.Range(0, TheGame.instance.GetHighScores("Duo").count).Select(i => TheGame.instance.GetHighScores("Duo")[i].playerName)); }
+	static string box() { return GUIManager.instance["CongratulationsHighScore"].FindComponent<GUITextBox>("box").displayText; }
 
 	static string layout() { return TheGame.instance.level == null ? "" : TheGame.instance.level.board.layout; }
 	static bool playing() { return TheGame.instance.level.music.Playing; }
@@ -242,5 +272,63 @@ public class LevelTests
 			Assert.Equal("3102", program.Eval(layout));
 			Assert.Equal(saved, program.Eval(time));
 		});
+	}
+
+	[Fact]
+	public void ASolvedLevelShowsItsMedalAndBestTakesANameOf3To30CharactersIntoItsTableShownBestFirstAndSavesProgressTheNextStartReads()
+	{
+		string save = null;
+		ProgramTests.run("fr-FR", program =>
+		{
+			to_level_select(program);
+			solve_duo(program);
+			// A few seconds: under gold's 10, and better than no best at all.
+			Assert.Equal("gold,better", program.Eval(summary));
+			Assert.Equal("Ancien record --:--", program.LabelText("Summary", "best"));
+			program.Give(CONTINUE, "release");
+			Assert.True(program.Reaches("CongratulationsHighScore", LIMIT), program.screens);
+			// 2 characters are too few, 31 too many: each warns, then the dialog asks again.
+			program.Give("text AB");
+			Assert.True(program.Until(() => box() == "Le nom doit avoir au moins 3 caractères", LIMIT), program.Eval(box));
+			program.Give("text " + new string('x', 31));
+			Assert.True(program.Until(() => box() == "Le nom peut avoir au plus 30 caractères", LIMIT), program.Eval(box));
+			program.Give("text Ada" + new string('x', 27));
+			Assert.True(program.Reaches("Level Select", LIMIT), program.screens);
+			Assert.Equal("Quintet", program.LabelText("Level Select", "name"));
+
+			// The selected level's table, best time first, the player's marked.
+			program.Give(DUO_TILE, "release");
+			Assert.True(program.Until(() => StringManager.instance.Parse("<LevelName>") == "Duo", LIMIT));
+			program.Give(HIGH_SCORES, "release");
+			Assert.True(program.Reaches("High Scores", LIMIT), program.screens);
+			Assert.Equal("Duo", program.LabelText("High Scores", "level"));
+			Assert.Equal("1. Ada" + new string('x', 27) + " *, 2. ANA, 3. BEN", program.Eval(rows));
+			program.Give("quit");
+			Assert.True(program.Ends(LIMIT), "Main did not return");
+			save = File.ReadAllText(ProgramTests.SAVE);
+		});
+		// Saved: Quintet unlocked and selected, Duo won with its best and no game in progress.
+		Assert.Contains("<currentLevel>1</currentLevel>", save);
+		Assert.Contains("<levelsUnlocked>3</levelsUnlocked>", save);
+		Assert.Contains("<levelName>Duo</levelName>", save);
+		Assert.Contains("<isWon>true</isWon>", save);
+		Assert.Contains("<boardLayout />", save);
+		Assert.DoesNotContain("<boardLayout>0123</boardLayout>", save);
+
+		// Read back: Duo's best and table; played again and the name cancelled, the table stays.
+		ProgramTests.run("fr-FR", program =>
+		{
+			to_level_select(program);
+			Assert.Equal("Quintet", program.LabelText("Level Select", "name"));
+			program.Give(DUO_TILE, "release");
+			Assert.True(program.Until(() => StringManager.instance.Parse("<LevelName>") == "Duo", LIMIT));
+			Assert.StartsWith("Record 00:0", program.LabelText("Level Select", "best"));
+			solve_duo(program);
+			program.Give(CONTINUE, "release");
+			Assert.True(program.Reaches("CongratulationsHighScore", LIMIT), program.screens);
+			program.Give("cancel");
+			Assert.True(program.Reaches("Level Select", LIMIT), program.screens);
+			Assert.Equal("Ada" + new string('x', 27) + ", ANA, BEN", program.Eval(table));
+		}, save);
 	}
 }
