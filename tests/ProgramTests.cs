@@ -71,6 +71,32 @@ public class ProgramTests
 		});
 	}
 
+	[Fact]
+	public void ACorruptSaveIsReportedInTheErrorWindowAndDeletedAndTheGameGoesOnFresh()
+	{
+		run("fr-FR", program =>
+		{
+			// Once the main menu is reached, the window opens over it with the message in its box.
+			Assert.True(program.Reaches("Main Menu", LIMIT), program.screens);
+			Assert.True(program.Until(() => modal() == "Error", LIMIT), program.Eval(modal));
+			Assert.Equal("Votre sauvegarde était endommagée et a été réinitialisée.",
+				program.Eval(() => GUIManager.instance["Error"].FindComponent<GUITextBox>("box").displayText));
+			Assert.False(File.Exists(SAVE));
+			// OK closes it; the menus work, Duo alone unlocked.
+			program.Give("touch 480 452", "release");
+			Assert.True(program.Until(() => modal() == "", LIMIT), program.Eval(modal));
+			program.Give(LEVEL_SELECT_BUTTON, "release");
+			Assert.True(program.Reaches("Level Select", LIMIT), program.screens);
+			Assert.Equal("1", program.Eval(() => TheGame.instance.levelsUnlocked.ToString()));
+		}, "not a save");
+	}
+
+	static string modal()
+	{
+		var screen = (GUIScreen)typeof(GUIManager).GetField("m_modal", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(GUIManager.instance);
+		return screen == null ? "" : screen.name;
+	}
+
 	/// <summary>
 	/// Starts the program in a new application domain, with the given save or none, walks it, then
 	/// ends and unloads it; the save the machine had before is put back.
