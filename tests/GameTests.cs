@@ -1,6 +1,8 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Reflection;
+using System.Runtime.Serialization;
 using System.Xml.Serialization;
 using Xunit;
 
@@ -110,6 +112,17 @@ public class GameTests
 		Assert.Equal(HighScoreTable.MAX_ENTRIES, table.count);
 		Assert.Equal(5f, table[0].time);
 		Assert.Equal(55f, table[table.count - 1].time);     // the slowest made room
+	}
+
+	[Fact]
+	public void ASummaryMedalNeedsATimeUnderItsThresholdCheckedFromGoldDown()
+	{
+		var summary = (SummaryScreen)FormatterServices.GetUninitializedObject(typeof(SummaryScreen));
+		typeof(SummaryScreen).GetField("m_description", BindingFlags.NonPublic | BindingFlags.Instance)
+			.SetValue(summary, new LevelDescription2 { goldTime = 10, silverTime = 20, bronzeTime = 40 });
+		MethodInfo award = typeof(SummaryScreen).GetMethod("get_award", BindingFlags.NonPublic | BindingFlags.Instance);
+		Assert.Equal("GOLD SILVER SILVER BRONZE BRONZE NA", string.Join(" ",
+			new[] { 9.9f, 10f, 19.9f, 20f, 39.9f, 40f }.Select(time => award.Invoke(summary, new object[] { time }).ToString())));
 	}
 
 	[Fact]
