@@ -20,6 +20,7 @@ public class LevelTests
 	const string YES = "touch 405 302", NO = "touch 555 302", OK = "touch 405 452", SKIP = "touch 480 452";
 	const string RESUME = "touch 480 257", RESTART = "touch 480 302", QUIT = "touch 480 347";
 	const string CONTINUE = "touch 480 495", HIGH_SCORES = "touch 480 495";
+	const string REMIX_LEVEL = "touch 630 390", REMIX_HINT = "touch 600 482", REMIX_PAUSE = "touch 480 482";
 	const double LIMIT = ProgramTests.LIMIT;
 	// Duo's slides: tile 1 right (1302 to 3102), tile 0 up (3102 to 0132), tile 2 left (0132 to 0123).
 	static readonly string[] TILE_1_RIGHT = drag(384, 239, 200, 0, true), TILE_0_UP = drag(384, 335, 0, -100, true);
@@ -97,11 +98,21 @@ public class LevelTests
 	/// The level's composition: the first note of each bar of each row, '-' for a bar left out; Duo's
 	/// 4 bars play the board's 2 columns twice.
 	/// </summary>
-	static string bars()
+	static string bars(Music music)
 	{
-		var tracks = (IList)typeof(DirectComposition).GetField("m_trackInfo", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(TheGame.instance.level.music.CurrentComposition);
+		var tracks = (IList)typeof(DirectComposition).GetField("m_trackInfo", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(music.CurrentComposition);
 		return string.Join(" / ", tracks.Cast<object>().Where(t => (bool)t.GetType().GetField("isGameplay").GetValue(t)).Select(t =>
 			string.Join(" ", ((DirectBar[])t.GetType().GetField("bars").GetValue(t)).Select(b => b == null ? "-" : b[0].MidiNote.NoteNumber.ToString()))));
+	}
+
+	static string bars() { return bars(TheGame.instance.level.music); }
+	static string fe_bars() { return bars(FrontEndMusic.instance.music); }
+
+	/// <summary>Where Level Select's board draws the play head: the left edge of its quad.</summary>
+	static string head()
+	{
+		object quad = typeof(MusicBoard).GetField("m_playheadVertexBuffer", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(GUIManager.instance["Level Select"].FindComponent<GUIBoard>().board);
+		return ((UnityShim.Rect)quad.GetType().GetProperty("rect").GetValue(quad)).x.ToString(CultureInfo.InvariantCulture);
 	}
 
 	[Fact]
@@ -329,6 +340,71 @@ public class LevelTests
 			program.Give("cancel");
 			Assert.True(program.Reaches("Level Select", LIMIT), program.screens);
 			Assert.Equal("Ada" + new string('x', 27) + ", ANA, BEN", program.Eval(table));
+		}, save);
+	}
+
+	[Fact]
+	public void AWonLevelsRemixSwapsADraggedTileMutesADoubleTappedOnePlaysTheBoardAsLaidSavesLayoutAndMutesForTheNextRemixWhereHintShuffles()
+	{
+		string save = "<SaveData><version>9</version><currentLevel>0</currentLevel><levelsUnlocked>3</levelsUnlocked><highScoreTables/><levels><LevelSaveData>" +
+			"<levelName>Duo</levelName><personalBest>5</personalBest><isWon>true</isWon><gameTime>0</gameTime><hintsRemaining>4</hintsRemaining><miniWinMask>0</miniWinMask></LevelSaveData></levels></SaveData>";
+		ProgramTests.run("fr-FR", program =>
+		{
+			to_level_select(program);
+			program.Give(REMIX_LEVEL, "release");
+			Assert.True(program.Reaches("Duo Remix", LIMIT), program.screens);
+			Assert.True(program.Until(() => layout() == "0123" && playing(), LIMIT), program.Eval(layout));
+			Assert.Equal("72 74 72 74 / 64 65 64 65", program.Eval(bars));
+			// Tile 0 dragged onto tile 1 swaps them; a double tap mutes tile 3, bottom right.
+			program.Give(TILE_1_RIGHT);
+			program.Give("wait 70", "touch 576 335", "release", "wait 5", "touch 576 335", "release");
+			Assert.True(program.Until(() => bars() == "74 72 74 72 / 64 - 64 -", LIMIT), program.Eval(bars));
+			Assert.Equal("1023", program.Eval(layout));
+			program.Give(REMIX_PAUSE, "release", QUIT, "release", YES, "release");
+			Assert.True(program.Reaches("Level Select", LIMIT), program.screens);
+			save = File.ReadAllText(ProgramTests.SAVE);
+		}, save);
+		Assert.Contains("<remixLayout>1023</remixLayout>", save);
+		Assert.Contains("<remixMutePieceState>3</remixMutePieceState>", save);
+
+		// Started again, the remix comes back as left; HINT shuffles it, the mute going along.
+		ProgramTests.run("fr-FR", program =>
+		{
+			to_level_select(program);
+			program.Give(REMIX_LEVEL, "release");
+			Assert.True(program.Reaches("Duo Remix", LIMIT), program.screens);
+			Assert.True(program.Until(() => layout() == "1023" && playing(), LIMIT), program.Eval(layout));
+			Assert.Equal("74 72 74 72 / 64 - 64 -", program.Eval(bars));
+			// A shuffle may deal the same layout: three make that all but impossible.
+			program.Give(REMIX_HINT, "release", "wait 30", REMIX_HINT, "release", "wait 30", REMIX_HINT, "release");
+			Assert.True(program.Until(() => layout() != "1023", LIMIT), program.Eval(layout));
+			Assert.Equal("3", program.Eval(() => TheGame.instance.level.board.mutePieces));
+		}, save);
+	}
+
+	[Fact]
+	public void OnceEveryLevelIsWonTheLevelSelectTilesSlideTheFrontEndRowsFollowThemThePlayHeadMovesAsItPlaysAndTheLayoutIsSaved()
+	{
+		string save = "<SaveData><version>9</version><currentLevel>0</currentLevel><levelsUnlocked>7</levelsUnlocked><highScoreTables/><levels><LevelSaveData>" +
+			"<levelName>Duo</levelName><personalBest>5</personalBest><isWon>true</isWon><gameTime>0</gameTime><hintsRemaining>4</hintsRemaining><miniWinMask>0</miniWinMask></LevelSaveData><LevelSaveData>" +
+			"<levelName>Quintet</levelName><personalBest>9</personalBest><isWon>true</isWon><gameTime>0</gameTime><hintsRemaining>4</hintsRemaining><miniWinMask>0</miniWinMask></LevelSaveData></levels></SaveData>";
+		ProgramTests.run("fr-FR", program =>
+		{
+			to_level_select(program);
+			// Shipped as 0132: the top row is home and plays, the bottom row waits for tile 2.
+			Assert.True(program.Until(() => FrontEndMusic.instance.playing && fe_bars() == "69 71 - - / - - - - / - - - - / - - - -", LIMIT), program.Eval(fe_bars));
+			string before = program.Eval(head);
+			System.Threading.Thread.Sleep(500);
+			Assert.NotEqual(before, program.Eval(head));
+			// Tile 2 slid left into the hole: solved, and the bottom row joins in.
+			program.Give(drag(528, 206, -96, 0, true));
+			Assert.True(program.Until(() => fe_bars() == "69 71 - - / 64 66 - - / - - - - / - - - -", LIMIT), program.Eval(fe_bars));
+			// Saved on leaving a level: here a remix of Duo, left through the pause menu.
+			program.Give(REMIX_LEVEL, "release");
+			Assert.True(program.Reaches("Duo Remix", LIMIT), program.screens);
+			program.Give(REMIX_PAUSE, "release", QUIT, "release", YES, "release");
+			Assert.True(program.Reaches("Level Select", LIMIT), program.screens);
+			Assert.Contains("<levelSelectBoardLayout>0123</levelSelectBoardLayout>", File.ReadAllText(ProgramTests.SAVE));
 		}, save);
 	}
 }
