@@ -383,7 +383,7 @@ public class LevelTests
 	}
 
 	[Fact]
-	public void OnceEveryLevelIsWonTheLevelSelectTilesSlideTheFrontEndRowsFollowThemThePlayHeadMovesAsItPlaysAndTheLayoutIsSaved()
+	public void OnceEveryLevelIsWonTheLevelSelectTilesSlideAlsoBackFromALevelTheFrontEndRowsFollowThemThePlayHeadMovesAsItPlaysAndTheLayoutIsSaved()
 	{
 		string save = "<SaveData><version>9</version><currentLevel>0</currentLevel><levelsUnlocked>7</levelsUnlocked><highScoreTables/><levels><LevelSaveData>" +
 			"<levelName>Duo</levelName><personalBest>5</personalBest><isWon>true</isWon><gameTime>0</gameTime><hintsRemaining>4</hintsRemaining><miniWinMask>0</miniWinMask></LevelSaveData><LevelSaveData>" +
@@ -396,13 +396,15 @@ public class LevelTests
 			string before = program.Eval(head);
 			System.Threading.Thread.Sleep(500);
 			Assert.NotEqual(before, program.Eval(head));
-			// Tile 2 slid left into the hole: solved, and the bottom row joins in.
+			// Back from a level (a remix of Duo, 5 seconds long, left through the pause menu, its last
+			// press a single click), tile 2 slid left into the hole: solved, and the bottom row joins in.
+			program.Give(REMIX_LEVEL, "release", "wait 300", REMIX_PAUSE, "release", QUIT, "release", "wait 70", YES, "release");
+			Assert.True(program.Reaches("Level Select", LIMIT), program.screens);
 			program.Give(drag(528, 206, -96, 0, true));
 			Assert.True(program.Until(() => fe_bars() == "69 71 - - / 64 66 - - / - - - - / - - - -", LIMIT), program.Eval(fe_bars));
-			// Saved on leaving a level: here a remix of Duo, left through the pause menu.
-			program.Give(REMIX_LEVEL, "release");
+			// Saved on leaving a level, here the remix again.
+			program.Give(REMIX_LEVEL, "release", "wait 60", REMIX_PAUSE, "release", QUIT, "release", YES, "release");
 			Assert.True(program.Reaches("Duo Remix", LIMIT), program.screens);
-			program.Give(REMIX_PAUSE, "release", QUIT, "release", YES, "release");
 			Assert.True(program.Reaches("Level Select", LIMIT), program.screens);
 			Assert.Contains("<levelSelectBoardLayout>0123</levelSelectBoardLayout>", File.ReadAllText(ProgramTests.SAVE));
 		}, save);

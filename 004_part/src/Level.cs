@@ -1430,7 +1430,10 @@ public abstract class Level
 		// Teardown waits until the GUI clear has removed every screen.
 		if (GUIManager.instance.activeScreenCount == 0)
         {
+			// The clock starts again from zero, so the controls start again too: a click still
+			// waiting for its double would wait out the old time, and eat the next press.
 			TheTime.instance.StartLevel();
+			TheControls.instance.SetIdle();
 			Stop();
 			
 			Debug.Log("!!!!!!  OnUpdateFinalExit  !!!!!!");
