@@ -20,7 +20,6 @@ namespace Sanford.Multimedia.Midi
         private int m_position;
 
         public Sequence Sequence { get; set; }
-        public bool IsPlaying { get; private set; }
 
         /// <summary>The playback position in ticks.</summary>
         public int Position
@@ -33,9 +32,9 @@ namespace Sanford.Multimedia.Midi
             }
         }
 
-        public void Start() { m_position = 0; IsPlaying = true; }
-        public void Continue() { IsPlaying = true; }
-        public void Stop() { IsPlaying = false; }
+        public void Start() { m_position = 0; }
+        public void Continue() { }
+        public void Stop() { }
     }
 
     public sealed class ChannelMessageEventArgs : EventArgs

@@ -74,12 +74,6 @@ namespace Sce.PlayStation.Core
 			set { M21 = value.X; M22 = value.Y; M23 = value.Z; M24 = value.W; }
 		}
 
-		public Vector4 ColumnZ
-		{
-			get { return new Vector4(M31, M32, M33, M34); }
-			set { M31 = value.X; M32 = value.Y; M33 = value.Z; M34 = value.W; }
-		}
-
 		public Vector4 ColumnW
 		{
 			get { return new Vector4(M41, M42, M43, M44); }

@@ -88,11 +88,6 @@ namespace UnityShim
             return new Vector2(v.x * s, v.y * s);
         }
 
-        public override string ToString()
-        {
-            return "(" + m_x + ", " + m_y + ")";
-        }
-
         /// <summary>
         /// Reads "x" and "y" through ParseSingle and assigns them to this value.
         /// </summary>
