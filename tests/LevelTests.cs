@@ -19,7 +19,7 @@ public class LevelTests
 	const string PLAY = "touch 300 482", LOOP = "touch 420 482", HINT = "touch 540 482", PAUSE = "touch 660 482", MUTE_ROW_0 = "touch 228 239";
 	const string YES = "touch 405 302", NO = "touch 555 302", OK = "touch 405 452", SKIP = "touch 480 452";
 	const string RESUME = "touch 480 257", RESTART = "touch 480 302", QUIT = "touch 480 347";
-	const string CONTINUE = "touch 480 495", HIGH_SCORES = "touch 480 495";
+	const string CONTINUE = "touch 480 495", HIGH_SCORES = "touch 480 315";
 	const string REMIX_LEVEL = "touch 630 390", REMIX_HINT = "touch 600 482", REMIX_PAUSE = "touch 480 482";
 	const double LIMIT = ProgramTests.LIMIT;
 	// Duo's slides: tile 1 right (1302 to 3102), tile 0 up (3102 to 0132), tile 2 left (0132 to 0123).
@@ -307,9 +307,11 @@ public class LevelTests
 			Assert.True(program.Reaches("Level Select", LIMIT), program.screens);
 			Assert.Equal("Quintet", program.LabelText("Level Select", "name"));
 
-			// The selected level's table, best time first, the player's marked.
+			// The table of the level tapped last, from the main menu: best time first, the player's marked.
 			program.Give(DUO_TILE, "release");
 			Assert.True(program.Until(() => StringManager.instance.Parse("<LevelName>") == "Duo", LIMIT));
+			program.Give(ProgramTests.BACK_BUTTON, "release");
+			Assert.True(program.Reaches("Main Menu", LIMIT), program.screens);
 			program.Give(HIGH_SCORES, "release");
 			Assert.True(program.Reaches("High Scores", LIMIT), program.screens);
 			Assert.Equal("Duo", program.LabelText("High Scores", "level"));

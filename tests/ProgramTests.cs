@@ -39,15 +39,15 @@ public class ProgramTests
 			Assert.True(program.Reaches("Level Select", LIMIT), program.screens);
 			Assert.Equal("Sélection du niveau", program.LabelText("Level Select", "title"));
 
-			// Circle is Back, which presses the screen's POP_SCREEN button; on the main menu Down
-			// selects the top button and then the next one down, Cross presses it.
-			program.Give("press Circle", "unpress Circle");
+			// On the main menu Down selects the top button and then the next one down, Cross presses
+			// it; Circle is Back, which presses the screen's POP_SCREEN button.
+			program.Give(BACK_BUTTON, "release");
 			Assert.True(program.Reaches("Main Menu", LIMIT), program.screens);
 			program.Give("press Down", "unpress Down", "press Down", "unpress Down", "press Cross", "unpress Cross");
 			Assert.True(program.Reaches("High Scores", LIMIT), program.screens);
-			program.Give(BACK_BUTTON, "release");
+			program.Give("press Circle", "unpress Circle");
 			Assert.True(program.Reaches("Main Menu", LIMIT), program.screens);
-			Assert.Equal("Title, Main Menu, Level Select, Main Menu, High Scores, Main Menu", program.screens);
+			Assert.Equal("Title, Main Menu, Level Select, Main Menu, Main Menu, High Scores, Main Menu", program.screens);
 
 			// quit aborts the main thread: AppMain catches it and runs Term, which pops the
 			// screens, ends the music and joins the playback thread; then Main returns.
