@@ -223,6 +223,8 @@ public class LevelTests
 			program.Give(HINT, "release", YES, "release");
 			Assert.True(program.Reaches("UseHint", LIMIT), program.screens);
 			program.Give("touch 384 335", "release", OK, "release");
+			// The used hint's cue, its penalty (mistake_lost.wav), sounds on one of TheAudioManager's players.
+			Assert.True(program.Until(() => TheAudioManager.instance.m_audioSources.Any(s => s.isPlaying && s.clip.name == "mistake_lost"), LIMIT), "no cue for the hint");
 			Assert.True(program.Reaches("Duo Game", LIMIT), program.screens);
 			double after = double.Parse(program.Eval(time), CultureInfo.InvariantCulture);
 			Assert.Equal("0132", program.Eval(layout));
