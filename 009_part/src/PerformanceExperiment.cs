@@ -161,7 +161,12 @@ public class PerformanceExperiment
 		
 		// Least squares over (quads, ms): sig3 and sig2 are the sums of x and x squared, sig1 and
 		// sig4 of y and x*y; this first value is the intercept, the second the slope. With fewer
-		// than two distinct counts the denominator is zero.
+		// than two distinct counts the denominator is zero, and there is no line to report.
+		if (m_results.Count < 2)
+		{
+			Debug.Log("PERFORMANCE EXPERIMENT CONCLUDED.  Too few trials above 17ms to fit a line.");
+			return;
+		}
 		float slope = (sig1 * sig2 - (sig3 * sig4)) / (m_results.Count * sig2 - sig3 * sig3);
 		float gradient = (m_results.Count * sig4 - sig3 * sig1) / (m_results.Count * sig2 - sig3 * sig3);
 		

@@ -184,15 +184,15 @@ public class PostProcess
 			// Two floats per tap (x, y), so the 5-tap kernel needs 10 values; NUM_PING_PONG
 			// happens to equal the 2 components per tap.
 			float[] offsets = new float[KERNEL_SIZE * NUM_PING_PONG];
-			// One texel in width units; the vertical case also uses this width, so on non-square
-			// targets vertical steps follow texel width, not height.
+			// One texel in width units for the horizontal taps, in height units for the vertical ones.
 			float textureWidth = 1.0f / source.width;
+			float textureHeight = 1.0f / source.height;
 			for (int j = 0; j < KERNEL_SIZE; ++ j)
 			{
 				// Taps sit at -2..+2 texels around the centre, e.g. on a 512-wide target at -2/512
 				// .. +2/512.
 				offsets[j * 2 + 0] = direction == Direction.HORIZONTAL ? textureWidth * (j - (KERNEL_SIZE / 2)) : 0;
-				offsets[j * 2 + 1] = direction == Direction.VERTICAL ? textureWidth * (j - (KERNEL_SIZE / 2)) : 0;
+				offsets[j * 2 + 1] = direction == Direction.VERTICAL ? textureHeight * (j - (KERNEL_SIZE / 2)) : 0;
 			}
 			m_filterMaterial.SetFloats(offsetUniform, offsets);
 
