@@ -348,6 +348,23 @@ public class LevelTests
 	}
 
 	[Fact]
+	public void ALevelWonWithoutAPlaceInItsFullTableIsLeftWithNoGameInProgress()
+	{
+		string scores = string.Concat(Enumerable.Repeat("<HighScoreEntry><playerName>ANA</playerName><time>1</time><isPlayers>false</isPlayers></HighScoreEntry>", HighScoreTable.MAX_ENTRIES));
+		ProgramTests.run("fr-FR", program =>
+		{
+			to_level_select(program);
+			solve_duo(program);
+			program.Give(CONTINUE, "release");
+			Assert.True(program.Reaches("Level Select", LIMIT), program.screens);
+			Assert.DoesNotContain("<boardLayout>0123</boardLayout>", File.ReadAllText(ProgramTests.SAVE));
+			// Played again, it starts afresh rather than offering to continue the solved board.
+			to_gameplay(program, DUO_TILE, "release", PLAY_LEVEL, "release");
+			Assert.Equal("1302", program.Eval(layout));
+		}, "<SaveData><version>9</version><currentLevel>0</currentLevel><levelsUnlocked>1</levelsUnlocked><highScoreTables><HighScoreTable><name>Duo</name><m_entries>" + scores + "</m_entries></HighScoreTable></highScoreTables></SaveData>");
+	}
+
+	[Fact]
 	public void AWonLevelsRemixSwapsADraggedTileMutesADoubleTappedOnePlaysTheBoardAsLaidSavesLayoutAndMutesForTheNextRemixWhereHintShuffles()
 	{
 		string save = "<SaveData><version>9</version><currentLevel>0</currentLevel><levelsUnlocked>3</levelsUnlocked><highScoreTables/><levels><LevelSaveData>" +

@@ -384,9 +384,10 @@ public class GameplayLevel : Level
             m_highScores.IsWorthy(gameplayTime) :
             gameplayTime < levelDescription.personalBest;
 
-        // Without a high score, the layout and time are saved on exit rather than reset.
+        // Without a high score, the level exits reset too: its solved layout and time are no game
+        // in progress.
         var postSummary = highScore ? State.HISCORE :
-                          State.EXIT_WITH_SAVE;
+                          State.EXIT_RESET;
 
         if (m_summaryScreen != null) {
             if (!m_summaryScreen.Update()) {
