@@ -147,6 +147,13 @@ public class LevelTests
 			program.Give(DUO_TILE, "release");
 			Assert.True(program.Until(() => StringManager.instance.Parse("<LevelName> <goldTime>") == "Duo 00:10", LIMIT));
 		}, "<SaveData><version>9</version><currentLevel>1</currentLevel><levelsUnlocked>3</levelsUnlocked><highScoreTables/></SaveData>");
+
+		// A saved current level past the last one selects the last level.
+		ProgramTests.run("fr-FR", program =>
+		{
+			to_level_select(program);
+			Assert.Equal("Quintet", program.LabelText("Level Select", "name"));
+		}, "<SaveData><version>9</version><currentLevel>2</currentLevel><levelsUnlocked>3</levelsUnlocked><highScoreTables/></SaveData>");
 	}
 
 	[Fact]

@@ -445,8 +445,8 @@ class LevelSelectBoard : MusicBoard
 
 	private void set_initial_selection( int currentLevel )
 	{
-		// The upper clamp is numLevels itself, not numLevels - 1.
-		currentLevel = Math.Max( 0, Math.Min( currentLevel, TheGame.instance.numLevels ) );
+		// Clamped to the levels there are, so a current level past the last selects the last.
+		currentLevel = Math.Max( 0, Math.Min( currentLevel, TheGame.instance.numLevels - 1 ) );
 		selectedLevel = currentLevel;
 	}
 
