@@ -120,11 +120,12 @@ public class CongratulationsHighScore
 
 	public CongratulationsHighScore()
 	{
-		// The screen is pushed now, but m_screen and m_keyboard are only looked up on the first
-		// Update.
+		// The screen is pushed and kept now, for a dismiss before the first Update; m_keyboard is
+		// only looked up on the first Update.
 		GUIManager.instance.PushScreen("CongratulationsHighScore");
 		GUIButton.RegisterHandler(GUIButtonLogic.MenuDismiss, new GUIButton.ButtonHandler(this.handle_dismiss));
 		GUIScreen gUIScreen = GUIManager.instance["CongratulationsHighScore"];
+		this.m_screen = gUIScreen;
 		GUILabel gUILabel = gUIScreen.FindComponent<GUILabel>("tooShort");
 		GUILabel gUILabel2 = gUIScreen.FindComponent<GUILabel>("tooLong");
 		if (gUILabel != null)
