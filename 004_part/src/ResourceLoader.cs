@@ -11,9 +11,8 @@ public class ResourceLoader
     {
         get
         {
-            // Only waits once loading has finished; calling before that returns whatever
-            // m_gameDesc holds at the moment.
-            if ( m_load_completed ) WaitLoaded();
+            // Waits for a load still running, so the description returned is the loaded one.
+            if ( !m_load_completed ) WaitLoaded();
             return m_gameDesc;
         }
     }
