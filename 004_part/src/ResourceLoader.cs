@@ -43,10 +43,9 @@ public class ResourceLoader
      */
     private void threaded_loader()
     {
-        // The loader holds the lock for the whole load, so WaitLoaded blocks on it until loading
-        // ends, then Join reaps the thread.
-        lock ( m_lock )
-            do_load_resources();
+        // The load takes no lock: WaitLoaded joins this thread while it holds m_lock, so a loader
+        // still waiting for that lock would never end.
+        do_load_resources();
     }
     
     /* Waiting if on a different thread - 
