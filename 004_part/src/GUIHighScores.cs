@@ -1634,8 +1634,8 @@ public class GUIHighScores : GUIComponent, IGameXml
             entry.isSet = false;
         }
 
-        // Load the board / fetch internet scores
-        if (TheOnline.DISABLED == false)
+        // Load the board / fetch internet scores; a board without internet loads the local table.
+        if (internetEnabled && TheOnline.DISABLED == false)
         {
             // The first load asks for numLines+1 ranks from rank 1 and then numLines-1 more,
             // 2*numLines in total. For example, numLines 7 loads ranks 1 to 8 and then ranks 9 to
