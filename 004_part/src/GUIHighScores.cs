@@ -1628,11 +1628,16 @@ public class GUIHighScores : GUIComponent, IGameXml
         m_dragEndVelocity = 0.0f;
         m_targetPosition = 0.0f;
         
-        // Clear the old boards out.
+        // Clear the old boards out, with the fetches still pending for them.
         foreach (HighScoreEntry entry in m_entries)
         {
             entry.isSet = false;
         }
+        foreach (Transaction trans in m_scoresFetch)
+        {
+            trans.abort();
+        }
+        m_scoresFetch.Clear();
 
         // Load the board / fetch internet scores; a board without internet loads the local table.
         if (internetEnabled && TheOnline.DISABLED == false)
