@@ -755,15 +755,16 @@ public class GUIHighScores : GUIComponent, IGameXml
 
                 TextureResource texture = TheGame.instance.GetLevelDescription(m_currentLevel).iconImage.resource;
                 
+                // The screen's own icon is kept once, so a level without an icon and Retire can
+                // put it back.
+                if (m_originalIcon == null)
+                {
+                    m_originalIcon = m_iconTexture.texture.resource;
+                }
                 if (texture != null)
                 {
                     texture.Activate();
                     m_activatedResource = texture;
-                    // The screen's own icon is kept once, so Retire can put it back.
-                    if (m_originalIcon == null)
-                    {
-                        m_originalIcon = m_iconTexture.texture.resource;
-                    }
                     m_iconTexture.instantiatedTexture = texture.texture;
                     ok = true;
                 }
