@@ -357,8 +357,9 @@ public class GUIHighScores : GUIComponent, IGameXml
             }
 
             // With exponential damping, the end position is given by d0 - (v0 / lambda) ... so solve for 0.0:
-            // note the deltaV is already the value of a0, not a, since we've applied dt.
-            float endPosition = (-m_dragEndVelocity*m_dragEndVelocity) / (2.0f * deltaV);
+            // note the deltaV is already the value of a0, not a, since we've applied dt. With no
+            // velocity left (deltaV 0) the list ends where it is, not at 0/0.
+            float endPosition = deltaV == 0.0f ? 0.0f : (-m_dragEndVelocity*m_dragEndVelocity) / (2.0f * deltaV);
 
             // Now work out what the closest target point will be, in terms of the row.
             m_targetPosition = (float)Math.Round((m_dragOffset + endPosition) / f.lineHeight) * f.lineHeight;
