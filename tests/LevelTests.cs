@@ -147,6 +147,13 @@ public class LevelTests
 			program.Give(DUO_TILE, "release");
 			Assert.True(program.Until(() => StringManager.instance.Parse("<LevelName> <goldTime>") == "Duo 00:10", LIMIT));
 		}, "<SaveData><version>9</version><currentLevel>1</currentLevel><levelsUnlocked>3</levelsUnlocked><highScoreTables/></SaveData>");
+
+		// A saved current level past the last one selects the last level.
+		ProgramTests.run("fr-FR", program =>
+		{
+			to_level_select(program);
+			Assert.Equal("Quintet", program.LabelText("Level Select", "name"));
+		}, "<SaveData><version>9</version><currentLevel>2</currentLevel><levelsUnlocked>3</levelsUnlocked><highScoreTables/></SaveData>");
 	}
 
 	[Fact]
@@ -345,6 +352,23 @@ public class LevelTests
 			Assert.True(program.Reaches("Level Select", LIMIT), program.screens);
 			Assert.Equal("Ada" + new string('x', 27) + ", ANA, BEN", program.Eval(table));
 		}, save);
+	}
+
+	[Fact]
+	public void ALevelWonWithoutAPlaceInItsFullTableIsLeftWithNoGameInProgress()
+	{
+		string scores = string.Concat(Enumerable.Repeat("<HighScoreEntry><playerName>ANA</playerName><time>1</time><isPlayers>false</isPlayers></HighScoreEntry>", HighScoreTable.MAX_ENTRIES));
+		ProgramTests.run("fr-FR", program =>
+		{
+			to_level_select(program);
+			solve_duo(program);
+			program.Give(CONTINUE, "release");
+			Assert.True(program.Reaches("Level Select", LIMIT), program.screens);
+			Assert.DoesNotContain("<boardLayout>0123</boardLayout>", File.ReadAllText(ProgramTests.SAVE));
+			// Played again, it starts afresh rather than offering to continue the solved board.
+			to_gameplay(program, DUO_TILE, "release", PLAY_LEVEL, "release");
+			Assert.Equal("1302", program.Eval(layout));
+		}, "<SaveData><version>9</version><currentLevel>0</currentLevel><levelsUnlocked>1</levelsUnlocked><highScoreTables><HighScoreTable><name>Duo</name><m_entries>" + scores + "</m_entries></HighScoreTable></highScoreTables></SaveData>");
 	}
 
 	[Fact]

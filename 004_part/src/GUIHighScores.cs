@@ -357,8 +357,9 @@ public class GUIHighScores : GUIComponent, IGameXml
             }
 
             // With exponential damping, the end position is given by d0 - (v0 / lambda) ... so solve for 0.0:
-            // note the deltaV is already the value of a0, not a, since we've applied dt.
-            float endPosition = (-m_dragEndVelocity*m_dragEndVelocity) / (2.0f * deltaV);
+            // note the deltaV is already the value of a0, not a, since we've applied dt. With no
+            // velocity left (deltaV 0) the list ends where it is, not at 0/0.
+            float endPosition = deltaV == 0.0f ? 0.0f : (-m_dragEndVelocity*m_dragEndVelocity) / (2.0f * deltaV);
 
             // Now work out what the closest target point will be, in terms of the row.
             m_targetPosition = (float)Math.Round((m_dragOffset + endPosition) / f.lineHeight) * f.lineHeight;
@@ -755,15 +756,16 @@ public class GUIHighScores : GUIComponent, IGameXml
 
                 TextureResource texture = TheGame.instance.GetLevelDescription(m_currentLevel).iconImage.resource;
                 
+                // The screen's own icon is kept once, so a level without an icon and Retire can
+                // put it back.
+                if (m_originalIcon == null)
+                {
+                    m_originalIcon = m_iconTexture.texture.resource;
+                }
                 if (texture != null)
                 {
                     texture.Activate();
                     m_activatedResource = texture;
-                    // The screen's own icon is kept once, so Retire can put it back.
-                    if (m_originalIcon == null)
-                    {
-                        m_originalIcon = m_iconTexture.texture.resource;
-                    }
                     m_iconTexture.instantiatedTexture = texture.texture;
                     ok = true;
                 }
@@ -1628,14 +1630,19 @@ public class GUIHighScores : GUIComponent, IGameXml
         m_dragEndVelocity = 0.0f;
         m_targetPosition = 0.0f;
         
-        // Clear the old boards out.
+        // Clear the old boards out, with the fetches still pending for them.
         foreach (HighScoreEntry entry in m_entries)
         {
             entry.isSet = false;
         }
+        foreach (Transaction trans in m_scoresFetch)
+        {
+            trans.abort();
+        }
+        m_scoresFetch.Clear();
 
-        // Load the board / fetch internet scores
-        if (TheOnline.DISABLED == false)
+        // Load the board / fetch internet scores; a board without internet loads the local table.
+        if (internetEnabled && TheOnline.DISABLED == false)
         {
             // The first load asks for numLines+1 ranks from rank 1 and then numLines-1 more,
             // 2*numLines in total. For example, numLines 7 loads ranks 1 to 8 and then ranks 9 to

@@ -11,9 +11,8 @@ public class ResourceLoader
     {
         get
         {
-            // Only waits once loading has finished; calling before that returns whatever
-            // m_gameDesc holds at the moment.
-            if ( m_load_completed ) WaitLoaded();
+            // Waits for a load still running, so the description returned is the loaded one.
+            if ( !m_load_completed ) WaitLoaded();
             return m_gameDesc;
         }
     }
@@ -44,10 +43,9 @@ public class ResourceLoader
      */
     private void threaded_loader()
     {
-        // The loader holds the lock for the whole load, so WaitLoaded blocks on it until loading
-        // ends, then Join reaps the thread.
-        lock ( m_lock )
-            do_load_resources();
+        // The load takes no lock: WaitLoaded joins this thread while it holds m_lock, so a loader
+        // still waiting for that lock would never end.
+        do_load_resources();
     }
     
     /* Waiting if on a different thread - 
