@@ -32,4 +32,15 @@ public class SoundEngineTests
 		Thread.Sleep(400);
 		Assert.False(source.isPlaying);
 	}
+
+	[Fact]
+	public void SettingTheClipToNullStopsAndClearsIt()
+	{
+		var source = new SoundEnginePSM.SoundSource();
+		source.clip = new SoundEnginePSM.SoundClip(WriteWav("cleared.wav", 1));
+		source.Play();
+		source.clip = null;
+		Assert.Null(source.clip);
+		Assert.False(source.isPlaying);
+	}
 }

@@ -481,9 +481,9 @@ namespace SoundEnginePSM
 				m_clip = value;
 				if (Application.platform == RuntimePlatform.PS3)
 				{
-					m_zimSource.clip = value.m_zimClip;
+					m_zimSource.clip = (value != null) ? value.m_zimClip : null;
 				}
-				else
+				else if (m_clip != null)
 				{
 					// The create call's result is not checked; if it fails, m_playerId may stay 0
 					// and Play and the other setters then do nothing.
