@@ -43,4 +43,17 @@ public class SoundEngineTests
 		Assert.Null(source.clip);
 		Assert.False(source.isPlaying);
 	}
+
+	[Fact]
+	public void PanVolumeAndPitchReadBeforePlayAreTheStoredOnes()
+	{
+		var source = new SoundEnginePSM.SoundSource();
+		Assert.Equal(0.0f, source.pan);
+		source.pan = -0.5f;
+		source.volume = 0.25f;
+		source.pitch = 2.0f;
+		Assert.Equal(-0.5f, source.pan);
+		Assert.Equal(0.25f, source.volume);
+		Assert.Equal(2.0f, source.pitch);
+	}
 }

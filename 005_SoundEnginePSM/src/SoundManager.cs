@@ -445,9 +445,8 @@ namespace SoundEnginePSM
 						return ((pan - 0.5f) * 2.0f);
 					}
 				}
-				// With no player, or on a native error, this returns 1.0, the value for full
-				// right.
-				return 1.0f;
+				// With no player, or on a native error, this returns 0.0, the centre.
+				return 0.0f;
 			}
 			set
 			{

@@ -58,8 +58,8 @@ namespace SoundEngine
 
 						return pitch;
 					}
-					// With no player the getter reports defaults, not the stored value.
-					return 1.0f;
+					// With no player the stored value is reported; the next Play applies it.
+					return m_pitch;
 				}
 			}
 			set
@@ -83,7 +83,7 @@ namespace SoundEngine
 					if(this.is_valid())
 						return m_player.Volume;
 
-					return 1.0f;
+					return m_volume;
 				}
 			}
 			set
@@ -124,8 +124,8 @@ namespace SoundEngine
 
 						return pan;
 					}
-					// Returns 1 with no player, although a stored pan defaults to 0.
-					return 1.0f;
+					// With no player the stored pan is returned; it defaults to 0, the centre.
+					return m_pan;
 				}
 			}
 			set
