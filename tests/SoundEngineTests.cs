@@ -56,4 +56,19 @@ public class SoundEngineTests
 		Assert.Equal(0.25f, source.volume);
 		Assert.Equal(2.0f, source.pitch);
 	}
+
+	[Fact]
+	public void AWavWhoseLastChunkIsOddAndPaddedLoads()
+	{
+		var memory = new MemoryStream();
+		using (var w = new BinaryWriter(memory))
+		{
+			w.Write("RIFF".ToCharArray()); w.Write(40); w.Write("WAVE".ToCharArray());
+			w.Write("fmt ".ToCharArray()); w.Write(16); w.Write((short)1); w.Write((short)1);
+			w.Write(8000); w.Write(8000); w.Write((short)1); w.Write((short)8);
+			w.Write("data".ToCharArray()); w.Write(3); w.Write(new byte[4]);
+		}
+		var wav = new SoundEnginePSM.WAVFile(memory.ToArray());
+		Assert.Equal(3, wav.DataSizeBytes);
+	}
 }

@@ -758,6 +758,10 @@ namespace SoundEnginePSM
 					// RIFF chunks start on even offsets, so a pad byte after an odd-sized chunk is
 					// skipped before the next chunk type is read.
 					word_align(reader);
+					if (reader.BaseStream.Position >= reader.BaseStream.Length)
+					{
+						break;
+					}
 					// Read in the chunk type
 					reader.Read(buffer, 0, 4);
 					string chunkType = encoding.GetString(buffer, 0, 4);
