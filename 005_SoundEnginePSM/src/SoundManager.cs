@@ -351,11 +351,13 @@ namespace SoundEnginePSM
 						{
 							bool playing = (result != 0);
 							// A player that has already played and now reports not playing is
-							// taken as finished, and its native player is released. So this getter
-							// can drop the player handle and the clip.
+							// taken as finished, and its native player is released. The clip is
+							// kept, so Play creates a new player from it.
 							if (!playing && m_hasPlayed)
 							{
+								SoundClip finished = m_clip;
 								Reset();
+								m_clip = finished;
 							}
 							return playing;
 						}
@@ -484,8 +486,8 @@ namespace SoundEnginePSM
 				}
 				else if (m_clip != null)
 				{
-					// The create call's result is not checked; if it fails, m_playerId may stay 0
-					// and Play and the other setters then do nothing.
+					// The create call's result is not checked; if it fails, m_playerId may stay 0,
+					// the other setters then do nothing and Play tries to create it again.
 					AudShimCreateSourcePlayer(m_clip.sourceID, 0, out m_playerId);
 					m_hasPlayed = false;
 				}
@@ -568,6 +570,10 @@ namespace SoundEnginePSM
 			{
 				m_zimSource.Play();
 				return;
+			}
+			if (m_playerId == 0 && m_clip != null)
+			{
+				clip = m_clip;
 			}
 			if (m_playerId != 0)
 			{
