@@ -227,7 +227,7 @@ namespace SoundEnginePSM
 
 		private bool m_looping = false;
 		private bool m_hasPlayed = false;
-		private float m_volume;
+		private float m_volume = 1;
 		private SoundClip m_clip = null;
 		private bool m_isDisposed = false;
 
@@ -419,8 +419,8 @@ namespace SoundEnginePSM
 				else
 				{
 					m_volume = value;
-					// The volume is kept even with no player, so the getter returns it, but it
-					// reaches only the player that exists when it is set.
+					// The volume is kept even with no player, so the getter returns it; a player
+					// created later by the clip setter is given it.
 					if (m_playerId != 0)
 					{
 						AudShimSetVolume(m_playerId, value);
@@ -490,6 +490,8 @@ namespace SoundEnginePSM
 					// the other setters then do nothing and Play tries to create it again.
 					AudShimCreateSourcePlayer(m_clip.sourceID, 0, out m_playerId);
 					m_hasPlayed = false;
+					loop = m_looping;
+					volume = m_volume;
 				}
 			}
 		}
