@@ -177,12 +177,13 @@ namespace SoundEnginePSM
 				m_zimClip = null;
 				return;
 			}
-			// m_sourceId is not cleared after release, so a second Reset would release the same
-			// handle again; Dispose guards against this only through m_isDisposed.
+			// m_sourceId is cleared after release, so a second Reset, or Dispose after Reset, does
+			// not release the same handle again.
 			if (m_sourceId != 0)
 			{
 				AudShimRelease(m_sourceId);
 			}
+			m_sourceId = 0;
 			m_wavFile = null;
 			m_rawFile = null;
 		}
