@@ -177,12 +177,13 @@ namespace SoundEnginePSM
 				m_zimClip = null;
 				return;
 			}
-			// m_sourceId is not cleared after release, so a second Reset would release the same
-			// handle again; Dispose guards against this only through m_isDisposed.
+			// m_sourceId is cleared after release, so a second Reset, or Dispose after Reset, does
+			// not release the same handle again.
 			if (m_sourceId != 0)
 			{
 				AudShimRelease(m_sourceId);
 			}
+			m_sourceId = 0;
 			m_wavFile = null;
 			m_rawFile = null;
 		}
@@ -227,7 +228,7 @@ namespace SoundEnginePSM
 
 		private bool m_looping = false;
 		private bool m_hasPlayed = false;
-		private float m_volume;
+		private float m_volume = 1;
 		private SoundClip m_clip = null;
 		private bool m_isDisposed = false;
 
@@ -351,11 +352,13 @@ namespace SoundEnginePSM
 						{
 							bool playing = (result != 0);
 							// A player that has already played and now reports not playing is
-							// taken as finished, and its native player is released. So this getter
-							// can drop the player handle and the clip.
+							// taken as finished, and its native player is released. The clip is
+							// kept, so Play creates a new player from it.
 							if (!playing && m_hasPlayed)
 							{
+								SoundClip finished = m_clip;
 								Reset();
+								m_clip = finished;
 							}
 							return playing;
 						}
@@ -417,8 +420,8 @@ namespace SoundEnginePSM
 				else
 				{
 					m_volume = value;
-					// The volume is kept even with no player, so the getter returns it, but it
-					// reaches only the player that exists when it is set.
+					// The volume is kept even with no player, so the getter returns it; a player
+					// created later by the clip setter is given it.
 					if (m_playerId != 0)
 					{
 						AudShimSetVolume(m_playerId, value);
@@ -445,9 +448,8 @@ namespace SoundEnginePSM
 						return ((pan - 0.5f) * 2.0f);
 					}
 				}
-				// With no player, or on a native error, this returns 1.0, the value for full
-				// right.
-				return 1.0f;
+				// With no player, or on a native error, this returns 0.0, the centre.
+				return 0.0f;
 			}
 			set
 			{
@@ -481,14 +483,16 @@ namespace SoundEnginePSM
 				m_clip = value;
 				if (Application.platform == RuntimePlatform.PS3)
 				{
-					m_zimSource.clip = value.m_zimClip;
+					m_zimSource.clip = (value != null) ? value.m_zimClip : null;
 				}
-				else
+				else if (m_clip != null)
 				{
-					// The create call's result is not checked; if it fails, m_playerId may stay 0
-					// and Play and the other setters then do nothing.
+					// The create call's result is not checked; if it fails, m_playerId may stay 0,
+					// the other setters then do nothing and Play tries to create it again.
 					AudShimCreateSourcePlayer(m_clip.sourceID, 0, out m_playerId);
 					m_hasPlayed = false;
+					loop = m_looping;
+					volume = m_volume;
 				}
 			}
 		}
@@ -569,6 +573,10 @@ namespace SoundEnginePSM
 			{
 				m_zimSource.Play();
 				return;
+			}
+			if (m_playerId == 0 && m_clip != null)
+			{
+				clip = m_clip;
 			}
 			if (m_playerId != 0)
 			{
@@ -759,6 +767,10 @@ namespace SoundEnginePSM
 					// RIFF chunks start on even offsets, so a pad byte after an odd-sized chunk is
 					// skipped before the next chunk type is read.
 					word_align(reader);
+					if (reader.BaseStream.Position >= reader.BaseStream.Length)
+					{
+						break;
+					}
 					// Read in the chunk type
 					reader.Read(buffer, 0, 4);
 					string chunkType = encoding.GetString(buffer, 0, 4);
