@@ -24,4 +24,15 @@ public class UnityShimTests
 		Assert.Equal(-2f, v.y);
 		Assert.Throws<XmlException>(() => GameXmlReader.DeSerialize<Vector2>(XmlReader.Create(new StringReader("<Vector2><y>1</y><x>2</x></Vector2>"))));
 	}
+
+	// Materials, the XML dictionary and GameXmlReader's files, aliases and generated readers.
+
+	[Fact]
+	public void AnUntexturedMaterialIsSharedWhetherItsTexturesAreEmptyOrNull()
+	{
+		Material first = MaterialLibrary.Instance.GetMaterial(MaterialName.ConstantColour);
+		Assert.Same(first, MaterialLibrary.Instance.GetMaterial(MaterialName.ConstantColour, (Texture[])null));
+		MaterialLibrary.Instance.ReleaseMaterial(MaterialName.ConstantColour, (Texture[])null);
+		MaterialLibrary.Instance.ReleaseMaterial(MaterialName.ConstantColour);
+	}
 }

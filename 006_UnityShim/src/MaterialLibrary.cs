@@ -258,9 +258,10 @@ public class MaterialLibrary
 			{
 				return false;
 			}
-			if(textures == null)
+			// A null array counts as no textures, as in GetMaterial and GetHashCode.
+			if(textures == null || otherUsage.textures == null)
 			{
-				return otherUsage.textures == null; 
+				return (textures ?? otherUsage.textures ?? new Texture[0]).Length == 0; 
 			}
 			if(textures.Length != otherUsage.textures.Length)
 			{
