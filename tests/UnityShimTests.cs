@@ -35,4 +35,18 @@ public class UnityShimTests
 		MaterialLibrary.Instance.ReleaseMaterial(MaterialName.ConstantColour, (Texture[])null);
 		MaterialLibrary.Instance.ReleaseMaterial(MaterialName.ConstantColour);
 	}
+
+	[Fact]
+	public void AnEmptyDictionaryAfterWhitespaceLeavesTheFollowingElementUnread()
+	{
+		Overture.Load();   // the char and GlyphMetric serializers
+		XmlReader reader = XmlReader.Create(new StringReader("<font>\n\t<glyphs/>\n\t<size>1</size>\n</font>"));
+		reader.Read();
+		reader.Read();     // the whitespace before <glyphs/>
+		var glyphs = new SerializableDictionary<char, GlyphMetric>();
+		glyphs.ReadXml(reader);
+		Assert.Empty(glyphs);
+		reader.MoveToContent();
+		Assert.Equal("size", reader.Name);
+	}
 }

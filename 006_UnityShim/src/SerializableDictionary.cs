@@ -27,12 +27,12 @@ public class SerializableDictionary<TKey, TValue>
         XmlSerializer keySerialiser = XmlManager.instance.GetSerializer(typeof(TKey));
         XmlSerializer valueSerialiser = XmlManager.instance.GetSerializer(typeof(TValue));
 
-        bool wasEmpty = reader.IsEmptyElement;
-        // Checked before MoveToContent moves the reader, so whitespace-led input is skipped first.
+        // Whitespace before the element is skipped first, so the empty flag is read from the element.
         if (reader.NodeType == XmlNodeType.Whitespace)
         {
             reader.MoveToContent();
         }
+        bool wasEmpty = reader.IsEmptyElement;
         reader.ReadStartElement();
         // A self-closing element has no children and no end tag to consume.
         if (wasEmpty)
