@@ -49,4 +49,26 @@ public class UnityShimTests
 		reader.MoveToContent();
 		Assert.Equal("size", reader.Name);
 	}
+
+	[Fact]
+	public void AFileReadByGameXmlReaderCanBeWrittenAgain()
+	{
+		string file = Path.Combine(Path.GetTempPath(), "note.xml");
+		File.WriteAllText(file, "<XmlNote><text>a</text><count>1</count></XmlNote>");
+		Assert.Equal("a", GameXmlReader.DeSerialize<XmlNote>(file).text);
+		File.WriteAllText(file, "<XmlNote><text>b</text><count>2</count></XmlNote>");
+		File.Delete(file);
+	}
+}
+
+public class XmlNote : IGameXml
+{
+	public string text;
+	public int count;
+
+	public void ReadXML(GameXmlReader reader)
+	{
+		text = reader.ParseString("text");
+		count = reader.ParseInt32("count");
+	}
 }

@@ -102,11 +102,14 @@ public class GameXmlReader : IDisposable
 	/// <returns>The deserialized object</returns>
 	public static T DeSerialize< T >( string filename ) where T : IGameXml
 	{
-		GameXmlReader reader = new GameXmlReader( XmlReader.Create( filename ) );
-		// The root element name is the type name after aliasing, for example a class Settings
-		// registered with alias "Config" is read from a <Config> root.
-		T obj = reader.ParseIGameXml< T >( typeof( T ).Name );
-		return obj;
+		// Disposing closes the file, also when parsing throws.
+		using( GameXmlReader reader = new GameXmlReader( XmlReader.Create( filename ) ) )
+		{
+			// The root element name is the type name after aliasing, for example a class Settings
+			// registered with alias "Config" is read from a <Config> root.
+			T obj = reader.ParseIGameXml< T >( typeof( T ).Name );
+			return obj;
+		}
 	}
 
 	/// <summary>
