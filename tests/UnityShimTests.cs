@@ -51,6 +51,14 @@ public class UnityShimTests
 	}
 
 	[Fact]
+	public void GameXmlReaderReadsAnIndentedSelfClosingValueAsEmpty()
+	{
+		XmlNote note = GameXmlReader.DeSerialize<XmlNote>(XmlReader.Create(new StringReader("<XmlNote>\n\t<text/>\n\t<count>3</count>\n</XmlNote>")));
+		Assert.Equal("", note.text);
+		Assert.Equal(3, note.count);
+	}
+
+	[Fact]
 	public void AFileReadByGameXmlReaderCanBeWrittenAgain()
 	{
 		string file = Path.Combine(Path.GetTempPath(), "note.xml");

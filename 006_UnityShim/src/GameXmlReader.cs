@@ -483,7 +483,7 @@ public class GameXmlReader : IDisposable
 	private string read_value( string elementName )
 	{
 		string val = null;
-		if( XmlNodeType.EndElement == m_xmlReader.NodeType )
+		if( XmlNodeType.Element != m_xmlReader.NodeType )
 		{
 			m_xmlReader.MoveToContent();					
 		}
