@@ -67,6 +67,16 @@ public class UnityShimTests
 		File.WriteAllText(file, "<XmlNote><text>b</text><count>2</count></XmlNote>");
 		File.Delete(file);
 	}
+
+	[Fact]
+	public void GameXmlReaderBuildsADerivedTypeNamedByItsAlias()
+	{
+		GameXmlReader.RegisterDerrivedType(typeof(XmlSquare));
+		GameXmlReader.RegisterClassAlias("XmlSquare", "Square");
+		XmlShape shape = GameXmlReader.DeSerialize<XmlShape>(XmlReader.Create(new StringReader(
+			"<XmlShape xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xsi:type=\"Square\"><side>2</side></XmlShape>")));
+		Assert.Equal(2, Assert.IsType<XmlSquare>(shape).side);
+	}
 }
 
 public class XmlNote : IGameXml
@@ -78,5 +88,20 @@ public class XmlNote : IGameXml
 	{
 		text = reader.ParseString("text");
 		count = reader.ParseInt32("count");
+	}
+}
+
+public class XmlShape : IGameXml
+{
+	public virtual void ReadXML(GameXmlReader reader) { }
+}
+
+public class XmlSquare : XmlShape
+{
+	public int side;
+
+	public override void ReadXML(GameXmlReader reader)
+	{
+		side = reader.ParseInt32("side");
 	}
 }

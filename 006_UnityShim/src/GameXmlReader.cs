@@ -244,10 +244,17 @@ public class GameXmlReader : IDisposable
 			string type = m_xmlReader.GetAttribute( "xsi:type" );
 			if( false == string.IsNullOrEmpty( type ) )
 			{
-				// The attribute value is passed through get_alias before lookup, so a renamed
-				// class can be found under its registered name. An unregistered name throws
+				// An alias in the attribute is mapped back to its class name before lookup, so a
+				// renamed class can be found under its registered name. An unregistered name throws
 				// KeyNotFoundException from the dictionary.
-				inst = ms_derrivedTypes[ get_alias( type ) ];			
+				foreach( var pair in ms_aliasedClasses )
+				{
+					if( pair.Value == type )
+					{
+						type = pair.Key;
+					}
+				}
+				inst = ms_derrivedTypes[ type ];			
 			}
 		}
 		var val = (T)Activator.CreateInstance( inst );
