@@ -1,4 +1,6 @@
+using System;
 using System.IO;
+using System.Reflection;
 using System.Xml;
 using UnityShim;
 using Xunit;
@@ -77,6 +79,22 @@ public class UnityShimTests
 			"<XmlShape xmlns:xsi=\"http://www.w3.org/2001/XMLSchema-instance\" xsi:type=\"Square\"><side>2</side></XmlShape>")));
 		Assert.Equal(2, Assert.IsType<XmlSquare>(shape).side);
 	}
+
+	[Fact]
+	public void GenerateReadersDeclaresAGenericGameTypeWithItsConstraint()
+	{
+		// Readers are made only for types from an assembly whose path names the game.
+		string folder = Path.Combine(Path.GetTempPath(), "beatslider");
+		Directory.CreateDirectory(folder);
+		string copy = Path.Combine(folder, "Game.dll");
+		File.Copy(typeof(XmlBox<>).Assembly.Location, copy, true);
+		Type box = Assembly.LoadFile(copy).GetType("XmlBox`1").MakeGenericType(typeof(int));
+		GameXmlReader.GenerateReaders(new[] { box }, folder);
+		string reader = File.ReadAllText(Directory.GetFiles(folder, "*XmlBox*.reader.cs")[0]);
+		Assert.Contains("public partial class XmlBox<T1> :", reader);
+		Assert.Contains("where T1 : new()", reader);
+		Directory.Delete(folder, true);
+	}
 }
 
 public class XmlNote : IGameXml
@@ -104,4 +122,11 @@ public class XmlSquare : XmlShape
 	{
 		side = reader.ParseInt32("side");
 	}
+}
+
+public class XmlBox<T> : IGameXml where T : new()
+{
+	public T item { get; set; }
+
+	public void ReadXML(GameXmlReader reader) { }
 }

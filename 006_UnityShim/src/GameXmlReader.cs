@@ -862,7 +862,7 @@ public class GameXmlReader : IDisposable
 		var constraint = "";
 		if( tp.IsGenericType )
 		{
-			typeName += "<";
+			typeName = typeName.Split( '`' )[0] + "<";
 			var types = tp.GetGenericArguments();
 			bool first = true;
 			for( int i = 0; i < types.Length; ++i )
@@ -875,7 +875,8 @@ public class GameXmlReader : IDisposable
 				typeName += "T" + (i+1);
 			}
 			typeName += ">";
-			var genericConstraints = tp.GetGenericParameterConstraints();
+			var firstParameter = tp.GetGenericTypeDefinition().GetGenericArguments()[0];
+			var genericConstraints = firstParameter.GetGenericParameterConstraints();
 			foreach( var constr in genericConstraints )
 			{
 				if( constr.IsInterface )
@@ -883,7 +884,7 @@ public class GameXmlReader : IDisposable
 					typeNames = typeNames + ", " + constr.Name;
 				}
 			}
-			var atts = tp.GenericParameterAttributes;
+			var atts = firstParameter.GenericParameterAttributes;
 			switch( atts & GenericParameterAttributes.SpecialConstraintMask )
 			{
 			case GenericParameterAttributes.None:
