@@ -27,7 +27,7 @@ public class Camera : Component
     private CameraClearFlags m_clearFlags;
     private float m_fieldOfView = 90.0f;
     private float m_nearClipPlane = 0.01f;
-    private float m_farClipPlane = 0.01f;
+    private float m_farClipPlane = 1000.0f;
     #endregion
     
     #region Public Interface
