@@ -79,9 +79,8 @@ namespace UnityShim
 
 		public void WriteConfigFile(string directory)
 		{
-			// FILE_NAME is rooted, so Path.Combine returns it unchanged and the directory argument
-			// has no effect.
-			string fileName = Path.Combine(directory, FILE_NAME);
+			// Only FILE_NAME's file name is kept, so the file is written into the given directory.
+			string fileName = Path.Combine(directory, Path.GetFileName(FILE_NAME));
 		
 			using(TextWriter writer = new StreamWriter(fileName))
 			{
