@@ -81,9 +81,12 @@ public class ObjectPool<T> where T : class, new()
 	    // not, and the pool is not emptied.
 	    if ( typeof(IDisposable).IsAssignableFrom(typeof(T)) )
 		{
-			foreach (T o in pool)
+			lock (_poolLock) 
 			{
-				(o as IDisposable).Dispose();	
+				foreach (T o in pool)
+				{
+					(o as IDisposable).Dispose();	
+				}
 			}
 		}
 	}
