@@ -102,11 +102,14 @@ public class GameXmlReader : IDisposable
 	/// <returns>The deserialized object</returns>
 	public static T DeSerialize< T >( string filename ) where T : IGameXml
 	{
-		GameXmlReader reader = new GameXmlReader( XmlReader.Create( filename ) );
-		// The root element name is the type name after aliasing, for example a class Settings
-		// registered with alias "Config" is read from a <Config> root.
-		T obj = reader.ParseIGameXml< T >( typeof( T ).Name );
-		return obj;
+		// Disposing closes the file, also when parsing throws.
+		using( GameXmlReader reader = new GameXmlReader( XmlReader.Create( filename ) ) )
+		{
+			// The root element name is the type name after aliasing, for example a class Settings
+			// registered with alias "Config" is read from a <Config> root.
+			T obj = reader.ParseIGameXml< T >( typeof( T ).Name );
+			return obj;
+		}
 	}
 
 	/// <summary>
@@ -241,10 +244,17 @@ public class GameXmlReader : IDisposable
 			string type = m_xmlReader.GetAttribute( "xsi:type" );
 			if( false == string.IsNullOrEmpty( type ) )
 			{
-				// The attribute value is passed through get_alias before lookup, so a renamed
-				// class can be found under its registered name. An unregistered name throws
+				// An alias in the attribute is mapped back to its class name before lookup, so a
+				// renamed class can be found under its registered name. An unregistered name throws
 				// KeyNotFoundException from the dictionary.
-				inst = ms_derrivedTypes[ get_alias( type ) ];			
+				foreach( var pair in ms_aliasedClasses )
+				{
+					if( pair.Value == type )
+					{
+						type = pair.Key;
+					}
+				}
+				inst = ms_derrivedTypes[ type ];			
 			}
 		}
 		var val = (T)Activator.CreateInstance( inst );
@@ -480,7 +490,7 @@ public class GameXmlReader : IDisposable
 	private string read_value( string elementName )
 	{
 		string val = null;
-		if( XmlNodeType.EndElement == m_xmlReader.NodeType )
+		if( XmlNodeType.Element != m_xmlReader.NodeType )
 		{
 			m_xmlReader.MoveToContent();					
 		}
@@ -852,7 +862,7 @@ public class GameXmlReader : IDisposable
 		var constraint = "";
 		if( tp.IsGenericType )
 		{
-			typeName += "<";
+			typeName = typeName.Split( '`' )[0] + "<";
 			var types = tp.GetGenericArguments();
 			bool first = true;
 			for( int i = 0; i < types.Length; ++i )
@@ -865,7 +875,8 @@ public class GameXmlReader : IDisposable
 				typeName += "T" + (i+1);
 			}
 			typeName += ">";
-			var genericConstraints = tp.GetGenericParameterConstraints();
+			var firstParameter = tp.GetGenericTypeDefinition().GetGenericArguments()[0];
+			var genericConstraints = firstParameter.GetGenericParameterConstraints();
 			foreach( var constr in genericConstraints )
 			{
 				if( constr.IsInterface )
@@ -873,7 +884,7 @@ public class GameXmlReader : IDisposable
 					typeNames = typeNames + ", " + constr.Name;
 				}
 			}
-			var atts = tp.GenericParameterAttributes;
+			var atts = firstParameter.GenericParameterAttributes;
 			switch( atts & GenericParameterAttributes.SpecialConstraintMask )
 			{
 			case GenericParameterAttributes.None:
