@@ -61,8 +61,9 @@ public class GUILabel : GUIComponent, IGameXml
 			// else wait for instantiation.
 			if(this.instantiated)
 			{
-				// Setting the text after instantiation rebuilds the font line and needs a bound
-				// font resource.
+				// The new text may have tags or lose them, so the flag is tested again as in
+				// Instantiate. Rebuilding the font line needs a bound font resource.
+				this.m_needsUpdate = StringManager.instance.ContainsTags(this.m_labelText.localised);
 				build_font_line();
 			}
 		}
@@ -140,6 +141,12 @@ public class GUILabel : GUIComponent, IGameXml
 			
 				Matrix4.Multiply(ref m2, ref m1, out this.m_transform);
 				Matrix4.Multiply(ref m3, ref this.m_transform, out this.m_transform);
+			}
+			
+			// The font line draws the label, so a built one turns with it, zero included.
+			if(m_fontLine != null)
+			{
+				m_fontLine.rotation = m_rotation;
 			}
 		}
 	}
@@ -241,8 +248,8 @@ public class GUILabel : GUIComponent, IGameXml
 
 	public override Rect GetRect() 
 	{ 
-		// This needs a built font line and fails if there is none.
-		TextDimensions dims = m_fontLine.dimensions;
+		// Without a built font line (no font bound) the label has no size.
+		TextDimensions dims = m_fontLine != null ? m_fontLine.dimensions : new TextDimensions();
 		Vector2 pos = GetDrawPosition(dims.width, dims.height);
 		
 		return new Rect(pos.x, pos.y, dims.width, dims.height);
