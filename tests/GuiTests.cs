@@ -1,4 +1,7 @@
+using System.Collections.Generic;
+using System.IO;
 using System.Reflection;
+using System.Xml;
 using UnityShim;
 using Xunit;
 
@@ -35,6 +38,31 @@ public class GuiTests
 		{
 			label.Deactivate();
 			StringManager.instance.UnRegisterHandler("guiScore");
+		}
+	}
+
+	[Fact]
+	public void ATextBoxReadsItsVerticalAlignmentAndReleasesTheLinesOfTextItReplaces()
+	{
+		GenericResourceBinding<FontResource> font = main_font();
+		var box = GameXmlReader.DeSerialize<GUITextBox>(XmlReader.Create(new StringReader("<GUITextBox><name>box</name>" +
+			"<position><x>640</x><y>360</y></position><anchor>MIDDLE_CENTRE</anchor><frozen>false</frozen><text>empty</text>" +
+			"<font></font><windowSize><x>600</x><y>120</y></windowSize><scrollSpeed>0</scrollSpeed>" +
+			"<colour><red>1</red><green>1</green><blue>1</blue><alpha>1</alpha></colour><align>CENTRE</align><valign>BOTTOM</valign></GUITextBox>")));
+		Assert.Equal(GUITextBox.VAlign.BOTTOM, box.valign);
+
+		box.font = font;
+		box.Activate();
+		try
+		{
+			box.displayText = "Your save was damaged";
+			var replaced = field<List<FontLine>>(box, "m_lines");
+			box.displayText = "and has been reset.";
+			Assert.All(replaced, line => Assert.Null(line.material));
+		}
+		finally
+		{
+			box.Deactivate();
 		}
 	}
 }

@@ -282,6 +282,14 @@ public class GUITextBox : GUIComponent, IGameXml
         Rectangle clipRect = new Rectangle((int)pos.x, (int)pos.y, windowSize.x, windowSize.y);
 
 
+        // The lines of the text being replaced are released here; Retire releases the last ones.
+        if (m_lines != null)
+        {
+            foreach (FontLine oldLine in m_lines)
+            {
+                oldLine.Dispose();
+            }
+        }
         m_lines = new List<FontLine>();
         // Splits on both \n and \r\n line endings.
         string[] rawLines = Regex.Split(displayText, "\r?\n"); // probably don't really need the ? unless someone uses old windows editors to modify these files.
@@ -361,5 +369,6 @@ public class GUITextBox : GUIComponent, IGameXml
 
 		colour = reader.ParseIGameXml<Color> ("colour");
 		align = reader.ParseEnum<GUIAlign>("align");
+		valign = reader.ParseEnum<VAlign>("valign");
 	}
 }
