@@ -412,7 +412,9 @@ public class GUIManager
                 GUIScreen screen = m_removeScreens[i];
                 if(screen.transition != null && 
                     screen.transition.state != GUITransition.State.HOLD_OUT) {
-                        screen.transition.Update(TheTime.instance.delta_time);
+                        // A transitioning screen was already advanced by the loop above.
+                        if(!screen.transitioning)
+                            screen.transition.Update(TheTime.instance.delta_time);
                 }
                 else {
                     m_removeScreens.Remove(screen);
