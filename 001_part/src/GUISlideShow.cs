@@ -142,12 +142,12 @@ public static event EventHandler OnIdleUpdate;
 			}
 		}
 		
-		// This overwrites the flag set by a skip. After a skip the timer was just reset, so the
-		// idle event fires in the same frame.
-		kick_off = check_advance(slideTime);
-		
-		if (kick_off)
+		// After a skip the timer was just reset, so the slide does not advance twice.
+		if (check_advance(slideTime))
+		{
 		    advance_slide();
+			kick_off = true;
+		}
 
 		// Idle updates go to the other slideshows only on frames when this one did not change
 		// slide.
@@ -252,7 +252,9 @@ public static event EventHandler OnIdleUpdate;
 			if (ms_currentTexture<ms_initialTextures.Count)
 			{
 				string path = ms_initialTextures[ms_currentTexture].Replace('/', Path.DirectorySeparatorChar);
-				// The previous loading texture is replaced here without being disposed.
+				// The previous loading texture is disposed before it is replaced.
+				if (ms_initialTexture!=null)
+					ms_initialTexture.Dispose();
 				ms_initialTexture = Texture2D.FromFile(path);
 
 				ms_material.mainTexture = ms_initialTexture;
