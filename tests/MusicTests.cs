@@ -199,3 +199,16 @@ public class SoundFontTests
 		Assert.Null(headless.LookupPreset(new PresetID(0, 0)));
 	}
 }
+
+public class MidiNoteTests
+{
+	[Fact]
+	public void ANoteNameGivesTheNumberThatToStringNamesAgain()
+	{
+		// C-2 is note 0, so octave 3 runs from C3 (60) to B3 (71).
+		Assert.Equal(60, new MidiNote("C3").NoteNumber);
+		Assert.Equal(69, new MidiNote("A3").NoteNumber);
+		Assert.Equal(70, new MidiNote("Bb3").NoteNumber);
+		Assert.Equal("A3(69)", new MidiNote("A3").ToString());
+	}
+}

@@ -98,6 +98,7 @@ public class MidiNote
                         midiCode++;
                         break;
                     case 'b':
+                    case 'B':
                         midiCode--;
                         break;
                     default:
@@ -220,7 +221,7 @@ public class MidiNote
     /// <summary>
     /// Utility to convert names to actual midi notes, mapped from character - 'A'
     /// </summary>
-    public static int[] NOTE_BASE_MIDI_TABLE = { -3, -1, 0, 2, 4, 5, 7 };
+    public static int[] NOTE_BASE_MIDI_TABLE = { 9, 11, 0, 2, 4, 5, 7 };
     /// <summary>
     /// For displaying notes, utility basically
     /// </summary>
