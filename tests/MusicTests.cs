@@ -198,6 +198,20 @@ public class SoundFontTests
 		SoundFont headless = new SoundFont(Encoding.ASCII.GetBytes("Version=1\n" + text), prefix);
 		Assert.Null(headless.LookupPreset(new PresetID(0, 0)));
 	}
+
+	[Fact]
+	public void EachSampleLinkedToAnotherStaysInItsRing()
+	{
+		var left = new SampleReference("pianoL", 8000, 60, 0, 1);
+		var right = new SampleReference("pianoR", 8000, 60, 0, 1);
+		var soft = new SampleReference("pianoS", 8000, 60, 0, 1);
+		left.Link(right);
+		left.Link(soft);
+
+		Assert.True(left.PerformValidityCheck(r => r == right));
+		Assert.True(left.PerformValidityCheck(r => r == soft));
+		Assert.True(right.PerformValidityCheck(r => r == soft));
+	}
 }
 
 public class MidiNoteTests

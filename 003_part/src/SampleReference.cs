@@ -180,12 +180,12 @@ public class SampleReference
                 return;
             }
         }
-        // Other goes straight after this node. Its old predecessor is then pointed back at this
-        // node, which closes the ring.
-        m_nextReference.m_prevReference = other;
-        m_nextReference = other;
+        // Other goes straight after this node. Its old predecessor is then pointed on to this
+        // node's old successor, which closes the ring around both.
+        m_nextReference.m_prevReference = other.m_prevReference;
+        other.m_prevReference.m_nextReference = m_nextReference;
             
-        other.m_prevReference.m_nextReference = this;
+        m_nextReference = other;
         other.m_prevReference = this;
     }
 
