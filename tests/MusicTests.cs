@@ -197,6 +197,11 @@ public class SoundFontTests
 		// A line before the first section header: nothing is read.
 		SoundFont headless = new SoundFont(Encoding.ASCII.GetBytes("Version=1\n" + text), prefix);
 		Assert.Null(headless.LookupPreset(new PresetID(0, 0)));
+
+		// A second preset on the lead's bank and program: the parse stops at the preset after it.
+		SoundFont twice = new SoundFont(Encoding.ASCII.GetBytes(text.Replace("PresetName=bass", "PresetName=again\nBank=0\nProgram=0\nPresetName=bass")), prefix);
+		Assert.Equal("lead", twice.LookupPreset(new PresetID(0, 0)).Name);
+		Assert.Null(twice.LookupPreset(new PresetID(0, 1)));
 	}
 
 	[Fact]

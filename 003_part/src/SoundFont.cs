@@ -975,8 +975,11 @@ public class SoundFont {
 			Match m = this.ItemBeginRegex.Match(line);
 			if(m.Success) {
 				if (this.m_builder != null) {
-					this.m_builder.Complete();
+					// Cleared first, so an item whose Complete fails (a duplicate key) is not
+					// completed again when the section ends.
+					Builder builder = this.m_builder;
 					this.m_builder = null;
+					builder.Complete();
 				}
 				// A name line with nothing after "=" stops the parse rather than starting a
 				// nameless item.
