@@ -231,3 +231,33 @@ public class MidiNoteTests
 		Assert.Equal("A3(69)", new MidiNote("A3").ToString());
 	}
 }
+
+[Collection("Music")]
+public class CompositionTests
+{
+	/// <summary>The overture's sound font, loaded as the front end loads it.</summary>
+	static SoundFont Font()
+	{
+		Overture.LoadFrontEndMusic();
+		return Overture.font.soundFont;
+	}
+
+	[Fact]
+	public void EditingOneCompositionWhileAnotherIsCreatedAndDisposedDoesNotFreezeTheAudioWorker()
+	{
+		SoundFont font = Font();
+		var editing = new DirectComposition(font, 480, 4, 4, 1, false);
+		var worker = new Thread(() =>
+		{
+			editing.EditingBegin();
+			// Long enough for the audio worker to come round to the locked composition.
+			Thread.Sleep(50);
+			new DirectComposition(font, 480, 4, 4, 1, false).Dispose();
+			editing.EditingEnd();
+		});
+		worker.IsBackground = true;
+		worker.Start();
+		Assert.True(worker.Join(5000));
+		editing.Dispose();
+	}
+}

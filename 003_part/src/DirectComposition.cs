@@ -188,7 +188,8 @@ public class DirectComposition : Composition
 				{
 					// Each composition is updated while the list lock is held. Add and Remove
 					// therefore wait until the pass ends, and the list is never changed during the
-					// loop.
+					// loop. A composition whose playback lock is held elsewhere is skipped, not
+					// waited for.
 					foreach (DirectComposition composition in m_activeCompositions)
 					{
 						composition.update_playing();
@@ -544,7 +545,13 @@ public class DirectComposition : Composition
 			throw (new ObjectDisposedException(this.GetType().Name));
 		}
 
-		lock (m_playbackLOCK)
+		// A caller that holds the playback lock (while editing) may be waiting on the worker's list
+		// lock, so this pass skips the composition instead of waiting; the next pass catches up.
+		if (!System.Threading.Monitor.TryEnter(m_playbackLOCK))
+		{
+			return;
+		}
+		try
 		{
 			if (this.Playing)
 			{
@@ -610,6 +617,10 @@ public class DirectComposition : Composition
 			// on schedule.
 			update_note_offs();
 			update_releasing_sources();
+		}
+		finally
+		{
+			System.Threading.Monitor.Exit(m_playbackLOCK);
 		}
 	}
 
