@@ -243,6 +243,13 @@ public class CompositionTests
 	}
 
 	[Fact]
+	public void ABarWhoseRegularChannelIsPastItsRemixesDumpsItsNotesFromSlotZero()
+	{
+		DirectNote note = (DirectNote)Overture.LoadFrontEndMusic().GetBar(0, 0, false)[0];
+		new DirectBar(new[] { note }, 3, 2).DumpNotes();
+	}
+
+	[Fact]
 	public void EditingOneCompositionWhileAnotherIsCreatedAndDisposedDoesNotFreezeTheAudioWorker()
 	{
 		SoundFont font = Font();

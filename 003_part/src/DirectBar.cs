@@ -68,7 +68,7 @@ public class DirectBar : Bar {
     /// </summary>
     internal DirectNote[] GetNotes(int remixVersion) {
         if (remixVersion < 0) {
-            if (m_regularChannel >= 0) {
+            if (m_regularChannel >= 0 && m_regularChannel < m_remixVariations.Length) {
                 remixVersion = m_regularChannel;
             } else {
                 remixVersion = 0;
