@@ -242,6 +242,40 @@ public class CompositionTests
 		return Overture.font.soundFont;
 	}
 
+	static Bar OneNoteBar(int note, int offset, int barLength)
+	{
+		return new Bar(new[] { new Note(offset, barLength, new MidiNote(note), null, 480, 100) });
+	}
+
+	[Fact]
+	public void ACompositionReadFromAFilePlaysStopsAndTakesBars()
+	{
+		var composition = new MidiComposition(File.ReadAllBytes(Overture.midi.buildFullFileName), Font());
+
+		composition.Play(1);
+		Assert.True(composition.Playing);
+		composition.Stop();
+		Assert.False(composition.Playing);
+		// Track 0 is the file's track 1, whose channel 0 plays the first gameplay row.
+		composition.AddBar(0, 0, OneNoteBar(60, 240, 1440));
+		Assert.Contains(composition.GetNotes(1, 0, 1, 0), n => n.MidiNote.NoteNumber == 60 && n.BarOffset == 240);
+	}
+
+	[Fact]
+	public void ABuiltCompositionIn3_4PlacesItsBarsAndItsEndAt1440TickBars()
+	{
+		var composition = new MidiComposition(480, Font(), 4, 4, 1);
+		composition.SetTimeSignature(new TimeSig(3, 4, 24, 8));
+		int track = composition.AddTrack(true);
+		composition.EditingBegin();
+		composition.AddBar(1, track, OneNoteBar(69, 0, 1440));
+		composition.EditingEnd();
+
+		Assert.Equal(5760, composition.MeasureLength);
+		Assert.Equal(5760, composition.Length);
+		Assert.Equal(1440, composition.GetTrack(track + 1).GetMidiEvent(0).AbsoluteTicks);
+	}
+
 	[Fact]
 	public void ABarWhoseRegularChannelIsPastItsRemixesDumpsItsNotesFromSlotZero()
 	{

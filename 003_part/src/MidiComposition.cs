@@ -117,6 +117,9 @@ public class MidiComposition : Composition
 	{
 		CreateLoadSequence(textAsset);
 		m_timeSig = get_default_timesig();
+		m_gameplayTracks = new List<int>();
+		m_gameplayBars = new List<TrackInfo>();
+		Setup();
 	}
 	
 	public MidiComposition(int division,
@@ -511,6 +514,7 @@ public class MidiComposition : Composition
 		builder.ThirtySecondNotesPerQuarterNote = timeSig.ThirtySeconds;
 		builder.Build();
 		trackData.Insert(0,builder.Result);
+		m_timeSig = timeSig;
 		
 		// Ticks per bar equal Division * 4 * Numerator / Denominator. For example, Division 480 in
 		// 3/4 gives 480*4*3/4 = 1440. MeasureLength depends on this value.
@@ -722,7 +726,7 @@ public class MidiComposition : Composition
 		{
 			// A ChannelPrefix meta event limits the search to meta events for that channel. The
 			// first non-meta event after it clears the limit again.
-			if(currentChannel < 0 || (currentChannel == channel)) // are we looking
+			if(currentChannel < 0 || (currentChannel == channel) || evt.MidiMessage.MessageType != MessageType.Meta) // are we looking
 			{
 				if(evt.MidiMessage.MessageType == srchMessage.MessageType)
 				{
