@@ -197,5 +197,108 @@ public class SoundFontTests
 		// A line before the first section header: nothing is read.
 		SoundFont headless = new SoundFont(Encoding.ASCII.GetBytes("Version=1\n" + text), prefix);
 		Assert.Null(headless.LookupPreset(new PresetID(0, 0)));
+
+		// A second preset on the lead's bank and program: the parse stops at the preset after it.
+		SoundFont twice = new SoundFont(Encoding.ASCII.GetBytes(text.Replace("PresetName=bass", "PresetName=again\nBank=0\nProgram=0\nPresetName=bass")), prefix);
+		Assert.Equal("lead", twice.LookupPreset(new PresetID(0, 0)).Name);
+		Assert.Null(twice.LookupPreset(new PresetID(0, 1)));
+	}
+
+	[Fact]
+	public void EachSampleLinkedToAnotherStaysInItsRing()
+	{
+		var left = new SampleReference("pianoL", 8000, 60, 0, 1);
+		var right = new SampleReference("pianoR", 8000, 60, 0, 1);
+		var soft = new SampleReference("pianoS", 8000, 60, 0, 1);
+		left.Link(right);
+		left.Link(soft);
+
+		Assert.True(left.PerformValidityCheck(r => r == right));
+		Assert.True(left.PerformValidityCheck(r => r == soft));
+		Assert.True(right.PerformValidityCheck(r => r == soft));
+	}
+}
+
+public class MidiNoteTests
+{
+	[Fact]
+	public void ANoteNameGivesTheNumberThatToStringNamesAgain()
+	{
+		// C-2 is note 0, so octave 3 runs from C3 (60) to B3 (71).
+		Assert.Equal(60, new MidiNote("C3").NoteNumber);
+		Assert.Equal(69, new MidiNote("A3").NoteNumber);
+		Assert.Equal(70, new MidiNote("Bb3").NoteNumber);
+		Assert.Equal("A3(69)", new MidiNote("A3").ToString());
+	}
+}
+
+[Collection("Music")]
+public class CompositionTests
+{
+	/// <summary>The overture's sound font, loaded as the front end loads it.</summary>
+	static SoundFont Font()
+	{
+		Overture.LoadFrontEndMusic();
+		return Overture.font.soundFont;
+	}
+
+	static Bar OneNoteBar(int note, int offset, int barLength)
+	{
+		return new Bar(new[] { new Note(offset, barLength, new MidiNote(note), null, 480, 100) });
+	}
+
+	[Fact]
+	public void ACompositionReadFromAFilePlaysStopsAndTakesBars()
+	{
+		var composition = new MidiComposition(File.ReadAllBytes(Overture.midi.buildFullFileName), Font());
+
+		composition.Play(1);
+		Assert.True(composition.Playing);
+		composition.Stop();
+		Assert.False(composition.Playing);
+		// Track 0 is the file's track 1, whose channel 0 plays the first gameplay row.
+		composition.AddBar(0, 0, OneNoteBar(60, 240, 1440));
+		Assert.Contains(composition.GetNotes(1, 0, 1, 0), n => n.MidiNote.NoteNumber == 60 && n.BarOffset == 240);
+	}
+
+	[Fact]
+	public void ABuiltCompositionIn3_4PlacesItsBarsAndItsEndAt1440TickBars()
+	{
+		var composition = new MidiComposition(480, Font(), 4, 4, 1);
+		composition.SetTimeSignature(new TimeSig(3, 4, 24, 8));
+		int track = composition.AddTrack(true);
+		composition.EditingBegin();
+		composition.AddBar(1, track, OneNoteBar(69, 0, 1440));
+		composition.EditingEnd();
+
+		Assert.Equal(5760, composition.MeasureLength);
+		Assert.Equal(5760, composition.Length);
+		Assert.Equal(1440, composition.GetTrack(track + 1).GetMidiEvent(0).AbsoluteTicks);
+	}
+
+	[Fact]
+	public void ABarWhoseRegularChannelIsPastItsRemixesDumpsItsNotesFromSlotZero()
+	{
+		DirectNote note = (DirectNote)Overture.LoadFrontEndMusic().GetBar(0, 0, false)[0];
+		new DirectBar(new[] { note }, 3, 2).DumpNotes();
+	}
+
+	[Fact]
+	public void EditingOneCompositionWhileAnotherIsCreatedAndDisposedDoesNotFreezeTheAudioWorker()
+	{
+		SoundFont font = Font();
+		var editing = new DirectComposition(font, 480, 4, 4, 1, false);
+		var worker = new Thread(() =>
+		{
+			editing.EditingBegin();
+			// Long enough for the audio worker to come round to the locked composition.
+			Thread.Sleep(50);
+			new DirectComposition(font, 480, 4, 4, 1, false).Dispose();
+			editing.EditingEnd();
+		});
+		worker.IsBackground = true;
+		worker.Start();
+		Assert.True(worker.Join(5000));
+		editing.Dispose();
 	}
 }
