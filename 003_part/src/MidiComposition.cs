@@ -157,6 +157,8 @@ public class MidiComposition : Composition
 		if (dispose)
 		{
 			m_sequence = null;
+			if (m_sequencer != null)
+				m_sequencer.Dispose();
 			m_sequencer = null;
 			m_outputDevice = null;
 			if (m_presets != null)

@@ -35,6 +35,7 @@ namespace Sanford.Multimedia.Midi
         public void Start() { m_position = 0; }
         public void Continue() { }
         public void Stop() { }
+        public void Dispose() { }
     }
 
     public sealed class ChannelMessageEventArgs : EventArgs
