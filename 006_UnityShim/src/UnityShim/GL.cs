@@ -13,10 +13,9 @@ namespace UnityShim
 		public const int QUADS = 1;
         private const int m_maxStackDepth = 30;
 		/// <summary>
-		/// Only 6 slots exist while the asserts allow depth up to 29, so pushing past index 5
-		/// indexes outside this array.
+		/// One slot for each depth the asserts allow, 0 to 29.
 		/// </summary>
-		private static Matrix4[] m_matrixStack = new Matrix4[6];
+		private static Matrix4[] m_matrixStack = new Matrix4[m_maxStackDepth];
         private static int m_curStack = 0;
         public static int currentIndex
         {

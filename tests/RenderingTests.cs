@@ -1,0 +1,31 @@
+using System.Reflection;
+using Matrix4 = Sce.PlayStation.Core.Matrix4;
+using UnityShim;
+using Xunit;
+
+public class RenderingTests
+{
+	static readonly Font ms_font;
+
+	static RenderingTests()
+	{
+		Overture.Load();    // registers the Font XML format, as the game does at startup
+		ms_font = Font.Load("/Application/build/fonts/main");
+	}
+
+	static T field<T>(object owner, string name)
+	{
+		return (T)owner.GetType().GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(owner);
+	}
+
+	[Fact]
+	public void TheMatrixStackHoldsTenPushes()
+	{
+		Matrix4 identity = Matrix4.Identity;
+		for (int i = 0; i < 10; i++)
+			GL.PushMatrix(ref identity);
+		Assert.Equal(10, GL.currentIndex);
+		for (int i = 0; i < 10; i++)
+			GL.PopMatrix();
+	}
+}
