@@ -28,4 +28,23 @@ public class RenderingTests
 		for (int i = 0; i < 10; i++)
 			GL.PopMatrix();
 	}
+
+	[Fact]
+	public void AMovedRotatedLineStillTurnsAboutItsPivot()
+	{
+		var moved = new FontLine("Duo", ms_font, false);
+		var placed = new FontLine("Duo", ms_font, false);
+		foreach (FontLine line in new[] { moved, placed })
+		{
+			line.rotationPivot = new Vector2(100, 100);
+			line.rotation = 90;
+		}
+		moved.position = new Vector2(50, 50);
+		moved.Render(Color.white, 1);
+		moved.position = placed.position = new Vector2(200, 80);
+		moved.Render(Color.white, 1);
+		placed.Render(Color.white, 1);
+		RenderRequest.Flush();
+		Assert.Equal(field<Matrix4>(placed, "m_transformMatrix"), field<Matrix4>(moved, "m_transformMatrix"));
+	}
 }

@@ -71,6 +71,8 @@ namespace UnityShim
 				{
 					m_position = value;
 					m_matrixDirty = true;
+					// The rotation matrix holds the pivot's offset from the position.
+					m_rotationDirty = true;
 				}
 			}
 		}
