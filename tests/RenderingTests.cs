@@ -47,4 +47,22 @@ public class RenderingTests
 		RenderRequest.Flush();
 		Assert.Equal(field<Matrix4>(placed, "m_transformMatrix"), field<Matrix4>(moved, "m_transformMatrix"));
 	}
+
+	[Fact]
+	public void FontBatchesKeepTheAlphaWriteSettingPastTwentyInAFrame()
+	{
+		FontRenderer fonts = FontRenderer.instance;
+		fonts.EndFrame();
+		fonts.alphaWrite = false;
+		for (int i = 0; i < 25; i++)
+		{
+			fonts.colour = new Color(i / 25f, 1, 1, 1);
+			fonts.RenderText("Duo", ms_font, new Vector2(10, 10));
+		}
+		fonts.Flush();
+		fonts.alphaWrite = true;
+		RenderRequest.Flush();
+		fonts.EndFrame();
+		Assert.Equal(ColourMask.RGB, field<Material[]>(fonts, "m_instanceMaterials")[0].colourMask);
+	}
 }

@@ -387,6 +387,8 @@ namespace UnityShim
                 Material mat = get_next_instance_material();
 				mat.mainTexture = font.texture;
 				mat.color = m_currentColour;
+				// The batch copies were made at construction, so alphaWrite reaches them here.
+				mat.colourMask = m_defaultMaterial.colourMask;
 				mat.scissor = m_scissor;
 				if (m_scissor)
 				{
@@ -410,10 +412,12 @@ namespace UnityShim
 
         private Material get_next_instance_material()
         {
-            // Only logs. The array index on the next line then throws beyond 20 batches.
+            // Past 20 batches it logs, and the batch gets a copy of its own, as earlier batches
+            // of the frame are still waiting to be drawn with theirs.
             if (m_currentInstance >= MAX_BATCHES_PER_FRAME)
             {
                 Debug.LogError("Increase MAX_BATCHES_PER_FRAME");
+                return new Material(m_defaultMaterial);
             }
 
             return m_instanceMaterials[m_currentInstance++];
