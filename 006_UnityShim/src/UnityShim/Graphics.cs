@@ -51,10 +51,9 @@ namespace UnityShim
                 Debug.Log(String.Format("Graphics Context USING default dimensions ({0}, {1})", width, height));
             }
 
-            // backBuffer still refers to the first context's screen, so this records its
-            // dimensions even after recreation.
-            Screen.realWidth = backBuffer.Width;
-            Screen.realHeight = backBuffer.Height;
+            // Read from the context in use, which may be the landscape one recreated above.
+            Screen.realWidth = m_graphics.Screen.Width;
+            Screen.realHeight = m_graphics.Screen.Height;
             // The offset and matrices depend on the real sizes, so they must be set after those
             // and before any drawing.
             Screen.CalculateOffset();
