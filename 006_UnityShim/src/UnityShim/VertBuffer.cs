@@ -16,12 +16,11 @@ namespace UnityShim
 		}
 		
 		/// <summary>
-		/// The finalizer runs DoDispose on the finalizer thread, and Dispose can run it first; the
-		/// null check makes a second call do nothing.
+		/// As with Texture, the native buffer is freed only on an explicit Dispose, never from the
+		/// finalizer thread, which is outside the graphics context.
 		/// </summary>
 		~VertBuffer()
 		{
-			DoDispose();
 		}
 		public void Dispose()
 		{
