@@ -506,7 +506,7 @@ public class Material : UnityEngine.Object
     if ( m_blend ) {
         if ( !opaque_blend( m_srcBlendRgb ) || !opaque_blend( m_srcBlendAlpha ) || !opaque_blend( m_destBlendRgb ) || !opaque_blend( m_destBlendAlpha )) {
             // Does the material contain a colour with alpha component, is it translucent?
-            if ( m_shader.colour >= 0 && m_colourValues.ContainsKey( m_shader.colour ) && !Mathf.Approximately( m_colourValues[m_shader.colour].alpha, 1 ) ) 
+            if ( m_shader != null && m_shader.colour >= 0 && m_colourValues.ContainsKey( m_shader.colour ) && !Mathf.Approximately( m_colourValues[m_shader.colour].alpha, 1 ) ) 
                     opaque = false;
             
             // Does the material contain a texture with alpha component.
@@ -521,12 +521,15 @@ public class Material : UnityEngine.Object
         }
     } 
     
-    if ( !opaque ) {
-        // Translucent materials discard only texels with alpha below about 1/255, while opaque
-        // materials use 255.
-        alphaThreshold = 1;
-    }  else {
-        alphaThreshold = 255;
+    // A material made without a shader has no threshold to write.
+    if ( m_shader != null ) {
+        if ( !opaque ) {
+            // Translucent materials discard only texels with alpha below about 1/255, while opaque
+            // materials use 255.
+            alphaThreshold = 1;
+        }  else {
+            alphaThreshold = 255;
+        }
     }
     
     m_isOpaque = opaque;
