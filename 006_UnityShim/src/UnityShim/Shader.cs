@@ -75,19 +75,28 @@ namespace UnityShim
             // Only the pixel file name is used: the compiled program is loaded from a .cgx file
             // with that base name in the same directory, so vertexFileName has no effect on which
             // program loads.
-            string path = Path.GetDirectoryName(pixelFileName) + "/" + Path.GetFileNameWithoutExtension(pixelFileName) + ".cgx";
+            string path = Path.Combine(Path.GetDirectoryName(pixelFileName), Path.GetFileNameWithoutExtension(pixelFileName) + ".cgx");
 
-            // Assigning through the property rather than the field also rebuilds the uniform
-            // caches for the new program.
-            program = new ShaderProgram(path);
-            do_bindings(program);
+            try
+            {
+                // Assigning through the property rather than the field also rebuilds the uniform
+                // caches for the new program.
+                program = new ShaderProgram(path);
+                do_bindings(program);
 
-            // This check runs after the program has already been used, so it only catches a null
-            // that the constructor call itself left behind.
-            if (null == program) { throw new InvalidOperationException("Failed to compiler shader: " + pixelFileName); }
-            // A program with no vertex attributes cannot be fed geometry, so construction fails
-            // here rather than at draw time.
-            if (program.AttributeCount == 0) { throw new InvalidOperationException("Something is very fishy with shader: " + pixelFileName); }
+                // This check runs after the program has already been used, so it only catches a null
+                // that the constructor call itself left behind.
+                if (null == program) { throw new InvalidOperationException("Failed to compiler shader: " + pixelFileName); }
+                // A program with no vertex attributes cannot be fed geometry, so construction fails
+                // here rather than at draw time.
+                if (program.AttributeCount == 0) { throw new InvalidOperationException("Something is very fishy with shader: " + pixelFileName); }
+            }
+            catch
+            {
+                // The caller gets no shader to Term, so a program already made is released here.
+                Term();
+                throw;
+            }
 
             name = Path.GetFileNameWithoutExtension(pixelFileName);
         }
