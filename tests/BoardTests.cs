@@ -7,8 +7,8 @@ using Xunit;
 
 public class BoardTests
 {
-	/// <summary>A 3x3 level board of 100-pixel cells, built as a level builds it, from a saved layout.</summary>
-	static GameplayBoard level_board(string layout)
+	/// <summary>A 3x3 (or cells x cells) level board of 300 pixels, built as a level builds it, from a saved layout.</summary>
+	static GameplayBoard level_board(string layout, int cells = 3)
 	{
 		// The tile set's texture gives the piece size; the host reads only the PNG header (300x300).
 		File.WriteAllBytes(Path.Combine(Path.GetTempPath(), "tiles.png"),
@@ -22,7 +22,7 @@ public class BoardTests
 		tiles.SetActive();
 		var skin = new GameSkinDescription { playHeadTexture = new GenericResourceBinding<TextureResource> { resource = new TextureResource("playhead") } };
 		var level = new LevelDescription2 { gameskin = new GenericResourceBinding<GameSkinDescription> { resource = skin }, CURRENT_BOARD_LAYOUT = layout };
-		var description = new BoardDescription { cellCount = new IntVector2(3, 3), size = new IntVector2(300, 300), boardType = BoardType.GAMEPLAY };
+		var description = new BoardDescription { cellCount = new IntVector2(cells, cells), size = new IntVector2(300, 300), boardType = BoardType.GAMEPLAY };
 		var board = new GameplayBoard(description, level);
 		board.Restart();
 		return board;
@@ -76,6 +76,25 @@ public class BoardTests
 			// Two tiles swapped with the hole at home can never be solved.
 			board.layout = "102345678";
 			Assert.False(board.isSane);
+		}
+		finally
+		{
+			board.Terminate();
+		}
+	}
+
+	[Fact]
+	public void EveryShuffleStepSlidesATile()
+	{
+		// On a 2x2 board a step moves the hole one cell, so after two it is home or in the far corner.
+		GameplayBoard board = level_board("", 2);
+		try
+		{
+			for (int i = 0; i < 20; ++i)
+			{
+				board.Shuffle(2);
+				Assert.Contains(board.layout.IndexOf('3'), new[] { 0, 3 });
+			}
 		}
 		finally
 		{

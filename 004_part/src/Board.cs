@@ -643,6 +643,9 @@ public abstract class Board
 				// MovePiece slides every tile between this one and the hole, so a single step can
 				// shift several tiles.
 				MovePiece(piece.CurReference);
+				// MovePiece changes only the grid; positioning the pieces brings their current cells
+				// up to date for the next step.
+				PositionBoard(true);
 			}
 		}
 		
