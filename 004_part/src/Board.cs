@@ -300,10 +300,9 @@ public abstract class Board
 				int y = r / CountX;
 				char id = value[r];
 
-				// A character whose alphabet index is at or above the cell count passes this check
-				// but overflows flags on the next line.
+				// A character whose alphabet index is at or above the cell count is rejected too.
 				int cell = SAVE_ALPHABET.IndexOf(id);
-				if (cell == -1)
+				if (cell == -1 || cell >= total)
 				{
 					throw new System.InvalidOperationException("Unexpected character found in board layout string");
 				}
@@ -1614,7 +1613,7 @@ public abstract class Board
 				int direction = ((cellToTest.y < m_holePosition.y) ? 1 : -1);
 				
 				// Start at the selected cell and move to the hole, 1 at a time
-				for (int cellIndex = cellToTest.y; cellIndex < m_holePosition.y;  cellIndex += direction)
+				for (int cellIndex = cellToTest.y; cellIndex != m_holePosition.y;  cellIndex += direction)
 				{
 					Piece piece = GetPiece(cellToTest.x, cellIndex);
 					if (piece == null || !piece.enabled)
@@ -1632,7 +1631,7 @@ public abstract class Board
 				int direction = ((cellToTest.x < m_holePosition.x) ? 1 : -1);
 				
 				// Start at the selected cell and move to the hole, 1 at a time
-				for (int cellIndex = cellToTest.x; cellIndex < m_holePosition.x;  cellIndex += direction)
+				for (int cellIndex = cellToTest.x; cellIndex != m_holePosition.x;  cellIndex += direction)
 				{
 					Piece piece = GetPiece(cellIndex, cellToTest.y);
 					if (piece == null || !piece.enabled)
