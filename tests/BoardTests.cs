@@ -101,4 +101,26 @@ public class BoardTests
 			board.Terminate();
 		}
 	}
+
+	[Fact]
+	public void ABoardWhoseSkinHasNoPlayHeadTextureDrawsNoPlayHeadWhileItsMusicPlays()
+	{
+		// The test skin's play head texture is never loaded; the overture's files are.
+		GameplayBoard board = level_board("012345867");
+		Overture.LoadFrontEndMusic();
+		var music = new Music(Overture.midi.midi, Overture.font.soundFont, 0, 3, 3, false);
+		try
+		{
+			board.music = music;
+			music.Play(1);
+			Assert.True(music.Playing);
+			// The test's tile set has no materials for the tiles, so only the play head is drawn.
+			typeof(MusicBoard).GetMethod("DrawPlaybackHead", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(board, new object[] { 0f });
+		}
+		finally
+		{
+			music.Stop();
+			board.Terminate();
+		}
+	}
 }

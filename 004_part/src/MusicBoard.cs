@@ -153,7 +153,8 @@ public abstract class MusicBoard : Board
 
     void DrawPlaybackHead(float zValue)
     {
-        if (m_music != null && m_music.Playing)
+        // A skin with no play head texture has no play head to draw.
+        if (m_music != null && m_music.Playing && m_playHeadTexture != null)
         {
             GL.PushMatrix(ref GL.screenPixelMatrix);
             Sce.PlayStation.Core.Matrix4 matrix = GL.current;
