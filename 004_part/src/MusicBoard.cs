@@ -128,7 +128,7 @@ public abstract class MusicBoard : Board
                 renderSparkles = false;
             }
 
-            TileSetBase.current.SetScissor((int)position.x + playheadX, (int)position.y, (int)m_gridSize.x, (int)m_gridSize.y);
+            TileSetBase.current.SetScissor((int)position.x + playheadX, (int)position.y, Math.Max(clipAmount, 0), (int)m_gridSize.y);
         }
         else
         {
