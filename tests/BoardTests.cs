@@ -123,4 +123,16 @@ public class BoardTests
 			board.Terminate();
 		}
 	}
+
+	[Fact]
+	public void ASparkleIsDrawnWhereItIsPlaced()
+	{
+		var sparkle = new Sparkle(new Texture2D(4, 4, false), Color.white, 50, true, false) { position = new Vector2(640, 360) };
+		sparkle.Render(0);
+		// The centre of the 1280x720 screen is the middle of the projection.
+		var requests = (System.Collections.IList)typeof(RenderRequest).GetField("ms_translucentList", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+		var transform = (Sce.PlayStation.Core.Matrix4)typeof(RenderRequest).GetField("m_transform", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(requests[requests.Count - 1]);
+		Assert.Equal(0, transform.M41, 3);
+		Assert.Equal(0, transform.M42, 3);
+	}
 }

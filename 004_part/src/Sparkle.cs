@@ -123,8 +123,8 @@ public class Sparkle
         // counts upward from the bottom.
         rot.ColumnW = new Vector4(m_position.x, Screen.height - m_position.y, 0, 1);
 
-        Matrix4 ortho = GL.screenPixelMatrix;
-        Matrix4.Multiply(ref ortho, ref rot, out m_transform);
+        // Kept in pixels: Render pushes the pixel matrix onto it.
+        m_transform = rot;
     }
 
     public void Render(float zValue)
