@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -134,5 +135,13 @@ public class BoardTests
 		var transform = (Sce.PlayStation.Core.Matrix4)typeof(RenderRequest).GetField("m_transform", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(requests[requests.Count - 1]);
 		Assert.Equal(0, transform.M41, 3);
 		Assert.Equal(0, transform.M42, 3);
+	}
+
+	[Fact]
+	public void WinStatesHoldingTheSameBitsAreOneKey()
+	{
+		var state = new WinStateArray(9);
+		state[4] = true;
+		Assert.Single(new HashSet<WinStateArray> { state, new WinStateArray(state) });
 	}
 }

@@ -57,6 +57,13 @@ public class WinStateArray {
     }
 
     public override int GetHashCode() {
-        return m_bitArray.GetHashCode();
+        // Made from the set bits, as Equals compares them, so equal arrays hash alike.
+        int hash = 0;
+        for (int i = 0; i < m_bitArray.Length; ++i) {
+            if (m_bitArray[i]) {
+                hash = hash * 31 + i + 1;
+            }
+        }
+        return hash;
     }
 }
