@@ -140,4 +140,17 @@ public class GameTests
 		strings.UnRegisterHandler("levelTimeSeconds");
 		Assert.Equal(text, strings.Parse(text));
 	}
+
+	[Fact]
+	public void PreloadsLoadOnIdleUpdatesOnceFromSetupUntilTeardown()
+	{
+		var preloads = new Preloads();
+		FieldInfo idle = typeof(GUISlideShow).GetField("OnIdleUpdate", BindingFlags.NonPublic | BindingFlags.Static);
+		Func<int> handlers = () => idle.GetValue(null) == null ? 0 : ((Delegate)idle.GetValue(null)).GetInvocationList().Count(d => d.Target == preloads);
+		preloads.Setup(preloads);
+		preloads.Setup(preloads);
+		Assert.Equal(1, handlers());
+		preloads.Teardown();
+		Assert.Equal(0, handlers());
+	}
 }

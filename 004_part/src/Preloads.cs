@@ -76,13 +76,15 @@ public class Preloads : Resource, IGameXml
 		report_missing();
 		
 		// Activation happens one entry per idle update, so preloading is spread across frames
-		// instead of stalling one.
+		// instead of stalling one. A second Setup leaves one subscription.
+		GUISlideShow.OnIdleUpdate -= load_next_resource;
 		GUISlideShow.OnIdleUpdate += load_next_resource;
 		m_activateIdx = 0;
 	}
 
 	public void Teardown()
 	{
+		GUISlideShow.OnIdleUpdate -= load_next_resource;
 		// Only entries already activated are walked, in reverse order of activation.
 		for ( int i = m_activateIdx - 1; i >= 0; i-- )
 		{
