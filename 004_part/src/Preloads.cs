@@ -112,7 +112,7 @@ public class Preloads : Resource, IGameXml
 			// Entries are structs, so the changed copy has to be written back into the list.
 			PreloadEntry entry = preloads[i];
 			System.Type type = TheResourceManager.instance.GetTypeFromName( entry.typeName );
-			if ( type != null && TheResourceManager.instance.ContainsResource( type, entry.resName ) )
+			if ( entry.resource == null && type != null && TheResourceManager.instance.ContainsResource( type, entry.resName ) )
 			{
                 entry.resource = TheResourceManager.instance.GetResource( type, entry.resName );
                 preloads[i] = entry;
