@@ -417,7 +417,10 @@ public class TheControls
         public override void OnUpdate()
         {
             if ( !Input.GetMouseButton(0) )
+            {
                 TheControls.instance.SetState<Idle>( Vector3.Zero );
+                return;
+            }
             
             // Update velocity calcs
             float dt = TheTime.instance.delta_time;
