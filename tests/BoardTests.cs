@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -7,8 +8,8 @@ using Xunit;
 
 public class BoardTests
 {
-	/// <summary>A 3x3 level board of 100-pixel cells, built as a level builds it, from a saved layout.</summary>
-	static GameplayBoard level_board(string layout)
+	/// <summary>A 3x3 (or cells x cells) level board of 300 pixels, built as a level builds it, from a saved layout.</summary>
+	static GameplayBoard level_board(string layout, int cells = 3)
 	{
 		// The tile set's texture gives the piece size; the host reads only the PNG header (300x300).
 		File.WriteAllBytes(Path.Combine(Path.GetTempPath(), "tiles.png"),
@@ -22,7 +23,7 @@ public class BoardTests
 		tiles.SetActive();
 		var skin = new GameSkinDescription { playHeadTexture = new GenericResourceBinding<TextureResource> { resource = new TextureResource("playhead") } };
 		var level = new LevelDescription2 { gameskin = new GenericResourceBinding<GameSkinDescription> { resource = skin }, CURRENT_BOARD_LAYOUT = layout };
-		var description = new BoardDescription { cellCount = new IntVector2(3, 3), size = new IntVector2(300, 300), boardType = BoardType.GAMEPLAY };
+		var description = new BoardDescription { cellCount = new IntVector2(cells, cells), size = new IntVector2(300, 300), boardType = BoardType.GAMEPLAY };
 		var board = new GameplayBoard(description, level);
 		board.Restart();
 		return board;
@@ -81,5 +82,66 @@ public class BoardTests
 		{
 			board.Terminate();
 		}
+	}
+
+	[Fact]
+	public void EveryShuffleStepSlidesATile()
+	{
+		// On a 2x2 board a step moves the hole one cell, so after two it is home or in the far corner.
+		GameplayBoard board = level_board("", 2);
+		try
+		{
+			for (int i = 0; i < 20; ++i)
+			{
+				board.Shuffle(2);
+				Assert.Contains(board.layout.IndexOf('3'), new[] { 0, 3 });
+			}
+		}
+		finally
+		{
+			board.Terminate();
+		}
+	}
+
+	[Fact]
+	public void ABoardWhoseSkinHasNoPlayHeadTextureDrawsNoPlayHeadWhileItsMusicPlays()
+	{
+		// The test skin's play head texture is never loaded; the overture's files are.
+		GameplayBoard board = level_board("012345867");
+		Overture.LoadFrontEndMusic();
+		var music = new Music(Overture.midi.midi, Overture.font.soundFont, 0, 3, 3, false);
+		try
+		{
+			board.music = music;
+			music.Play(1);
+			Assert.True(music.Playing);
+			// The test's tile set has no materials for the tiles, so only the play head is drawn.
+			typeof(MusicBoard).GetMethod("DrawPlaybackHead", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(board, new object[] { 0f });
+		}
+		finally
+		{
+			music.Stop();
+			board.Terminate();
+		}
+	}
+
+	[Fact]
+	public void ASparkleIsDrawnWhereItIsPlaced()
+	{
+		var sparkle = new Sparkle(new Texture2D(4, 4, false), Color.white, 50, true, false) { position = new Vector2(640, 360) };
+		sparkle.Render(0);
+		// The centre of the 1280x720 screen is the middle of the projection.
+		var requests = (System.Collections.IList)typeof(RenderRequest).GetField("ms_translucentList", BindingFlags.NonPublic | BindingFlags.Static).GetValue(null);
+		var transform = (Sce.PlayStation.Core.Matrix4)typeof(RenderRequest).GetField("m_transform", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(requests[requests.Count - 1]);
+		Assert.Equal(0, transform.M41, 3);
+		Assert.Equal(0, transform.M42, 3);
+	}
+
+	[Fact]
+	public void WinStatesHoldingTheSameBitsAreOneKey()
+	{
+		var state = new WinStateArray(9);
+		state[4] = true;
+		Assert.Single(new HashSet<WinStateArray> { state, new WinStateArray(state) });
 	}
 }

@@ -76,13 +76,15 @@ public class Preloads : Resource, IGameXml
 		report_missing();
 		
 		// Activation happens one entry per idle update, so preloading is spread across frames
-		// instead of stalling one.
+		// instead of stalling one. A second Setup leaves one subscription.
+		GUISlideShow.OnIdleUpdate -= load_next_resource;
 		GUISlideShow.OnIdleUpdate += load_next_resource;
 		m_activateIdx = 0;
 	}
 
 	public void Teardown()
 	{
+		GUISlideShow.OnIdleUpdate -= load_next_resource;
 		// Only entries already activated are walked, in reverse order of activation.
 		for ( int i = m_activateIdx - 1; i >= 0; i-- )
 		{
@@ -110,7 +112,7 @@ public class Preloads : Resource, IGameXml
 			// Entries are structs, so the changed copy has to be written back into the list.
 			PreloadEntry entry = preloads[i];
 			System.Type type = TheResourceManager.instance.GetTypeFromName( entry.typeName );
-			if ( type != null && TheResourceManager.instance.ContainsResource( type, entry.resName ) )
+			if ( entry.resource == null && type != null && TheResourceManager.instance.ContainsResource( type, entry.resName ) )
 			{
                 entry.resource = TheResourceManager.instance.GetResource( type, entry.resName );
                 preloads[i] = entry;
