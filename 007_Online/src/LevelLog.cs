@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Xml.Serialization;
 using System.Xml;
@@ -69,9 +70,9 @@ namespace Online
 
         protected override string   service         { get { return "add_log.php"; } }
         /// <summary>
-        /// The time is formatted with the current culture, just as in PostHighScore.
+        /// The time is formatted with the invariant culture, just as in PostHighScore.
         /// </summary>
-        protected override string	postVars		{ get { return string.Format("level={0}&time={1}&id={2}",m_level,m_time,TheOnline.instance.deviceID); } }
+        protected override string	postVars		{ get { return string.Format(CultureInfo.InvariantCulture,"level={0}&time={1}&id={2}",m_level,m_time,TheOnline.instance.deviceID); } }
         protected sealed override void	OnConcluded	()
         {
             var serializer = new XmlSerializer(typeof(Response));

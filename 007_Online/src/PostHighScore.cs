@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Xml.Serialization;
 using System.Xml;
@@ -81,10 +82,10 @@ namespace Online
         protected override string	service			{ get { return "add_score.php"; } }
         /// <summary>
         /// Only the name is URL-encoded because it is free player text. The level, time and
-        /// language are formatted as they stand, and the time uses the current culture's number
-        /// format.
+        /// language are formatted as they stand, and the time uses the invariant culture's number
+        /// format, so its decimal separator is always a point.
         /// </summary>
-        protected override string	postVars		{ get { return string.Format("name={0}&level={1}&time={2}&id={3}&lang={4}",HttpUtility.UrlEncode(m_name),m_level,m_time,TheOnline.instance.deviceID,m_lang); } }
+        protected override string	postVars		{ get { return string.Format(CultureInfo.InvariantCulture,"name={0}&level={1}&time={2}&id={3}&lang={4}",HttpUtility.UrlEncode(m_name),m_level,m_time,TheOnline.instance.deviceID,m_lang); } }
         protected sealed override void		OnConcluded	()
         {
             var serializer = new XmlSerializer(typeof(Response));

@@ -1,0 +1,38 @@
+using System;
+using System.Globalization;
+using System.Reflection;
+using System.Threading;
+using Online;
+using Xunit;
+
+/// <summary>
+/// The online part's transactions and workers, called directly: the part stays switched off, so
+/// nothing is sent; a reply is handed to a transaction as if it had come from the server.
+/// </summary>
+public class OnlineTests
+{
+	const BindingFlags INSTANCE = BindingFlags.Instance | BindingFlags.NonPublic;
+
+	static OnlineTests()
+	{
+		// As TheGame opens it; the device id is then empty and its fetch waits in the queue.
+		TheOnline.Open("http://scores.example/bs/");
+	}
+
+	[Fact]
+	public void AScoresTimeIsPostedWithAPointWhateverTheDevicesCulture()
+	{
+		CultureInfo culture = Thread.CurrentThread.CurrentCulture;
+		Thread.CurrentThread.CurrentCulture = new CultureInfo("fr-FR");
+		try
+		{
+			var post = new PostHighScore("Ada", 1, 12.5f, "fr");
+			string vars = (string)typeof(PostHighScore).GetProperty("postVars", INSTANCE).GetValue(post);
+			Assert.Equal("name=Ada&level=1&time=12.5&id=&lang=fr", vars);
+		}
+		finally
+		{
+			Thread.CurrentThread.CurrentCulture = culture;
+		}
+	}
+}
