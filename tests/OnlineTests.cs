@@ -35,4 +35,15 @@ public class OnlineTests
 			Thread.CurrentThread.CurrentCulture = culture;
 		}
 	}
+
+	[Fact]
+	public void ASignInReplyThatMarksTheDeviceBannedIsKept()
+	{
+		var signIn = new SignIn("device");
+		typeof(Transaction).GetField("m_responseString", INSTANCE).SetValue(signIn, "<response><result>0</result><banned>1</banned></response>");
+		typeof(Transaction).GetField("m_state", INSTANCE).SetValue(signIn, Transaction.State.CONCLUDED);
+		typeof(Transaction).GetMethod("HandleConcluded", INSTANCE).Invoke(signIn, null);
+		Assert.True(signIn.succeeded);
+		Assert.True(signIn.banned);
+	}
 }

@@ -60,6 +60,7 @@ namespace Online
                 try
                 {
                     var rsp = (response)serializer.Deserialize(reader);
+                    m_banned = rsp.banned != 0;
                     // The error is recorded before invalidDevice is set. Both reflect the same
                     // reply once the transaction completes.
                     if(rsp.result!=(int)Errors.OK)
