@@ -46,4 +46,26 @@ public class OnlineTests
 		Assert.True(signIn.succeeded);
 		Assert.True(signIn.banned);
 	}
+
+	[Fact]
+	public void TwoTransactionsDelayedToTheSameTimeAreBothKeptByEitherWorker()
+	{
+		DateTime due = DateTime.Now.AddHours(1);
+		Type threaded = typeof(TheOnline).Assembly.GetType("Online.Worker");
+		foreach (object worker in new[] { new SingleThreadWorker(), Activator.CreateInstance(threaded, 30) })
+		{
+			try
+			{
+				MethodInfo delay = worker.GetType().GetMethod("Delay", INSTANCE);
+				delay.Invoke(worker, new object[] { new LevelLog(1, 10f), due });
+				delay.Invoke(worker, new object[] { new LevelLog(2, 10f), due });
+				Assert.Equal(2, ((System.Collections.ICollection)worker.GetType().GetField("m_delayed", INSTANCE).GetValue(worker)).Count);
+			}
+			finally
+			{
+				// The threaded worker's thread runs until Term.
+				worker.GetType().GetMethod("Term", INSTANCE).Invoke(worker, null);
+			}
+		}
+	}
 }

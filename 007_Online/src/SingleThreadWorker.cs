@@ -32,7 +32,11 @@ namespace Online
             // A time that has already passed skips the delay list and joins the back of the normal
             // queue.
             if (futureTime > System.DateTime.Now)
+            {
+                // Keys compare by time only, so a time already taken is moved on a tick.
+                while (m_delayed.ContainsKey(new Delayed(futureTime,transaction))) futureTime = futureTime.AddTicks(1);
                 m_delayed.Add(new Delayed(futureTime,transaction),transaction);
+            }
             else // immediate
                 Add(transaction);
         }

@@ -40,8 +40,9 @@ namespace Online
 			{
 				lock (m_workerLOCK)
 				{
-					// Keys compare by time only. Two entries with the same futureTime count as
-					// duplicates, and Add then throws ArgumentException.
+					// Keys compare by time only, so a time already taken is moved on a tick; entries
+					// due at the same time keep the order they were delayed in.
+					while (m_delayed.ContainsKey(new Delayed(futureTime, transaction))) futureTime = futureTime.AddTicks(1);
 					m_delayed.Add(new Delayed(futureTime, transaction), transaction);
 				}
 			}
