@@ -130,6 +130,7 @@ namespace Online
 		{
 			while (m_inUse)
 			{
+				List<Transaction> issuing = new List<Transaction>();
 				lock (m_workerLOCK)
 				{
 					// tick and count in-flight transactions
@@ -183,10 +184,11 @@ namespace Online
 					{
 						if (i >= m_pending.Count) break;
 						// Only the first entries are checked. issue blocks until its request
-						// finishes, and it does so while holding the lock.
-						if (!m_pending[i].issued) m_pending[i].issue();
+						// finishes, so it is called below, once the lock is released.
+						if (!m_pending[i].issued) issuing.Add(m_pending[i]);
 					}
 				}
+				foreach (Transaction transaction in issuing) transaction.issue();
 				Thread.Sleep(m_threadPeriodMS);
 			}
 		}
