@@ -233,12 +233,15 @@ namespace Online
 				// Set a timeout
 				outRequest.Timeout = TRANSACTION_TIMEOUT_MS;
 				
-				WebResponse	response = outRequest.GetResponse();
-				StreamReader	streamReader = new StreamReader(response.GetResponseStream());
-				string s = streamReader.ReadToEnd();
-				streamReader.Close();
-				stateInf.response = s;
-				stateInf.succeeded = true; 
+				// The response is closed even when the read fails, so its connection is let go.
+				using (WebResponse	response = outRequest.GetResponse())
+				{
+					StreamReader	streamReader = new StreamReader(response.GetResponseStream());
+					string s = streamReader.ReadToEnd();
+					streamReader.Close();
+					stateInf.response = s;
+					stateInf.succeeded = true; 
+				}
 			}
 			catch (Exception err)
 			{
