@@ -68,4 +68,22 @@ public class OnlineTests
 			}
 		}
 	}
+
+	[Fact]
+	public void ATransactionWaitingBehindASignInThatIsRetriedFromItsCompletionStillCompletes()
+	{
+		var worker = (SingleThreadWorker)typeof(TheOnline).GetField("m_worker", INSTANCE).GetValue(TheOnline.instance);
+		var signIn = new SignIn("device");
+		signIn.OnCompleteEvent += (EventHandler)Delegate.CreateDelegate(typeof(EventHandler), typeof(TheOnline).GetMethod("CheckSignIn", BindingFlags.Static | BindingFlags.NonPublic));
+		var post = new PostHighScore("Ada", 1, 12.5f, "fr");
+		bool completed = false;
+		post.OnCompleteEvent += (sender, args) => completed = true;
+		signIn.process();
+		post.process();
+		// Switched off, a transaction fails as it is issued and completes on the next tick; the
+		// failed sign-in is then retried from its completion handler, 10 s later.
+		for (int i = 0; i < 10 && !completed; ++i) typeof(SingleThreadWorker).GetMethod("Tick", INSTANCE).Invoke(worker, null);
+		signIn.abort();
+		Assert.True(completed);
+	}
 }

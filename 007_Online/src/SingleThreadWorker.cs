@@ -44,8 +44,9 @@ namespace Online
         internal void Remove (Transaction transaction)
         {
             // If the transaction is in flight, it is aborted and the next one is started straight
-            // away so the worker does not idle for a tick.
-            if(m_issued==transaction)
+            // away so the worker does not idle for a tick. One already completed is in Tick's
+            // completion handler (a retry, say); Tick clears it and starts the next itself.
+            if(m_issued==transaction && !transaction.completed)
             {
                 // cancel immediately
                 m_issued.do_abort();
