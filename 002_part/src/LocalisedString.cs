@@ -147,9 +147,12 @@ public class LocalisedString : IDisposable, IXmlSerializable
 
     public void ReadXml(XmlReader reader)
     {
-        // An empty element keeps the current text and reads no end tag.
+        // An empty element keeps the current text; it has no end tag, so it is read past.
         if (reader.IsEmptyElement)
+        {
+            reader.Read();
             return;
+        }
 
         english = reader.ReadString();
 

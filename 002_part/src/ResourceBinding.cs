@@ -55,8 +55,15 @@ public class ResourceBinding : IXmlSerializable
 
 	void IXmlSerializable.ReadXml(System.Xml.XmlReader reader)
 	{
+		// An empty element leaves the binding unset; it has no end tag, so it is read past.
+		if (reader.IsEmptyElement)
+		{
+			reader.Read();
+			return;
+		}
+
 		string resourceName = reader.ReadString();
-		// An empty element leaves the binding unset instead of going through the name setter.
+		// Empty text leaves the binding unset instead of going through the name setter.
 		if (resourceName.Length > 0)
 		{
 			name = resourceName;

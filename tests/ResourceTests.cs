@@ -1,0 +1,21 @@
+using System.IO;
+using System.Xml;
+using System.Xml.Serialization;
+using Xunit;
+
+public class ResourceTests
+{
+	[Fact]
+	public void AnEmptyTextOrBindingElementIsReadPastToTheNextElement()
+	{
+		var reader = XmlReader.Create(new StringReader("<label><labelText /><font /><colour>red</colour></label>"));
+		reader.ReadStartElement("label");
+		var text = new LocalisedString();
+		text.ReadXml(reader);
+		var font = new GenericResourceBinding<FontResource>();
+		((IXmlSerializable)font).ReadXml(reader);
+		Assert.Equal("", text.english);
+		Assert.Null(font.resource);
+		Assert.Equal("red", reader.ReadElementString("colour"));
+	}
+}
