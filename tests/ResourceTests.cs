@@ -18,4 +18,14 @@ public class ResourceTests
 		Assert.Null(font.resource);
 		Assert.Equal("red", reader.ReadElementString("colour"));
 	}
+
+	[Fact]
+	public void ABindingWithNoResourceIsWrittenAndReadBackUnbound()
+	{
+		var serializer = new XmlSerializer(typeof(GenericResourceBinding<WavResource>));
+		var writer = new StringWriter();
+		serializer.Serialize(writer, new GenericResourceBinding<WavResource>());
+		var read = (GenericResourceBinding<WavResource>)serializer.Deserialize(new StringReader(writer.ToString()));
+		Assert.Null(read.resource);
+	}
 }

@@ -31,8 +31,8 @@ public class ResourceBinding : IXmlSerializable
 	{
 		get
 		{
-			// Throws NullReferenceException when no resource is bound.
-			return resource.name;
+			// Empty when no resource is bound, as the setter takes it.
+			return resource == null ? string.Empty : resource.name;
 		}
 	
 		set
