@@ -28,4 +28,16 @@ public class ResourceTests
 		var read = (GenericResourceBinding<WavResource>)serializer.Deserialize(new StringReader(writer.ToString()));
 		Assert.Null(read.resource);
 	}
+
+	[Fact]
+	public void ANullOrDisposedLocalisedStringEqualsNoOtherText()
+	{
+		LocalisedString none = null;
+		Assert.False(none == "Play");
+		var disposed = new LocalisedString("Play");
+		disposed.Dispose();
+		Assert.False(disposed == "Play");
+		Assert.False(disposed == new LocalisedString("Play"));
+		Assert.True(new LocalisedString("Play") == "Play");
+	}
 }

@@ -88,9 +88,9 @@ public class LocalisedString : IDisposable, IXmlSerializable
             return true;
         if ((object) first == null || (object) second == null)
             return false;
-        // Ordinal and case-sensitive, unlike Equals, which ignores case; throws if the left value
-        // was disposed.
-        return first.m_english.Equals(second.m_english);
+        // Ordinal and case-sensitive, unlike Equals, which ignores case; a disposed value equals
+        // only another disposed one.
+        return string.Equals(first.m_english, second.m_english);
     }
 
     static public bool operator !=(LocalisedString first, LocalisedString second)
@@ -113,20 +113,21 @@ public class LocalisedString : IDisposable, IXmlSerializable
     }
 
     /// <summary>
-    /// Hash is case-sensitive while Equals ignores case, so two values equal by Equals may hash
-    /// apart.
+    /// Hash ignores case in the current culture, as Equals compares, so two values equal by
+    /// Equals hash alike.
     /// </summary>
     public override int GetHashCode()
     {
-        return m_english.GetHashCode();
+        return StringComparer.CurrentCultureIgnoreCase.GetHashCode(m_english);
     }
 
     static public bool operator ==(LocalisedString first, string second)
     {
-        // A null or empty string counts as equal to Empty.
+        // A null or empty string counts as equal to Empty; a null or disposed value equals no
+        // other text.
         if (string.IsNullOrEmpty(second))
             return first == LocalisedString.Empty;
-        return first.m_english.Equals(second);
+        return (object) first != null && string.Equals(first.m_english, second);
     }
 
     static public bool operator !=(LocalisedString first, string second)
