@@ -225,11 +225,18 @@ public class StringTable
                             localised[destination] = match.Groups[1 + destination].Value;
                         }
 
-                        // The English column is the key; a duplicate throws and, because of the
-                        // catch below, ends loading for the rest of the file.
+                        // The English column is the key; a duplicate is skipped with a warning, so
+                        // the first row stays and the rest of the file is still read.
                         string key = localised[(int)TheResourceManager.Language.EN].ToLower();
 
-                        m_table.Add(key, new Entry(localised, true));
+                        if (m_table.ContainsKey(key))
+                        {
+                            Debug.LogWarning(string.Format("StringTable: Duplicate English text in line '{0}'", line));
+                        }
+                        else
+                        {
+                            m_table.Add(key, new Entry(localised, true));
+                        }
                     }
                     else
                     {
@@ -238,9 +245,9 @@ public class StringTable
                 }
             }
         }
-        catch (Exception)
+        catch (Exception exception)
         {
-
+            Debug.LogWarning(string.Format("StringTable: Unable to read '{0}': {1}", inputPath, exception.Message));
         }
     }
 #endregion
