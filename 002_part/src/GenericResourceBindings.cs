@@ -198,7 +198,7 @@ public class GenericResourceBindings<TResource> : ResourceBindings,
     {
         if (Object.ReferenceEquals(array, null))
         {
-            throw new ArgumentNullException("Null array reference", "array");
+            throw new ArgumentNullException("array", "Null array reference");
         }
         if (arrayIndex < 0)
         {
