@@ -32,7 +32,11 @@ namespace Online
             // A time that has already passed skips the delay list and joins the back of the normal
             // queue.
             if (futureTime > System.DateTime.Now)
+            {
+                // Keys compare by time only, so a time already taken is moved on a tick.
+                while (m_delayed.ContainsKey(new Delayed(futureTime,transaction))) futureTime = futureTime.AddTicks(1);
                 m_delayed.Add(new Delayed(futureTime,transaction),transaction);
+            }
             else // immediate
                 Add(transaction);
         }
@@ -40,8 +44,9 @@ namespace Online
         internal void Remove (Transaction transaction)
         {
             // If the transaction is in flight, it is aborted and the next one is started straight
-            // away so the worker does not idle for a tick.
-            if(m_issued==transaction)
+            // away so the worker does not idle for a tick. One already completed is in Tick's
+            // completion handler (a retry, say); Tick clears it and starts the next itself.
+            if(m_issued==transaction && !transaction.completed)
             {
                 // cancel immediately
                 m_issued.do_abort();

@@ -40,8 +40,9 @@ namespace Online
 			{
 				lock (m_workerLOCK)
 				{
-					// Keys compare by time only. Two entries with the same futureTime count as
-					// duplicates, and Add then throws ArgumentException.
+					// Keys compare by time only, so a time already taken is moved on a tick; entries
+					// due at the same time keep the order they were delayed in.
+					while (m_delayed.ContainsKey(new Delayed(futureTime, transaction))) futureTime = futureTime.AddTicks(1);
 					m_delayed.Add(new Delayed(futureTime, transaction), transaction);
 				}
 			}
@@ -129,6 +130,7 @@ namespace Online
 		{
 			while (m_inUse)
 			{
+				List<Transaction> issuing = new List<Transaction>();
 				lock (m_workerLOCK)
 				{
 					// tick and count in-flight transactions
@@ -182,10 +184,11 @@ namespace Online
 					{
 						if (i >= m_pending.Count) break;
 						// Only the first entries are checked. issue blocks until its request
-						// finishes, and it does so while holding the lock.
-						if (!m_pending[i].issued) m_pending[i].issue();
+						// finishes, so it is called below, once the lock is released.
+						if (!m_pending[i].issued) issuing.Add(m_pending[i]);
 					}
 				}
+				foreach (Transaction transaction in issuing) transaction.issue();
 				Thread.Sleep(m_threadPeriodMS);
 			}
 		}
