@@ -135,6 +135,7 @@ public class BoardTests
 		var transform = (Sce.PlayStation.Core.Matrix4)typeof(RenderRequest).GetField("m_transform", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(requests[requests.Count - 1]);
 		Assert.Equal(0, transform.M41, 3);
 		Assert.Equal(0, transform.M42, 3);
+		RenderRequest.Flush();
 	}
 
 	[Fact]

@@ -30,6 +30,7 @@ public class GuiTests
 			// Plain text becomes tagged text: the tag is replaced when the label is drawn.
 			label.labelText = "Score <guiScore>";
 			label.LabelRender(Color.white, 0);
+			RenderRequest.Flush();    // draws what the label queued, as the frame does, while its font is still bound
 			Assert.Equal("Score 7", field<FontLine>(label, "m_fontLine").text);
 			label.rotation = 90;
 			Assert.Equal(90f, field<FontLine>(label, "m_fontLine").rotation);
