@@ -1,5 +1,5 @@
 // Stand-in for the PlayStation Mobile host runtime: the Sce.PlayStation.Core.Audio part (Sound,
-// SoundPlayer), used by 010_SoundEngine. Nothing is heard: a Sound knows its length from the WAV
+// SoundPlayer), used by src/SoundEngine. Nothing is heard: a Sound knows its length from the WAV
 // header, and a SoundPlayer reports Playing until that length, divided by PlaybackRate, has passed
 // on the wall clock (never while Loop is set).
 using System;
