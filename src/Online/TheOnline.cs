@@ -145,14 +145,14 @@ namespace Online
 		/// <summary>
 		/// Non-null while a fetch is outstanding, so repeated calls never start a second fetch.
 		/// </summary>
-		GetNewDeviceID	m_getNodeDeviceID = null;
+		GetNewDeviceID	m_getNewDeviceID = null;
 		void fetch_deviceid()
 		{
-			if (m_getNodeDeviceID == null)
+			if (m_getNewDeviceID == null)
 			{
-				m_getNodeDeviceID = new GetNewDeviceID();
-				m_getNodeDeviceID.OnCompleteEvent += new EventHandler(SaveDeviceID);
-				m_getNodeDeviceID.process();
+				m_getNewDeviceID = new GetNewDeviceID();
+				m_getNewDeviceID.OnCompleteEvent += new EventHandler(SaveDeviceID);
+				m_getNewDeviceID.process();
 			}
 		}
 				
@@ -177,7 +177,7 @@ namespace Online
 			}
 			
 			// the device is null either way
-			instance.m_getNodeDeviceID = null;
+			instance.m_getNewDeviceID = null;
 		}
 
 		SignIn	m_signIn = null;
