@@ -172,8 +172,7 @@ namespace Online
                     // An entry that is not yet due blocks nothing; the plain queue is tried next.
                     if (kvp.Key.futureTime <= currentTime)
                     { // issue immediately
-                        Transaction issue = kvp.Value;
-                        m_issued = issue;
+                        m_issued = kvp.Value;
                         m_issued.issue();
                         // remove
                         m_delayed.Remove(kvp.Key);
