@@ -278,8 +278,7 @@ namespace Online
 			{
 				// decode response
 				state.Lock();
-				HttpWebRequest request = state.request;
-				state.response = (HttpWebResponse)request.EndGetResponse(ar);
+				state.response = (HttpWebResponse)state.request.EndGetResponse(ar);
 				state.request = null;
 				
 				// check the response code
@@ -292,7 +291,7 @@ namespace Online
 	
 				// start reading
 				state.responseStream = state.response.GetResponseStream();
-				IAsyncResult result = state.responseStream.BeginRead(ms_readBuffer, 0, MAX_READ_SIZE, new AsyncCallback(read_complete), state);
+				state.responseStream.BeginRead(ms_readBuffer, 0, MAX_READ_SIZE, new AsyncCallback(read_complete), state);
 				state.state = State.READING;
 			}
 			catch (WebException err)
@@ -330,7 +329,7 @@ namespace Online
 					 // Chunks of up to MAX_READ_SIZE bytes are decoded as ASCII into the static
 					 // shared buffer, then the next read is chained.
 					 state.result += Encoding.ASCII.GetString(ms_readBuffer, 0, n);
-					IAsyncResult result = state.responseStream.BeginRead(ms_readBuffer, 0, MAX_READ_SIZE, new AsyncCallback(read_complete), state);
+					state.responseStream.BeginRead(ms_readBuffer, 0, MAX_READ_SIZE, new AsyncCallback(read_complete), state);
 				}
 				else
 				{
