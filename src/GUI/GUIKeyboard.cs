@@ -148,7 +148,7 @@ public class GUIKeyboard : GUIComponent, IGameXml
 	{
 		base.ReadXML (reader);
 
-		size = (IntVector2)reader.ParseIGameXml<IntVector2> ("size");
+		size = reader.ParseIGameXml<IntVector2> ("size");
 		labelFont = reader.ParseCustom<GenericResourceBinding<FontResource>>("labelFont");
 	}
 }

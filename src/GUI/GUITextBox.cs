@@ -363,7 +363,7 @@ public class GUITextBox : GUIComponent, IGameXml
 		text = reader.ParseCustom<GenericResourceBinding<TextResource>>("text");
 		font = reader.ParseCustom<GenericResourceBinding<FontResource>>("font");
 
-		windowSize = (IntVector2)reader.ParseIGameXml<IntVector2>("windowSize");
+		windowSize = reader.ParseIGameXml<IntVector2>("windowSize");
         
         scrollSpeed = reader.ParseSingle("scrollSpeed");
 
