@@ -109,9 +109,7 @@ public class GUIKeyboard : GUIComponent, IGameXml
 	public override Rect GetRect()
 	{
         Vector2 drawPos = GetDrawPosition(size.x, size.y);
-        Rect rc = new Rect(drawPos.x, drawPos.y, size.x, size.y);
-
-        return rc;
+        return new Rect(drawPos.x, drawPos.y, size.x, size.y);
     }
 
     protected override void DoRender(ref float zValue)

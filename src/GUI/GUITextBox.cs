@@ -271,9 +271,7 @@ public class GUITextBox : GUIComponent, IGameXml
 	public override Rect GetRect()
 	{
 		Vector2 drawPos = GetDrawPosition(windowSize.x, windowSize.y);
-		Rect rc = new Rect(drawPos.x, drawPos.y, windowSize.x, windowSize.y);
-		
-		return rc;
+		return new Rect(drawPos.x, drawPos.y, windowSize.x, windowSize.y);
 	}
 
     private void make_lines()
