@@ -459,7 +459,7 @@ public class GUIScreen : GUIComponent, IGameXml
         verify_selected();
 
         // In general we disable keyboard events if we've pushed down a direction...
-        KeyCode keyPush = 0;
+        KeyCode keyPush = KeyCode.None;
         int pushCount = 0;
 
         if (Input.GetKeyDown(KeyCode.UpArrow)) { keyPush = KeyCode.UpArrow; ++pushCount; }
