@@ -792,8 +792,7 @@ public class GUIScreen : GUIComponent, IGameXml
             }
             else
             {
-                UnityShim.Vector2 bcenter = arect.center;
-                if (bcenter.x < brect.center.x)
+                if (acenter.x < brect.center.x)
                 {
                     return -1;
                 }
@@ -818,8 +817,7 @@ public class GUIScreen : GUIComponent, IGameXml
             }
             else
             {
-                UnityShim.Vector2 bcenter = arect.center;
-                if (bcenter.y < brect.center.y)
+                if (acenter.y < brect.center.y)
                 {
                     return -1;
                 }
