@@ -271,9 +271,7 @@ public class GUITextBox : GUIComponent, IGameXml
 	public override Rect GetRect()
 	{
 		Vector2 drawPos = GetDrawPosition(windowSize.x, windowSize.y);
-		Rect rc = new Rect(drawPos.x, drawPos.y, windowSize.x, windowSize.y);
-		
-		return rc;
+		return new Rect(drawPos.x, drawPos.y, windowSize.x, windowSize.y);
 	}
 
     private void make_lines()
@@ -363,7 +361,7 @@ public class GUITextBox : GUIComponent, IGameXml
 		text = reader.ParseCustom<GenericResourceBinding<TextResource>>("text");
 		font = reader.ParseCustom<GenericResourceBinding<FontResource>>("font");
 
-		windowSize = (IntVector2)reader.ParseIGameXml<IntVector2>("windowSize");
+		windowSize = reader.ParseIGameXml<IntVector2>("windowSize");
         
         scrollSpeed = reader.ParseSingle("scrollSpeed");
 
