@@ -2,9 +2,8 @@ using System;
 using System.IO;
 using UnityShim;
 using SceIo    = Sce.PlayStation.Core.IO;
-using ScriptableAttribute = System.SerializableAttribute;
 
-[Scriptable]
+[Serializable]
 public class FontResource : FileResource, IGameXml
 {
     static public string extension { get { return "fon"; } }

@@ -1,11 +1,10 @@
 using System;
 using SceIo   = Sce.PlayStation.Core.IO;
 
-using ScriptableAttribute = System.SerializableAttribute;
 
 
 
-[Scriptable]
+[Serializable]
 public class TrueTypeResource : Resource, IGameXml
 {
     static public string extension { get { return "ttf"; } }
