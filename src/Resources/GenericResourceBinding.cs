@@ -37,7 +37,7 @@ public class GenericResourceBinding<TResource> : ResourceBinding
 		
 		set
 		{
-			base.resource = value as Resource;
+			base.resource = value;
 		}
 	}
 		

@@ -37,7 +37,7 @@ public class TextureResource : FileResource, IMeta, IGameXml
 		set
 		{
 			// Unlike the IMeta setter, this never throws.
-			m_metaData = value as TextureMeta;
+			m_metaData = value;
 		}
 	}
 	#endregion Instance members
