@@ -39,8 +39,7 @@ public class LocalisedString : IDisposable, IXmlSerializable
 
     static public implicit operator LocalisedString(string english)
     {
-        LocalisedString localisedString = new LocalisedString(english);
-        return localisedString;
+        return new LocalisedString(english);
     }
 
     public LocalisedString(string english)

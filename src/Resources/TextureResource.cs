@@ -144,9 +144,7 @@ public class TextureResource : FileResource, IMeta, IGameXml
 
 		{
 			// Loaded from the build path; a missing file throws before the resource is recorded.
-			Texture2D texture = Texture2D.FromFile( buildFullFileName );
-
-			newTexture = texture;
+			newTexture = Texture2D.FromFile( buildFullFileName );
 		}
 		// With no metadata the texture keeps its default opacity.
 		if (m_metaData != null)
