@@ -181,7 +181,7 @@ public class StringTable
             localised[(int)value] = value.ToString() + ": " + english;
         }
 
-        localised[0] = english;
+        localised[(int)TheResourceManager.Language.EN] = english;
 
 
         string key = english.ToLower();
