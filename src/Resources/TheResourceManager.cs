@@ -90,8 +90,8 @@ public class TheResourceManager
 
     public Language language
     {
-        get { return ms_language; }
-        set { ms_language = value; }
+        get { return m_language; }
+        set { m_language = value; }
     }
 
     private TheResourceManager()
@@ -127,7 +127,7 @@ public class TheResourceManager
             break;
         }
 
-        ms_language = lang;
+        m_language = lang;
     }
 
     static public TheResourceManager instance
@@ -320,7 +320,7 @@ public class TheResourceManager
     }
 
 #region Private Metadata
-    private Language     ms_language;
+    private Language     m_language;
     private Dictionary<string, Type> m_resourceTypes;
     private Dictionary<Type, Dictionary<string, Resource>> m_resourceDirectory;
     static private TheResourceManager ms_instance   = null;
