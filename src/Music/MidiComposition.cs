@@ -860,14 +860,14 @@ public class MidiComposition : Composition
 		int foundItems = 0;
 		for (int trackidx = 0; trackidx < NumTracks; trackidx++)
 		{
-			for (int channelidx = 0; channelidx < 16; channelidx++)
+			for (int channelidx = 0; channelidx < MidiNote.MIDI_MAX_CHANNELS; channelidx++)
 			{
 				if (foundItems < numGameplayRows)
 				{
 					int barsWithNotes = BarsWithNotes(trackidx, startBarOffset, barCount, channelidx);
 					// Channel 9 is skipped, and a part is only used if every bar in the range has
 					// notes.
-					if ((channelidx != 9) // can't play percussion on guitar
+					if ((channelidx != MidiNote.PERCUSSION_CHANNEL) // can't play percussion on guitar
 						&& (barsWithNotes == barCount))
 					{
 						foundParts.Add(new Part(trackidx, channelidx,
@@ -908,7 +908,7 @@ public class MidiComposition : Composition
 		ArrayList foundParts = new ArrayList();
 		for (int trackidx = 0; trackidx < NumTracks; trackidx++)
 		{
-			for (int channelidx = 0; channelidx < 16; channelidx++)
+			for (int channelidx = 0; channelidx < MidiNote.MIDI_MAX_CHANNELS; channelidx++)
 			{
 				if (HasNotes(trackidx, startBarOffset, barCount, channelidx))
 				{
@@ -1216,9 +1216,9 @@ public class MidiComposition : Composition
 		// an instrument that is set here doesn't have false in the bool array
 		// an instrument that is set here has true in the channel array
 		
-		bool[] instrumentSet = new bool[16];
-		bool[] instrumentUsed = new bool[16];
-		for(int channel = 0; channel < 16; channel++)
+		bool[] instrumentSet = new bool[MidiNote.MIDI_MAX_CHANNELS];
+		bool[] instrumentUsed = new bool[MidiNote.MIDI_MAX_CHANNELS];
+		for(int channel = 0; channel < MidiNote.MIDI_MAX_CHANNELS; channel++)
 		{
 			instrumentSet[channel] = false;
 			instrumentUsed[channel] = false;
@@ -1226,15 +1226,15 @@ public class MidiComposition : Composition
 
 		foreach (Track track in m_sequence)
 		{
-			int[] banknums = new int[16];
+			int[] banknums = new int[MidiNote.MIDI_MAX_CHANNELS];
 			
 			// Set All channels back to bank 0, except for the drum channel, it is special, hence bank 128
-			for (int channel = 0; channel < 16; channel++)
+			for (int channel = 0; channel < MidiNote.MIDI_MAX_CHANNELS; channel++)
 			{
 				banknums[channel] = 0;
 			}
 			// Channel 9 starts in bank 128, the drum bank, rather than bank 0.
-			banknums[9] = 128;
+			banknums[MidiNote.PERCUSSION_CHANNEL] = 128;
 
 
 			for (MidiEvent evt = track.GetMidiEvent(0); evt != null; evt = evt.Next)
@@ -1259,7 +1259,7 @@ public class MidiComposition : Composition
 						if(message.Data1 != 0)
 							continue;
 						
-						if(message.MidiChannel == 9)
+						if(message.MidiChannel == MidiNote.PERCUSSION_CHANNEL)
 						{
 							// converting drum banks to serato's version, for us all drums are in bank 128
 							banknums[message.MidiChannel] = 128 - message.Data2;
@@ -1283,11 +1283,11 @@ public class MidiComposition : Composition
 		// total.
 		bool noZeroToAdd = false;
 		// Handle instruments that are used but don't get a program change message
-		for (int channelidx = 0; channelidx < 16; channelidx++)
+		for (int channelidx = 0; channelidx < MidiNote.MIDI_MAX_CHANNELS; channelidx++)
 		{
 			if (instrumentUsed[channelidx] && !instrumentSet[channelidx])
 			{
-				if (channelidx == 9)
+				if (channelidx == MidiNote.PERCUSSION_CHANNEL)
 				{
 					// must be a drum track
 					m_presets.Add(new PresetID(128, 0));
@@ -1319,7 +1319,7 @@ public class MidiComposition : Composition
 		// We got to this bar because of a loop of some kind so we need to make sure that
 		// we search through the whole sequence so that we get this patch right
 		int bank = 0;
-		if (channelNo == 9)
+		if (channelNo == MidiNote.PERCUSSION_CHANNEL)
 		{
 			bank = 128;
 		}
@@ -1342,7 +1342,7 @@ public class MidiComposition : Composition
 						if (message.Data1 != 0)
 							continue;
 						
-						if (message.MidiChannel == 9)
+						if (message.MidiChannel == MidiNote.PERCUSSION_CHANNEL)
 						{
 							// converting drum banks to serato's version, for us all drums are in bank 128
 							bank = 128 - message.Data2;
@@ -1458,7 +1458,7 @@ public class MidiComposition : Composition
 			Track track = m_sequence[trackIdx];
 			// Index -1 collects meta events into a separate file. Each channel gets its own file,
 			// created only when that channel has messages.
-			for (int channelIdx = -1; channelIdx < 16; channelIdx++)
+			for (int channelIdx = -1; channelIdx < MidiNote.MIDI_MAX_CHANNELS; channelIdx++)
 			{
 				for (MidiEvent evt = track.GetMidiEvent(0); evt != null; evt = evt.Next)
 				{
@@ -1584,7 +1584,7 @@ public class MidiComposition : Composition
 	private int get_channel(int trackNo)
 	{
 		int result = trackNo;
-		if (result >= 9)
+		if (result >= MidiNote.PERCUSSION_CHANNEL)
 		{
 			result++;
 		}
