@@ -687,7 +687,7 @@ public class DirectComposition : Composition
 		long now = TheTime.instance.audio_time;
 		// Release seconds are turned into whole milliseconds before scaling. For example, 0.25 s
 		// at a 48000 Hz clock gives 48000*250/1000 = 12000 ticks.
-		long stopTime = now + (TheTime.audio_frequency * (Int64)(releaseTime * 1000.0f)) / 1000;
+		long stopTime = now + (TheTime.audio_frequency * (Int64)(releaseTime * MILLISECONDS_PER_SECOND)) / MILLISECONDS_PER_SECOND;
 		float volume = source.volume;
 		m_releasingNotes.Add(new ReleasingNotes(source, now, stopTime, volume));
 	}
