@@ -16,7 +16,7 @@ public class DirectNote : Note {
         : base(plainNote) {
         TriggerBuilder builder = new TriggerBuilder();
         // Maps MIDI volume 0-127 onto 0-1, then raises it to the audio manager's power curve.
-        volume = Mathf.Pow(((float)volume) / 127f, TheAudioManager.instance.m_channelVolumePower);
+        volume = Mathf.Pow(volume / 127f, TheAudioManager.instance.m_channelVolumePower);
         // Maps MIDI pan to about -1..1: 0 gives -1.016, 64 gives 0 and 127 gives 1.
         pan = ((int)pan - 64) / 63f;
         // The sound font reports each sample through builder.Play instead of playing it, which

@@ -23,7 +23,7 @@ public class Note {
         m_noteNumber = midiNote;
         m_tickDuration = tickDuration;
         m_sequencerEvent = sequencerEvent;
-        m_velocity = (byte)Math.Min(127, (int)velocity);
+        m_velocity = (byte)Math.Min(127, velocity);
     }
 
     /// <summary>

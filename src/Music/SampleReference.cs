@@ -160,7 +160,7 @@ public class SampleReference
         float noteDiff = (playNote - recordNote);            //playNote - recordNote; The number of semitones from the recording note
         float newPitch = 1f;
 
-        newPitch = Mathf.Pow(2f, (float)noteDiff / 12f);
+        newPitch = Mathf.Pow(2f, noteDiff / 12f);
 
         return newPitch;
     }
