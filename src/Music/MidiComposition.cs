@@ -899,8 +899,7 @@ public class MidiComposition : Composition
 				foundParts.Add(new Part(0, 0, null, 0, 64));
 			}
 		}
-		Part[] result = (Part[])foundParts.ToArray(typeof(Part));
-		return result;
+		return (Part[])foundParts.ToArray(typeof(Part));
 	}
 
 	public Part[] PickBackgroundParts(int numGameplayRows, int barCount, int startBarOffset, Part[] gameplayParts)
@@ -930,8 +929,7 @@ public class MidiComposition : Composition
 				}
 			}
 		}
-		Part[] result = (Part[])foundParts.ToArray(typeof(Part));
-		return result;
+		return (Part[])foundParts.ToArray(typeof(Part));
 	}
 
 
@@ -1571,8 +1569,7 @@ public class MidiComposition : Composition
 	{
 		// Caller track numbers are offset by one so that sequence index 0 stays the control track
 		// holding tempo and time signature.
-		Track result = m_sequence[trackNo+1];
-		return result;
+		return m_sequence[trackNo+1];
 	}
 
 	/// <summary>

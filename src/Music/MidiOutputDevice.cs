@@ -71,8 +71,7 @@ internal abstract class MidiOutputDevice
         switch (message.Command)
         {
             case ChannelCommand.NoteOn:
-                MidiNote note = null;
-                note = new MidiNote(message.Data1);
+                MidiNote note = new MidiNote(message.Data1);
                 // If this note is already playing stop it.
                 if (m_playingSamples[message.MidiChannel, message.Data1] != null)
                 {

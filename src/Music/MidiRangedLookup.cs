@@ -57,11 +57,8 @@ public class MidiRange
     #region ToString
     public override string ToString()
     {
-        string result;
-        int v = Low;
-        result = v.ToString() +
+        return Low.ToString() +
             ":" + High.ToString();
-        return result;
     }
     #endregion ToString
 }
