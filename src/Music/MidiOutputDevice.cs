@@ -67,7 +67,7 @@ internal abstract class MidiOutputDevice
     /// <param name="message"></param>
     public void Send(ChannelMessage message)
     {
-        int k;
+        int velocity;
         switch (message.Command)
         {
             case ChannelCommand.NoteOn:
@@ -78,12 +78,12 @@ internal abstract class MidiOutputDevice
                     OnStopNote(m_playingSamples[message.MidiChannel, message.Data1]);
                     m_playingSamples[message.MidiChannel, message.Data1] = null;
                 }
-                k = message.Data2;
+                velocity = message.Data2;
                 // NoteOn with velocity 0 works as NoteOff: the earlier sound is stopped and
                 // nothing new starts.
-                if (k > 0)
+                if (velocity > 0)
                 {
-                    object snd = OnPlayNote(m_currentPatches[message.MidiChannel], note, k,
+                    object snd = OnPlayNote(m_currentPatches[message.MidiChannel], note, velocity,
                                             m_currentVolumes[message.MidiChannel],
                                             m_currentPan[message.MidiChannel],
                         (message.MidiChannel == MidiNote.PERCUSSION_CHANNEL));
