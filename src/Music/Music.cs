@@ -295,17 +295,17 @@ public class Music
         } 
         
         UnityShim.Debug.Log("Setting background");
-        for (int track_1 = 0; track_1 < m_backgroundParts.Length; track_1++)
+        for (int partNo = 0; partNo < m_backgroundParts.Length; partNo++)
         {
-            int track1 = composition.AddTrack(false);
-            composition.SetTrackPatch(track1, m_backgroundParts[track_1].Patch);
-            composition.SetTrackVolume(track1, m_backgroundParts[track_1].MidiVolume);
-            composition.SetTrackPan(track1, m_backgroundParts[track_1].MidiPan);
+            int backgroundTrack = composition.AddTrack(false);
+            composition.SetTrackPatch(backgroundTrack, m_backgroundParts[partNo].Patch);
+            composition.SetTrackVolume(backgroundTrack, m_backgroundParts[partNo].MidiVolume);
+            composition.SetTrackPan(backgroundTrack, m_backgroundParts[partNo].MidiPan);
             for (int i = 0; i < m_backgroundBarCount; i++)
             {
                 // Background bars are added from index 0, which is the source bar at the start
                 // offset.
-                composition.AddBar(i, track1, m_backgroundBars[i, track_1]);
+                composition.AddBar(i, backgroundTrack, m_backgroundBars[i, partNo]);
             }
         }
         UnityShim.Debug.Log("Assigning to current");
