@@ -66,7 +66,6 @@ public class PerformanceExperiment
 		{
 			if (m_state != value)
 			{
-				State old = m_state;
 				m_state = value;
 
 				switch(m_state)
