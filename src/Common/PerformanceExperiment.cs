@@ -166,10 +166,10 @@ public class PerformanceExperiment
 			Debug.Log("PERFORMANCE EXPERIMENT CONCLUDED.  Too few trials above 17ms to fit a line.");
 			return;
 		}
-		float slope = (sig1 * sig2 - (sig3 * sig4)) / (m_results.Count * sig2 - sig3 * sig3);
+		float intercept = (sig1 * sig2 - (sig3 * sig4)) / (m_results.Count * sig2 - sig3 * sig3);
 		float gradient = (m_results.Count * sig4 - sig3 * sig1) / (m_results.Count * sig2 - sig3 * sig3);
 		
-		Debug.Log("PERFORMANCE EXPERIMENT CONCLUDED.  Y INTERCEPT = " + slope + "ms.  Gradient = " + gradient + "ms.");
+		Debug.Log("PERFORMANCE EXPERIMENT CONCLUDED.  Y INTERCEPT = " + intercept + "ms.  Gradient = " + gradient + "ms.");
 	}
 	
 	//-------------------------------------------------------
