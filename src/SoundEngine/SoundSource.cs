@@ -54,9 +54,7 @@ namespace SoundEngine
 				{
 					if(this.is_valid())
 					{
-						var pitch = m_player.PlaybackRate;
-
-						return pitch;
+						return m_player.PlaybackRate;
 					}
 					// With no player the stored value is reported; the next Play applies it.
 					return m_pitch;
@@ -120,9 +118,7 @@ namespace SoundEngine
 				{
 					if(this.is_valid())
 					{
-						var pan = m_player.Pan;
-
-						return pan;
+						return m_player.Pan;
 					}
 					// With no player the stored pan is returned; it defaults to 0, the centre.
 					return m_pan;
