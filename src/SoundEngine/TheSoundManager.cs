@@ -140,9 +140,7 @@ namespace SoundEngine
 
 		private string pick_device()
 		{
-			string deviceName = null;
-
-			return deviceName;
+			return null;
 		}
 
 		private void setup_listener()
@@ -152,9 +150,7 @@ namespace SoundEngine
 
 		private bool handle_error(string errString)
 		{
-			bool retVal = false;
-
-			return retVal;
+			return false;
 		}
 
 	}
