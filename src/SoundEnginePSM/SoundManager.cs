@@ -837,11 +837,11 @@ namespace SoundEnginePSM
 			m_averageBytesPerSecond = BitConverter.ToUInt32(data, 8);
 
 			// Final important field of the chunk is the bits/sample
-			ushort temp = BitConverter.ToUInt16(data, 14);
+			ushort bitsPerSample = BitConverter.ToUInt16(data, 14);
 			// Bits per sample are rounded up to whole bytes, then scaled by channel count, so this
 			// is the size of one frame across all channels, e.g. 16-bit stereo gives ((16+7)/8)*2
 			// = 4 and 12-bit mono gives 2.
-			m_bytesPerSample = ((temp + 7) / 8) * m_numChannels;
+			m_bytesPerSample = ((bitsPerSample + 7) / 8) * m_numChannels;
 		}
 
 		private void read_sample_chunk(byte[] data)
