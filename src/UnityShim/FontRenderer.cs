@@ -27,11 +27,11 @@ namespace UnityShim
             m_defaultMaterial.colourMask = ColourMask.RGBA;
             // One material per batch per frame, so each draw within a frame can keep its own
             // texture, colour and scissor.
-            for (int i = 0; i < 20; i++)
+            for (int i = 0; i < MAX_BATCHES_PER_FRAME; i++)
                 m_instanceMaterials[i] = new Material(m_defaultMaterial);
             
-			m_positions = new float[ 10000 * VERTS_PER_GLYPH * DIMENSIONS ];
-			m_textureCoordinates = new float[ 10000 * VERTS_PER_GLYPH * TEXTURE_DIMENSIONS ];
+			m_positions = new float[ MAX_CHARACTERS_PER_FRAME * VERTS_PER_GLYPH * DIMENSIONS ];
+			m_textureCoordinates = new float[ MAX_CHARACTERS_PER_FRAME * VERTS_PER_GLYPH * TEXTURE_DIMENSIONS ];
             
 			m_vBuffer = new VertexBuffer( 60000, VertexFormat.Float2, VertexFormat.Float2 );
 
@@ -60,8 +60,8 @@ namespace UnityShim
 			// Everything is local/temp
 			TextDimensions r;
 			// Sized for the whole buffer, so unused trailing glyph slots are uploaded as zeros.
-			float[] vertices = new float[maxGlyphs * 6 * 2];
-			float[] textureCoordinates = new float[maxGlyphs * 6 * 2];
+			float[] vertices = new float[maxGlyphs * VERTS_PER_GLYPH * DIMENSIONS];
+			float[] textureCoordinates = new float[maxGlyphs * VERTS_PER_GLYPH * TEXTURE_DIMENSIONS];
 			float maxAscender = 0.0f;
 			float maxDescender = 0.0f;
 
@@ -519,7 +519,7 @@ namespace UnityShim
 
         private Font m_currentFont;
         private Material m_defaultMaterial;
-		private Material[] m_instanceMaterials = new Material[20];
+		private Material[] m_instanceMaterials = new Material[MAX_BATCHES_PER_FRAME];
         private VertexBuffer m_vBuffer;
         
         float[] m_positions;
