@@ -149,7 +149,7 @@ namespace UnityShim
 			RenderRequest.Render(DrawMode.Triangles,
 				m_vertexBuffer,
 				0,
-				m_text.Length*6,
+				m_text.Length*FontRenderer.VERTS_PER_GLYPH,
 				zValue,
 				m_fontMaterial,
 				ref m_transformMatrix);
@@ -163,7 +163,7 @@ namespace UnityShim
 				m_vertexBuffer = null;
 			}
 			// Six vertices per character, two triangles, each vertex with a 2D position and 2D UV.
-			m_vertexBuffer = new VertexBuffer(charCount*6, VertexFormat.Float2, VertexFormat.Float2);
+			m_vertexBuffer = new VertexBuffer(charCount*FontRenderer.VERTS_PER_GLYPH, VertexFormat.Float2, VertexFormat.Float2);
 			m_characterCount = charCount;
 		}
 		
