@@ -212,7 +212,7 @@ namespace UnityShim
     public class Font : UnityEngine.Object, IDisposable
     {
 		private const int DEFAULT_SPACE_WIDTH = 10;
-        int m_spaceWidth = 10;
+        int m_spaceWidth = DEFAULT_SPACE_WIDTH;
 
         /// <summary>
         /// The Font constructor.
