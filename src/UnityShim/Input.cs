@@ -28,8 +28,8 @@ namespace UnityShim
         private static bool m_bTouchUp = false;
 
         private static KeyCode ms_buttons       = KeyCode.NOT_ACTIVE;
-        private static KeyCode ms_buttonsUp     = (KeyCode)0;
-        private static KeyCode ms_buttonsDown   = (KeyCode)0;
+        private static KeyCode ms_buttonsUp     = KeyCode.None;
+        private static KeyCode ms_buttonsDown   = KeyCode.None;
 
         public static KeyCode allKeysDown { get { return ms_buttonsDown; } }
         public static KeyCode allKeysUp { get { return ms_buttonsUp; } }
@@ -62,8 +62,8 @@ namespace UnityShim
         // For the user code an update function
         public static void Debounce()
         {
-            ms_buttonsDown = (KeyCode)0;
-            ms_buttonsUp = (KeyCode)0;
+            ms_buttonsDown = KeyCode.None;
+            ms_buttonsUp = KeyCode.None;
         }
 
         private static void HandleTouch()
@@ -119,7 +119,7 @@ namespace UnityShim
 
         private static KeyCode buttons_to_keycode(GamePadButtons buttons)
         {
-            var flags = (KeyCode)0;
+            var flags = KeyCode.None;
             var values = Enum.GetValues(typeof(GamePadButtons));
 
 			foreach( GamePadButtons value in values )
