@@ -87,7 +87,7 @@ public static class Application
         m_platform = platform;
         // Writes the "platform" key that the platform getter reads, so the choice is seen through
         // Config rather than m_platform.
-        Config.instance.SetValue("platform", (Enum)m_platform);
+        Config.instance.SetValue("platform", m_platform);
     }
     #endregion
 }

@@ -56,7 +56,7 @@ namespace UnityShim
 			{
 				// Parsed with the current culture, the same culture ToString uses when the default
 				// is stored.
-				return (float)Convert.ToSingle(m_lookup[key]);
+				return Convert.ToSingle(m_lookup[key]);
 			}
 			else
 			{

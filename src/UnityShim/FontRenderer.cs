@@ -300,7 +300,7 @@ namespace UnityShim
 		{
 			get
 			{
-				return (bool)((m_defaultMaterial.colourMask & ColourMask.ALPHA) == ColourMask.ALPHA);
+				return (m_defaultMaterial.colourMask & ColourMask.ALPHA) == ColourMask.ALPHA;
 			}
 			set
 			{

@@ -11,7 +11,7 @@ public static class Mathf
     /// <summary>
     /// Pie is commong and useful
     /// </summary>
-    public const float PI = (float)3.1415927f;
+    public const float PI = 3.1415927f;
     /// <summary>
     /// Absolute tolerance, not relative: 1000.0005 and 1000.0 count as equal.
     /// </summary>
@@ -52,7 +52,7 @@ public static class Mathf
 	public static float Pow(float number, float power)
 	{
 		// Computed in double and narrowed, so large results can become infinity.
-		float val = (float)Math.Pow((double)number, power);
+		float val = (float)Math.Pow(number, power);
 		return val;
 	}
 
@@ -104,7 +104,7 @@ public static class Mathf
     /// <returns>absolute value</returns>
     public static float Abs(float val)
     {
-        return (float)Math.Abs(val);
+        return Math.Abs(val);
     }
     
     /// <summary>

@@ -83,10 +83,10 @@ namespace UnityShim
         /// </summary>
         public static Rect Combine(Rect a, Rect b)
         {
-            float xMin = (float)Math.Min(a.left, b.left);
-            float xMax = (float)Math.Max(a.right, b.right);
-            float yMin = (float)Math.Min(a.top, b.top);
-            float yMax = (float)Math.Max(a.bottom, b.bottom);
+            float xMin = Math.Min(a.left, b.left);
+            float xMax = Math.Max(a.right, b.right);
+            float yMin = Math.Min(a.top, b.top);
+            float yMax = Math.Max(a.bottom, b.bottom);
 
             Rect combined = new Rect(xMin, yMin, xMax - xMin, yMax - yMin);
             return combined;

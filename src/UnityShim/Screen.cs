@@ -60,7 +60,7 @@ public static class Screen
 			clampHeight = (int)(realWidth / (16.0f / 9.0f)); // this is the height we should be
 			
 			// the y offset is the difference in height / 2
-			int offset = (int)(realHeight - clampHeight );
+			int offset = realHeight - clampHeight;
 			
 			// Offset is in terms of physical width
 			ms_screenOffset.Y = (offset * 1280.0f) / (2.0f * realWidth);
@@ -76,7 +76,7 @@ public static class Screen
 			clampWidth = (int)(( realHeight ) * ( 16.0f / 9.0f ));
 			
 			// the x offset is the difference in width / 2
-			int offset = (int)(realWidth - clampWidth );
+			int offset = realWidth - clampWidth;
 			
 			// Offset is in terms of physical height
 			ms_screenOffset.X = (offset * 720.0f) / (2.0f * realHeight);
