@@ -184,10 +184,9 @@ public class Color : IGameXml
 	/// </returns>
 	public override int GetHashCode ()
 	{
-        float c = this.red;
 		// XOR of channel hashes, so swapping two channel values, e.g. red 1 green 0 against red 0
 		// green 1, gives the same hash.
-		return c.GetHashCode() ^ this.green.GetHashCode() ^ this.blue.GetHashCode() ^ this.alpha.GetHashCode();
+		return this.red.GetHashCode() ^ this.green.GetHashCode() ^ this.blue.GetHashCode() ^ this.alpha.GetHashCode();
 	}
 
 	#endregion

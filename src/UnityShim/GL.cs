@@ -96,12 +96,10 @@ namespace UnityShim
             float zn = MIN_Z;
             float zf = MAX_Z;
 
-            var m0 = new Matrix4(2.0f / (right - left), 0.0f, 0.0f, 0.0f,
-                                 0.0f, 2.0f / (top - bottom), 0.0f, 0.0f,
-                                 0.0f, 0.0f, 1.0f / (zf - zn), 0.0f,
-                                 -(right + left) / (right - left), -(top + bottom) / (top - bottom), -zn / (zf - zn), 1.0f);
-
-            return m0;
+            return new Matrix4(2.0f / (right - left), 0.0f, 0.0f, 0.0f,
+                               0.0f, 2.0f / (top - bottom), 0.0f, 0.0f,
+                               0.0f, 0.0f, 1.0f / (zf - zn), 0.0f,
+                               -(right + left) / (right - left), -(top + bottom) / (top - bottom), -zn / (zf - zn), 1.0f);
         }
 
 

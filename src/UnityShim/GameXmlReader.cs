@@ -107,8 +107,7 @@ public class GameXmlReader : IDisposable
 		{
 			// The root element name is the type name after aliasing, for example a class Settings
 			// registered with alias "Config" is read from a <Config> root.
-			T obj = reader.ParseIGameXml< T >( typeof( T ).Name );
-			return obj;
+			return reader.ParseIGameXml< T >( typeof( T ).Name );
 		}
 	}
 
@@ -120,8 +119,7 @@ public class GameXmlReader : IDisposable
 	public static T DeSerialize< T >( XmlReader reader ) where T : IGameXml
 	{
 		GameXmlReader xmlReader = new GameXmlReader( reader );
-		T obj = xmlReader.ParseIGameXml< T >( typeof( T ).Name );
-		return obj;
+		return xmlReader.ParseIGameXml< T >( typeof( T ).Name );
 	}
 	
 	/// <summary>
@@ -763,7 +761,6 @@ public class GameXmlReader : IDisposable
 			while( null != baseType.BaseType.GetProperty( pInfo.Name ) )
 			{
 				baseType = baseType.BaseType;
-				var aa = baseType.GetProperty( pInfo.Name );
 				if( MethodAttributes.NewSlot == ( pInfo.GetGetMethod().Attributes & MethodAttributes.NewSlot ) )
 				{
 					break;
@@ -908,8 +905,7 @@ public class GameXmlReader : IDisposable
 		string baseType = tp.BaseType != null && tp.BaseType != tp && allTypes.ContainsKey( tp.BaseType ) ? tp.BaseType.Name + "," : "";
 		const string fmt = "public partial {0} {1} : {2} IGameXml {3} {4} {5}";
 		// Constraints are always emitted against T1 only, for example "where T1 : new() class".
-		var result = string.Format( fmt, tp.IsValueType? "struct" : "class", typeName, baseType, typeNames, (constraint.Length > 0? "where T1 :" : ""), constraint );
-		return result;
+		return string.Format( fmt, tp.IsValueType? "struct" : "class", typeName, baseType, typeNames, (constraint.Length > 0? "where T1 :" : ""), constraint );
 	}
 
 	#region IComparer<PropertyInfo>

@@ -90,8 +90,7 @@ public class Material : UnityEngine.Object
                     float[]     floatArray = m_floatArrayValues[ m_shader.alphaThreshold ]; 
                     if ( floatArray.Length == 1) {
                         // Rounds to the nearest byte, for example 0.5 * 255 + 0.5 = 128.
-                        byte bout = (byte)( floatArray[0] * 255 + 0.5f );
-                        return bout;
+                        return (byte)( floatArray[0] * 255 + 0.5f );
                     } else {
                         throw new InvalidOperationException("Incorrect number of alpha threshold values in material");
                     }

@@ -26,8 +26,7 @@ public static class Mathf
 	public static float Clamp01(float input)
 	{
 		// A NaN input comes back as NaN, not 0 or 1.
-		float val = Mathf.Min(1.0f,Mathf.Max(0.0f, input));
-		return val;
+		return Mathf.Min(1.0f,Mathf.Max(0.0f, input));
 	}
 	
 	/// <summary>
@@ -45,15 +44,13 @@ public static class Mathf
 	public static float Clamp(float input, float minVal, float maxVal)
 	{
 		// When minVal exceeds maxVal the result is always maxVal.
-		float val = Mathf.Min(maxVal, Mathf.Max(minVal, input));
-		return val;
+		return Mathf.Min(maxVal, Mathf.Max(minVal, input));
 	}
 	
 	public static float Pow(float number, float power)
 	{
 		// Computed in double and narrowed, so large results can become infinity.
-		float val = (float)Math.Pow(number, power);
-		return val;
+		return (float)Math.Pow(number, power);
 	}
 
 	public static float sqrt(float number)

@@ -181,8 +181,7 @@ namespace UnityShim
 			}
 			// Ticks to milliseconds: with 10,000,000 ticks/s, a sum of 500,000 over 3 frames is
 			// 1000*500000/(10000000*3) = 16.67ms.
-			float result = (1000f*sum)/(Stopwatch.Frequency*m_curIndex);
-			return result;
+			return (1000f*sum)/(Stopwatch.Frequency*m_curIndex);
 		}
 	}
 }

@@ -88,8 +88,7 @@ namespace UnityShim
             float yMin = Math.Min(a.top, b.top);
             float yMax = Math.Max(a.bottom, b.bottom);
 
-            Rect combined = new Rect(xMin, yMin, xMax - xMin, yMax - yMin);
-            return combined;
+            return new Rect(xMin, yMin, xMax - xMin, yMax - yMin);
         }
     }
 }
