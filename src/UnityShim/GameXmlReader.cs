@@ -551,12 +551,12 @@ public class GameXmlReader : IDisposable
 		// collections, so no reader is generated for them and generate_class treats them as
 		// outside types when deciding override versus virtual.
 		strip_non_beatslider_types( sortedTypes, requiredTypes );
-		foreach( var xxx in sortedTypes.Keys )
+		foreach( var assembly in sortedTypes.Keys )
 		{
-			var types = sortedTypes[ xxx ];
+			var types = sortedTypes[ assembly ];
 			// One file per assembly, named from the assembly and the first root type, for example
 			// Game.SaveData.reader.cs; rootTypes must hold at least one element.
-			using( TextWriter writer = new StreamWriter( Path.Combine( outputFolder, xxx.GetName().Name + "." + rootTypes[0].Name + ".reader.cs" ) ) )
+			using( TextWriter writer = new StreamWriter( Path.Combine( outputFolder, assembly.GetName().Name + "." + rootTypes[0].Name + ".reader.cs" ) ) )
 			{
 				writer.WriteLine( "using System;\r\n" );
 				foreach( var p in types )
