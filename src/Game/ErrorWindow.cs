@@ -38,7 +38,7 @@ public class ErrorWindow
 
 	public ErrorWindow(ErrorWindow.Message message)
 	{
-		this.m_screen = GUIManager.instance["Error"];
+		this.m_screen = GUIManager.instance[ErrorWindow.SCREEN_ERROR];
 		this.m_message = message;
 		this.m_oldHandler = GUIButton.GetHandler(GUIButtonLogic.MenuDismiss);
 		if (this.m_oldHandler != null)
