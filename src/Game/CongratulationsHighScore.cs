@@ -122,9 +122,9 @@ public class CongratulationsHighScore
 	{
 		// The screen is pushed and kept now, for a dismiss before the first Update; m_keyboard is
 		// only looked up on the first Update.
-		GUIManager.instance.PushScreen("CongratulationsHighScore");
+		GUIManager.instance.PushScreen(CongratulationsHighScore.SCREEN_CONGRATULATIONS);
 		GUIButton.RegisterHandler(GUIButtonLogic.MenuDismiss, new GUIButton.ButtonHandler(this.handle_dismiss));
-		GUIScreen gUIScreen = GUIManager.instance["CongratulationsHighScore"];
+		GUIScreen gUIScreen = GUIManager.instance[CongratulationsHighScore.SCREEN_CONGRATULATIONS];
 		this.m_screen = gUIScreen;
 		GUILabel gUILabel = gUIScreen.FindComponent<GUILabel>("tooShort");
 		GUILabel gUILabel2 = gUIScreen.FindComponent<GUILabel>("tooLong");
@@ -209,7 +209,7 @@ public class CongratulationsHighScore
 		switch (this.state)
 		{
 			case CongratulationsHighScore.State.INITIALISED:
-				this.m_screen = GUIManager.instance["CongratulationsHighScore"];
+				this.m_screen = GUIManager.instance[CongratulationsHighScore.SCREEN_CONGRATULATIONS];
 				// If the screen is not available yet, stays INITIALISED and retries on the next
 				// Update.
 				if (this.m_screen != null)
