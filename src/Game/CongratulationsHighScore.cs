@@ -228,11 +228,11 @@ public class CongratulationsHighScore
 					{
 						this.state = CongratulationsHighScore.State.FINISHED;
 					}
-					else if (string.IsNullOrEmpty(this.m_result) || this.m_result.Length < 3)
+					else if (string.IsNullOrEmpty(this.m_result) || this.m_result.Length < CongratulationsHighScore.MIN_NAME_LENGTH)
 					{
 						this.state = CongratulationsHighScore.State.TOO_SHORT;
 					}
-					else if (this.m_result.Length > 30)
+					else if (this.m_result.Length > CongratulationsHighScore.MAX_NAME_LENGTH)
 					{
 						this.state = CongratulationsHighScore.State.TOO_LONG;
 					}
@@ -244,7 +244,7 @@ public class CongratulationsHighScore
 				break;
 			case CongratulationsHighScore.State.SHOW_USER:
 				// After 5 seconds showing a warning, the keyboard is shown again.
-				if (this.timeInState > 5f)
+				if (this.timeInState > CongratulationsHighScore.SHOW_TIME)
 				{
 					this.state = CongratulationsHighScore.State.GET_NAME;
 				}
