@@ -126,15 +126,15 @@ public class CongratulationsHighScore
 		GUIButton.RegisterHandler(GUIButtonLogic.MenuDismiss, new GUIButton.ButtonHandler(this.handle_dismiss));
 		GUIScreen gUIScreen = GUIManager.instance[CongratulationsHighScore.SCREEN_CONGRATULATIONS];
 		this.m_screen = gUIScreen;
-		GUILabel gUILabel = gUIScreen.FindComponent<GUILabel>("tooShort");
-		GUILabel gUILabel2 = gUIScreen.FindComponent<GUILabel>("tooLong");
-		if (gUILabel != null)
+		GUILabel tooShortLabel = gUIScreen.FindComponent<GUILabel>("tooShort");
+		GUILabel tooLongLabel = gUIScreen.FindComponent<GUILabel>("tooLong");
+		if (tooShortLabel != null)
 		{
-			gUILabel.enabled = false;
+			tooShortLabel.enabled = false;
 		}
-		if (gUILabel2 != null)
+		if (tooLongLabel != null)
 		{
-			gUILabel2.enabled = false;
+			tooLongLabel.enabled = false;
 		}
 	}
 
@@ -166,16 +166,16 @@ public class CongratulationsHighScore
 
 	private void decide_visible(GUIScreen screen, CongratulationsHighScore.State state)
 	{
-		GUILabel gUILabel = screen.FindComponent<GUILabel>("tooShort");
-		GUILabel gUILabel2 = screen.FindComponent<GUILabel>("tooLong");
+		GUILabel tooShortLabel = screen.FindComponent<GUILabel>("tooShort");
+		GUILabel tooLongLabel = screen.FindComponent<GUILabel>("tooLong");
 		GUITextBox gUITextBox = screen.FindComponent<GUITextBox>("box");
-		if (gUILabel != null)
+		if (tooShortLabel != null)
 		{
-			gUILabel.enabled = false;
+			tooShortLabel.enabled = false;
 		}
-		if (gUILabel2 != null)
+		if (tooLongLabel != null)
 		{
-			gUILabel2.enabled = false;
+			tooLongLabel.enabled = false;
 		}
 		switch (state)
 		{
@@ -184,13 +184,13 @@ public class CongratulationsHighScore
 				{
 					// Copies the label's localised text into the box; the label itself stays
 					// disabled.
-					gUITextBox.displayText = gUILabel.labelText.localised;
+					gUITextBox.displayText = tooShortLabel.labelText.localised;
 				}
 				break;
 			case CongratulationsHighScore.State.TOO_LONG:
 				if (gUITextBox != null)
 				{
-					gUITextBox.displayText = gUILabel2.labelText.localised;
+					gUITextBox.displayText = tooLongLabel.labelText.localised;
 				}
 				break;
 			case CongratulationsHighScore.State.SHOW_USER:
