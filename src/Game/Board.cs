@@ -459,7 +459,7 @@ public abstract class Board
 		}
 		else
 		{
-			m_holeHome = new CellReference(-1, -1);
+			m_holeHome = CellReference.INVALID;
 		}
 
 		// These Piece settings are static and shared by every board, so building a board changes
@@ -1561,7 +1561,7 @@ public abstract class Board
 		}
 		else
 		{
-			returnValue = new CellReference(-1, -1);
+			returnValue = CellReference.INVALID;
 		}
 
 		return returnValue;
