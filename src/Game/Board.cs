@@ -973,8 +973,7 @@ public abstract class Board
 		boardPos.x = Mathf.Clamp(boardPos.x, 0, ((float)(m_numCellsX - 1)) / m_numCellsX);
 		boardPos.y = Mathf.Clamp(boardPos.y, 0, ((float)(m_numCellsY - 1)) / m_numCellsY);
 
-		Vector2 returnValue = Vector2.Scale(boardPos, m_gridSize);
-		return returnValue;
+		return Vector2.Scale(boardPos, m_gridSize);
 	}
 
 	protected Vector2 BoardToCell(Vector2 boardPos)
@@ -1241,8 +1240,7 @@ public abstract class Board
 		public Vector2 GetRealVelocity(Vector3 fingerVelocity)
 		{
 			Vector2 fingerVelocity2 = new Vector2(fingerVelocity.x, fingerVelocity.y);
-			Vector2 returnMe = Vector2.Scale(fingerVelocity2, m_movementAxis);
-			return returnMe;
+			return Vector2.Scale(fingerVelocity2, m_movementAxis);
 		}
 
 		public bool WillCrossThreshold(Vector2 realVelocity, float threshold)
