@@ -7,7 +7,7 @@ public class GameplayBoard : LevelBoard
     // Global
     private static HintSorter ms_hintSorter = new HintSorter();
     private const float SELECT_FLASH_FREQUENCY = 12.0f; // flashes per sec
-    private static int ms_globalHitCount = 0;
+    private static int ms_globalHintCount = 0;
     private static System.Random ms_random = new System.Random();
 
     // Instance
@@ -241,7 +241,7 @@ public class GameplayBoard : LevelBoard
     private void do_hint(CellReference cellToSolve)
     {
         // The running counter is static, so it numbers hints across every board instance.
-        Debug.Log(string.Format("Hint: Trying to hint ({2}) with board '{0}' piece {1}", layout, cellToSolve, (++ms_globalHitCount)));
+        Debug.Log(string.Format("Hint: Trying to hint ({2}) with board '{0}' piece {1}", layout, cellToSolve, (++ms_globalHintCount)));
 
         // Row-major index of the home cell. A piece's id matches its home index, so this tells
         // whether the home belongs to the hole or to a piece.
