@@ -1213,15 +1213,15 @@ public class GUIHighScores : GUIComponent, IGameXml
     {
         // Grab the high scores
         ClearEntries();
-        HighScoreTable entry = TheGame.instance.GetHighScores(levelNo);
-        if (entry != null)
+        HighScoreTable table = TheGame.instance.GetHighScores(levelNo);
+        if (table != null)
         {
             // Local tables are cut to the ring size. Their ranks are numbered from 1 in table
             // order.
-            int count = Math.Min(m_entries.Length, entry.count);
+            int count = Math.Min(m_entries.Length, table.count);
             for (int i=0; i < count; ++i)
             {
-                HighScoreEntry scoreEntry = entry[i];
+                HighScoreEntry scoreEntry = table[i];
                 AddEntry(i+1,scoreEntry.playerName,scoreEntry.time, scoreEntry.isPlayers);
             }
         }
