@@ -94,7 +94,7 @@ public class GUIHighScores : GUIComponent, IGameXml
         m_numLines = (int)((float)(size.y) / (float)font.resource.font.lineHeight);
         // Ring size is numLines times NUM_PAGES with a floor of 20. For example, numLines 7 gives
         // 28 slots, and numLines 3 gives 20.
-        int maxEntries = Math.Max(m_numLines*NUM_PAGES, 20); // Make sure there's at least 20 to load a full board
+        int maxEntries = Math.Max(m_numLines*NUM_PAGES, HighScoreTable.MAX_ENTRIES); // Make sure there's at least 20 to load a full board
         // A scroll starts a speculative fetch while fewer than this many loaded rows lie beyond
         // the visible block. For example, numLines 7 gives 4, using integer division.
         m_targetCache = m_numLines * 2 / 3;
