@@ -519,8 +519,7 @@ public class GameplayLevel : Level
     private void have_internet_response(object obj, EventArgs args)
     {
         // The state is changed from the completion callback of the posted score.
-        var transaction = (Online.PostHighScore) obj;
-        m_postHighScore = transaction;
+        m_postHighScore = (Online.PostHighScore) obj;
         state = State.INTERNET_RESULT;
     }
 }
