@@ -122,19 +122,19 @@ public class CongratulationsHighScore
 	{
 		// The screen is pushed and kept now, for a dismiss before the first Update; m_keyboard is
 		// only looked up on the first Update.
-		GUIManager.instance.PushScreen("CongratulationsHighScore");
+		GUIManager.instance.PushScreen(CongratulationsHighScore.SCREEN_CONGRATULATIONS);
 		GUIButton.RegisterHandler(GUIButtonLogic.MenuDismiss, new GUIButton.ButtonHandler(this.handle_dismiss));
-		GUIScreen gUIScreen = GUIManager.instance["CongratulationsHighScore"];
+		GUIScreen gUIScreen = GUIManager.instance[CongratulationsHighScore.SCREEN_CONGRATULATIONS];
 		this.m_screen = gUIScreen;
-		GUILabel gUILabel = gUIScreen.FindComponent<GUILabel>("tooShort");
-		GUILabel gUILabel2 = gUIScreen.FindComponent<GUILabel>("tooLong");
-		if (gUILabel != null)
+		GUILabel tooShortLabel = gUIScreen.FindComponent<GUILabel>("tooShort");
+		GUILabel tooLongLabel = gUIScreen.FindComponent<GUILabel>("tooLong");
+		if (tooShortLabel != null)
 		{
-			gUILabel.enabled = false;
+			tooShortLabel.enabled = false;
 		}
-		if (gUILabel2 != null)
+		if (tooLongLabel != null)
 		{
-			gUILabel2.enabled = false;
+			tooLongLabel.enabled = false;
 		}
 	}
 
@@ -166,16 +166,16 @@ public class CongratulationsHighScore
 
 	private void decide_visible(GUIScreen screen, CongratulationsHighScore.State state)
 	{
-		GUILabel gUILabel = screen.FindComponent<GUILabel>("tooShort");
-		GUILabel gUILabel2 = screen.FindComponent<GUILabel>("tooLong");
+		GUILabel tooShortLabel = screen.FindComponent<GUILabel>("tooShort");
+		GUILabel tooLongLabel = screen.FindComponent<GUILabel>("tooLong");
 		GUITextBox gUITextBox = screen.FindComponent<GUITextBox>("box");
-		if (gUILabel != null)
+		if (tooShortLabel != null)
 		{
-			gUILabel.enabled = false;
+			tooShortLabel.enabled = false;
 		}
-		if (gUILabel2 != null)
+		if (tooLongLabel != null)
 		{
-			gUILabel2.enabled = false;
+			tooLongLabel.enabled = false;
 		}
 		switch (state)
 		{
@@ -184,13 +184,13 @@ public class CongratulationsHighScore
 				{
 					// Copies the label's localised text into the box; the label itself stays
 					// disabled.
-					gUITextBox.displayText = gUILabel.labelText.localised;
+					gUITextBox.displayText = tooShortLabel.labelText.localised;
 				}
 				break;
 			case CongratulationsHighScore.State.TOO_LONG:
 				if (gUITextBox != null)
 				{
-					gUITextBox.displayText = gUILabel2.labelText.localised;
+					gUITextBox.displayText = tooLongLabel.labelText.localised;
 				}
 				break;
 			case CongratulationsHighScore.State.SHOW_USER:
@@ -209,7 +209,7 @@ public class CongratulationsHighScore
 		switch (this.state)
 		{
 			case CongratulationsHighScore.State.INITIALISED:
-				this.m_screen = GUIManager.instance["CongratulationsHighScore"];
+				this.m_screen = GUIManager.instance[CongratulationsHighScore.SCREEN_CONGRATULATIONS];
 				// If the screen is not available yet, stays INITIALISED and retries on the next
 				// Update.
 				if (this.m_screen != null)
@@ -228,11 +228,11 @@ public class CongratulationsHighScore
 					{
 						this.state = CongratulationsHighScore.State.FINISHED;
 					}
-					else if (string.IsNullOrEmpty(this.m_result) || this.m_result.Length < 3)
+					else if (string.IsNullOrEmpty(this.m_result) || this.m_result.Length < CongratulationsHighScore.MIN_NAME_LENGTH)
 					{
 						this.state = CongratulationsHighScore.State.TOO_SHORT;
 					}
-					else if (this.m_result.Length > 30)
+					else if (this.m_result.Length > CongratulationsHighScore.MAX_NAME_LENGTH)
 					{
 						this.state = CongratulationsHighScore.State.TOO_LONG;
 					}
@@ -244,7 +244,7 @@ public class CongratulationsHighScore
 				break;
 			case CongratulationsHighScore.State.SHOW_USER:
 				// After 5 seconds showing a warning, the keyboard is shown again.
-				if (this.timeInState > 5f)
+				if (this.timeInState > CongratulationsHighScore.SHOW_TIME)
 				{
 					this.state = CongratulationsHighScore.State.GET_NAME;
 				}

@@ -94,7 +94,7 @@ public class GUIHighScores : GUIComponent, IGameXml
         m_numLines = (int)((float)(size.y) / (float)font.resource.font.lineHeight);
         // Ring size is numLines times NUM_PAGES with a floor of 20. For example, numLines 7 gives
         // 28 slots, and numLines 3 gives 20.
-        int maxEntries = Math.Max(m_numLines*NUM_PAGES, 20); // Make sure there's at least 20 to load a full board
+        int maxEntries = Math.Max(m_numLines*NUM_PAGES, HighScoreTable.MAX_ENTRIES); // Make sure there's at least 20 to load a full board
         // A scroll starts a speculative fetch while fewer than this many loaded rows lie beyond
         // the visible block. For example, numLines 7 gives 4, using integer division.
         m_targetCache = m_numLines * 2 / 3;
@@ -1213,15 +1213,15 @@ public class GUIHighScores : GUIComponent, IGameXml
     {
         // Grab the high scores
         ClearEntries();
-        HighScoreTable entry = TheGame.instance.GetHighScores(levelNo);
-        if (entry != null)
+        HighScoreTable table = TheGame.instance.GetHighScores(levelNo);
+        if (table != null)
         {
             // Local tables are cut to the ring size. Their ranks are numbered from 1 in table
             // order.
-            int count = Math.Min(m_entries.Length, entry.count);
+            int count = Math.Min(m_entries.Length, table.count);
             for (int i=0; i < count; ++i)
             {
-                HighScoreEntry scoreEntry = entry[i];
+                HighScoreEntry scoreEntry = table[i];
                 AddEntry(i+1,scoreEntry.playerName,scoreEntry.time, scoreEntry.isPlayers);
             }
         }
