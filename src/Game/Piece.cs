@@ -323,11 +323,10 @@ public class Piece
 		Vector2 dampingForce = currentVelocity * -ms_dampingConstant;
 		Vector2 principleForce = springForce + dampingForce;
 		
-		// Despite its name this is the force magnitude; the force is scaled down so its length
-		// never exceeds springForce.
-		float maxForceSquared = (float)Math.Sqrt( principleForce.sqrMagnitude );
-		if ( maxForceSquared > ms_maximumForce )
-			principleForce *= ( ms_maximumForce / maxForceSquared );
+		// The force is scaled down so its length never exceeds springForce.
+		float forceMagnitude = (float)Math.Sqrt( principleForce.sqrMagnitude );
+		if ( forceMagnitude > ms_maximumForce )
+			principleForce *= ( ms_maximumForce / forceMagnitude );
 		
 		return principleForce * deltaTime;
 	}
