@@ -231,7 +231,7 @@ public abstract class MusicBoard : Board
                     composition.ResetTrack(y);
                     for (int x = 0; x < CountX; x++, index++)
                     {
-                        Piece piece = (Piece)GetPiece(x, y);
+                        Piece piece = GetPiece(x, y);
                         if (piece != null)
                         {
                             if (piece.IsSolved || !muteIncorrectTiles)
