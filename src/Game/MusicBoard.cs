@@ -195,8 +195,7 @@ public abstract class MusicBoard : Board
                 currentPosition = currentPosition % partLength;
             }
 
-            int partStartTime = partLength;
-            float partPos = (float)currentPosition / (float)partStartTime;
+            float partPos = (float)currentPosition / (float)partLength;
             x = (int)(partPos * m_gridSize.x);
         }
         else if(limitToGameplay)
