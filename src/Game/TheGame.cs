@@ -566,8 +566,7 @@ public class TheGame : Component
 
 	public HighScoreTable GetHighScores(string levelName)
 	{
-		HighScoreTable scores = m_gameDesc.highScoreTables.resourceList.Find(levelName) as HighScoreTable;
-		return scores;
+		return m_gameDesc.highScoreTables.resourceList.Find(levelName) as HighScoreTable;
 	}
 
 	public void RemoveHighScoreTable(string levelName)
