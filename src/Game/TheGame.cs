@@ -145,7 +145,7 @@ public class TheGame : Component
     int m_ticks;
 	LevelDescription2 m_currentLevelDescription2 = null;
 	private bool audioAlive = true;
-	System.Random ms_random = new System.Random();
+	System.Random m_random = new System.Random();
 	
 	/// <summary>
 	/// The resource loader must be assigned before the first access to instance. The constructor
@@ -616,7 +616,7 @@ public class TheGame : Component
 
 		while (true)
 		{
-			int target_level = ms_random.Next(m_gameDesc.levels.Count);
+			int target_level = m_random.Next(m_gameDesc.levels.Count);
 
 			DoLoadLevel(target_level);
 			if (m_level != null)
