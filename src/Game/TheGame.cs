@@ -648,7 +648,7 @@ public class TheGame : Component
 	/// </summary>
 	void hammer_time()
 	{
-		int ass = 0;
+		int pass = 0;
 		int test = 0;
 
 		while(true)
@@ -672,23 +672,23 @@ public class TheGame : Component
 					levelDesc.miniWins.resource.Restart();
 			}
 
-			Debug.Log(string.Format("About to ACTIVATE level ({2}) {0} - Memory {1}", test, GC.GetTotalMemory(false), ass));
+			Debug.Log(string.Format("About to ACTIVATE level ({2}) {0} - Memory {1}", test, GC.GetTotalMemory(false), pass));
 			levelDesc.Activate();
-			Debug.Log(string.Format("Finished ACTIVATE ({2}) {0} - Memory {1}", test, GC.GetTotalMemory(false), ass));
+			Debug.Log(string.Format("Finished ACTIVATE ({2}) {0} - Memory {1}", test, GC.GetTotalMemory(false), pass));
 
-			Debug.Log(string.Format("About to DEACTIVATE ({2}) {0} - Memory {1}", test, GC.GetTotalMemory(false), ass));
+			Debug.Log(string.Format("About to DEACTIVATE ({2}) {0} - Memory {1}", test, GC.GetTotalMemory(false), pass));
 			levelDesc.Deactivate();
-			Debug.Log(string.Format("Finished DEACTIVATE ({2}) {0} - Memory {1}", test, GC.GetTotalMemory(false), ass));
+			Debug.Log(string.Format("Finished DEACTIVATE ({2}) {0} - Memory {1}", test, GC.GetTotalMemory(false), pass));
 
 			GC.Collect();
 			GC.WaitForPendingFinalizers();
-			Debug.Log(string.Format("Just collected garbage ({1}): total memory = {0}", GC.GetTotalMemory(false), ass));
+			Debug.Log(string.Format("Just collected garbage ({1}): total memory = {0}", GC.GetTotalMemory(false), pass));
 			GC.Collect();
 			GC.WaitForPendingFinalizers();
-			Debug.Log(string.Format("Just collected garbage ({1}): total memory = {0}", GC.GetTotalMemory(false), ass));
+			Debug.Log(string.Format("Just collected garbage ({1}): total memory = {0}", GC.GetTotalMemory(false), pass));
 			test = 1 - test;
 
-			ass += 1;
+			pass += 1;
 		}
 	}
 
