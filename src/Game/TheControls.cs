@@ -245,8 +245,7 @@ public class TheControls
         /// </summary>
         public virtual void OnKeyDown( KeyCode key )
         {
-            KeyCode keyValue = key;
-            switch ( keyValue )
+            switch ( key )
             {
                 case KeyCode.Up:
                     TheControls.instance.FireEvent( TheControls.eEvent.SELECTED_ITEM_UP, TheControls.cursorPosition );
