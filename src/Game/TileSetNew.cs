@@ -554,11 +554,11 @@ public class TileSetNew : TileSetBase, IGameXml
     {
         // The six slots follow row1Bracket to row6Bracket in order. A slot stays null when its
         // binding has no resource.
-        Texture[] retVal = new Texture[6];
+        Texture[] retVal = new Texture[MAX_ROWS];
         // We can not simply return the pattern grooveLines.rowBrackets as it only cares about setBrackets - 
         // - and we need the *correct for the current Tileset
         
-        for (int i = 0; i < 6; ++i)
+        for (int i = 0; i < MAX_ROWS; ++i)
         {
             switch(i)
             {
