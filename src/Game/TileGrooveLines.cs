@@ -78,14 +78,14 @@ public class TileGrooveLines : FileResource, IGameXml
 
     static private TileGrooveLines DeSerialise(string fileName)
     {
-        TileGrooveLines tub = new TileGrooveLines();
+        TileGrooveLines deserialisedLines = new TileGrooveLines();
         XmlSerializer ser = XmlManager.instance.GetSerializer(typeof(TileGrooveLines));
         using (System.IO.FileStream stream = new System.IO.FileStream(fileName, System.IO.FileMode.Open, System.IO.FileAccess.Read))
         {
-            tub = (TileGrooveLines)ser.Deserialize(stream);
+            deserialisedLines = (TileGrooveLines)ser.Deserialize(stream);
         }
 
-        return tub;
+        return deserialisedLines;
     }
 
     /*	Retire this Resource
