@@ -67,7 +67,7 @@ public class TileGrooveLines : FileResource, IGameXml
         bld = null;
     }
 
-    public void BinarySerialise(string fileName)
+    public void Serialise(string fileName)
     {
         XmlSerializer ser = XmlManager.instance.GetSerializer(typeof(TileGrooveLines));
         using (System.IO.FileStream stream = new System.IO.FileStream(fileName, System.IO.FileMode.Create, System.IO.FileAccess.Write))
