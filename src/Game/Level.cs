@@ -943,15 +943,13 @@ public abstract class Level
 	//---------------------------------------------------
 	string get_level_time_seconds()
 	{
-		float deltaTime = gameplayTime;
-		return TheTime.FormatSeconds(deltaTime);
+		return TheTime.FormatSeconds(gameplayTime);
 	}
 	
 	//---------------------------------------------------
 	string get_level_time_minutes()
 	{
-		float deltaTime = gameplayTime;
-		return TheTime.FormatMinutes(deltaTime);
+		return TheTime.FormatMinutes(gameplayTime);
 	}
 	
 	//---------------------------------------------------

@@ -245,14 +245,12 @@ public class SummaryScreen
 
 	private string get_level_time_seconds()
 	{
-		float time = m_displayTimeLHS;
-		return TheTime.FormatSeconds( time );
+		return TheTime.FormatSeconds( m_displayTimeLHS );
 	}
 
 	private string get_level_time_minutes()
 	{
-		float time = m_displayTimeLHS;
-		return TheTime.FormatMinutes( time );
+		return TheTime.FormatMinutes( m_displayTimeLHS );
 	}
 
 	private string get_new_time()
