@@ -60,7 +60,7 @@ public class MiniWin : IGameXml
 			result.And( m_bits );
 			// A pattern is won when every one of its bits is also set on the board; extra board
 			// bits do not matter. It fires once until Restart.
-			if ( ( ! isWon ) && result.Equals((object)m_bits) )
+			if ( ( ! isWon ) && result.Equals(m_bits) )
 			{
 				m_wonTime = TheTime.instance.game_time;
 				Debug.Log( "You've just won: " + winText );
