@@ -195,8 +195,7 @@ public abstract class MusicBoard : Board
                 currentPosition = currentPosition % partLength;
             }
 
-            int partStartTime = partLength;
-            float partPos = (float)currentPosition / (float)partStartTime;
+            float partPos = (float)currentPosition / (float)partLength;
             x = (int)(partPos * m_gridSize.x);
         }
         else if(limitToGameplay)
@@ -231,7 +230,7 @@ public abstract class MusicBoard : Board
                     composition.ResetTrack(y);
                     for (int x = 0; x < CountX; x++, index++)
                     {
-                        Piece piece = (Piece)GetPiece(x, y);
+                        Piece piece = GetPiece(x, y);
                         if (piece != null)
                         {
                             if (piece.IsSolved || !muteIncorrectTiles)

@@ -145,7 +145,7 @@ public class TheGame : Component
     int m_ticks;
 	LevelDescription2 m_currentLevelDescription2 = null;
 	private bool audioAlive = true;
-	System.Random ms_random = new System.Random();
+	System.Random m_random = new System.Random();
 	
 	/// <summary>
 	/// The resource loader must be assigned before the first access to instance. The constructor
@@ -566,8 +566,7 @@ public class TheGame : Component
 
 	public HighScoreTable GetHighScores(string levelName)
 	{
-		HighScoreTable scores = m_gameDesc.highScoreTables.resourceList.Find(levelName) as HighScoreTable;
-		return scores;
+		return m_gameDesc.highScoreTables.resourceList.Find(levelName) as HighScoreTable;
 	}
 
 	public void RemoveHighScoreTable(string levelName)
@@ -617,7 +616,7 @@ public class TheGame : Component
 
 		while (true)
 		{
-			int target_level = ms_random.Next(m_gameDesc.levels.Count);
+			int target_level = m_random.Next(m_gameDesc.levels.Count);
 
 			DoLoadLevel(target_level);
 			if (m_level != null)
@@ -649,7 +648,7 @@ public class TheGame : Component
 	/// </summary>
 	void hammer_time()
 	{
-		int ass = 0;
+		int pass = 0;
 		int test = 0;
 
 		while(true)
@@ -673,23 +672,23 @@ public class TheGame : Component
 					levelDesc.miniWins.resource.Restart();
 			}
 
-			Debug.Log(string.Format("About to ACTIVATE level ({2}) {0} - Memory {1}", test, GC.GetTotalMemory(false), ass));
+			Debug.Log(string.Format("About to ACTIVATE level ({2}) {0} - Memory {1}", test, GC.GetTotalMemory(false), pass));
 			levelDesc.Activate();
-			Debug.Log(string.Format("Finished ACTIVATE ({2}) {0} - Memory {1}", test, GC.GetTotalMemory(false), ass));
+			Debug.Log(string.Format("Finished ACTIVATE ({2}) {0} - Memory {1}", test, GC.GetTotalMemory(false), pass));
 
-			Debug.Log(string.Format("About to DEACTIVATE ({2}) {0} - Memory {1}", test, GC.GetTotalMemory(false), ass));
+			Debug.Log(string.Format("About to DEACTIVATE ({2}) {0} - Memory {1}", test, GC.GetTotalMemory(false), pass));
 			levelDesc.Deactivate();
-			Debug.Log(string.Format("Finished DEACTIVATE ({2}) {0} - Memory {1}", test, GC.GetTotalMemory(false), ass));
+			Debug.Log(string.Format("Finished DEACTIVATE ({2}) {0} - Memory {1}", test, GC.GetTotalMemory(false), pass));
 
 			GC.Collect();
 			GC.WaitForPendingFinalizers();
-			Debug.Log(string.Format("Just collected garbage ({1}): total memory = {0}", GC.GetTotalMemory(false), ass));
+			Debug.Log(string.Format("Just collected garbage ({1}): total memory = {0}", GC.GetTotalMemory(false), pass));
 			GC.Collect();
 			GC.WaitForPendingFinalizers();
-			Debug.Log(string.Format("Just collected garbage ({1}): total memory = {0}", GC.GetTotalMemory(false), ass));
+			Debug.Log(string.Format("Just collected garbage ({1}): total memory = {0}", GC.GetTotalMemory(false), pass));
 			test = 1 - test;
 
-			ass += 1;
+			pass += 1;
 		}
 	}
 
