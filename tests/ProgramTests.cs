@@ -78,9 +78,9 @@ public class ProgramTests
 		{
 			// Once the main menu is reached, the window opens over it with the message in its box.
 			Assert.True(program.Reaches("Main Menu", LIMIT), program.screens);
-			Assert.True(program.Until(() => modal() == "Error", LIMIT), program.Eval(modal));
-			Assert.Equal("Votre sauvegarde était endommagée et a été réinitialisée.",
-				program.Eval(() => GUIManager.instance["Error"].FindComponent<GUITextBox>("box").displayText));
+			// The window is made modal a moment before its box is filled, on the program's thread.
+			Assert.True(program.Until(() => modal() == "Error" && error_text() != "", LIMIT), program.Eval(modal));
+			Assert.Equal("Votre sauvegarde était endommagée et a été réinitialisée.", program.Eval(error_text));
 			Assert.False(File.Exists(SAVE));
 			// OK closes it; the menus work, Duo alone unlocked.
 			program.Give("touch 480 452", "release");
@@ -89,6 +89,11 @@ public class ProgramTests
 			Assert.True(program.Reaches("Level Select", LIMIT), program.screens);
 			Assert.Equal("1", program.Eval(() => TheGame.instance.levelsUnlocked.ToString()));
 		}, "not a save");
+	}
+
+	static string error_text()
+	{
+		return GUIManager.instance["Error"].FindComponent<GUITextBox>("box").displayText ?? "";
 	}
 
 	static string modal()
